@@ -13,8 +13,7 @@ using System.Security.Principal;
 
 
 ///----------------------
-using Dart.PowerTCP.Ftp;
-using Delete.UIControls;
+using Restore.UIControls;
 
 
 namespace RBDeleteControl
@@ -128,9 +127,8 @@ namespace RBDeleteControl
         {
             this.InitializeComponent();
 
-            // An empty machine name opens the local HKLM hive. Every registry value below is read
-            // from the product Settings key.
-            Microsoft.Win32.RegistryKey RemoteLocalM = Microsoft.Win32.RegistryKey.OpenRemoteBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, "");
+            // Every registry value below is read from the product Settings key.
+            Microsoft.Win32.RegistryKey RemoteLocalM = Microsoft.Win32.Registry.LocalMachine;
             Microsoft.Win32.RegistryKey regKey = RemoteLocalM.OpenSubKey("Software\\FennoVik, Inc.\\Remote Backup\\Settings");
             //---------------------------------------------------
             //Get catalog and reference paths to open database
@@ -209,7 +207,7 @@ namespace RBDeleteControl
                 else
                     this.InitializeComponent();
 
-                Microsoft.Win32.RegistryKey RemoteLocalM = Microsoft.Win32.RegistryKey.OpenRemoteBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, "");
+                Microsoft.Win32.RegistryKey RemoteLocalM = Microsoft.Win32.Registry.LocalMachine;
                 Microsoft.Win32.RegistryKey regKey = RemoteLocalM.OpenSubKey("Software\\FennoVik, Inc.\\Remote Backup\\Settings");
                 //---------------------------------------------------
                 //Get catalog and reference paths to open database
@@ -424,9 +422,9 @@ namespace RBDeleteControl
         private void RBrestoreUI_FileInfoRequested(object sender, FileEventArgs e)
         {
            //  get the ID and retrieve the restore object form it..
-            Delete.UIControls.cRestore cRest = null;
+            Restore.UIControls.cRestore cRest = null;
 
-            Delete.UIControls.cRestore tempRest = e.RestoreList;
+            Restore.UIControls.cRestore tempRest = e.RestoreList;
             if (tempRest != null)
             {
                 cRest = PopulateRestore(tempRest);
@@ -477,7 +475,7 @@ namespace RBDeleteControl
             bResumeRestore = MarkedForRestore();
             if (bResumeRestore == true)
             {
-                Microsoft.Win32.RegistryKey RemoteLocalM = Microsoft.Win32.RegistryKey.OpenRemoteBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, "");
+                Microsoft.Win32.RegistryKey RemoteLocalM = Microsoft.Win32.Registry.LocalMachine;
                 Microsoft.Win32.RegistryKey regKey = RemoteLocalM.OpenSubKey("Software\\FennoVik, Inc.\\Remote Backup\\Settings");
                 gCulture = regKey.GetValue("Culture").ToString();
                 if (gCulture != null && gCulture != "English US")
@@ -1063,7 +1061,7 @@ namespace RBDeleteControl
             OleDbDataReader dr;
             OleDbCommand cmd = new OleDbCommand();
             long iRecs = 0;
-            Delete.UIControls.cRestore cRestCopy;
+            Restore.UIControls.cRestore cRestCopy;
             string strFile = null;
             string strX;
             long lngID, lngSNID;
@@ -1224,7 +1222,7 @@ namespace RBDeleteControl
 
                         // The display name and the original name are both passed strFile, which is
                         // the Filename column, not the resolved long path.
-                        cRestCopy = new Delete.UIControls.cRestore (lngID, strFile, strX, sTSubPath, lngSNID, dtStamp, sAttrib, strFile, intStore, sSaveName, intEncrypt, sPlugIn, sFile, dblRawSize, dblPrepSize, lngPatch, "", false, "");
+                        cRestCopy = new Restore.UIControls.cRestore (lngID, strFile, strX, sTSubPath, lngSNID, dtStamp, sAttrib, strFile, intStore, sSaveName, intEncrypt, sPlugIn, sFile, dblRawSize, dblPrepSize, lngPatch, "", false, "");
                         cRestCopy.bPathID = bPathID;
                         cRestCopy.FullPFolder = sDPath;
                         cRestCopy.PatchName = sPatchFN;
@@ -1255,7 +1253,7 @@ namespace RBDeleteControl
             // the Jet backup.mdb, even when intDBType selects SQL Server.
             string _ConnString = null;
             string DBPath = null;
-            Microsoft.Win32.RegistryKey RemoteLocalM = Microsoft.Win32.RegistryKey.OpenRemoteBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, "");
+            Microsoft.Win32.RegistryKey RemoteLocalM = Microsoft.Win32.Registry.LocalMachine;
             Microsoft.Win32.RegistryKey regKey = RemoteLocalM.OpenSubKey("Software\\FennoVik, Inc.\\Remote Backup\\Settings");
             try
             {
@@ -1315,7 +1313,7 @@ namespace RBDeleteControl
             string sNode = "";
             string strFile = "";
             Int64 iRecords = 0;
-            Delete.UIControls.cRestore cRestCopy;
+            Restore.UIControls.cRestore cRestCopy;
             string FNL = null;
             string sTFN;
             string strX;
@@ -1336,7 +1334,7 @@ namespace RBDeleteControl
             Boolean bPatchExists = false;
             String sDepFolder = null;
             //Get Language details
-            Microsoft.Win32.RegistryKey RemoteLocalM = Microsoft.Win32.RegistryKey.OpenRemoteBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, "");
+            Microsoft.Win32.RegistryKey RemoteLocalM = Microsoft.Win32.Registry.LocalMachine;
             Microsoft.Win32.RegistryKey regKey = RemoteLocalM.OpenSubKey("Software\\FennoVik, Inc.\\Remote Backup\\Settings");
             if (gCulture != null && gCulture != "English US")
             {
@@ -1531,7 +1529,7 @@ namespace RBDeleteControl
                     {
                         bPatchExists = true;
                     }
-                    cRestCopy = new Delete.UIControls.cRestore (lngId, FNL, strX, strSubFolder, lngSetID, strStamp, strAttrib, FNL, intStore, sSaveName, intEncrypt, strPlugIn, strFile, dblRawSize, dblPrepSize, lngPatch, "", false, "");
+                    cRestCopy = new Restore.UIControls.cRestore (lngId, FNL, strX, strSubFolder, lngSetID, strStamp, strAttrib, FNL, intStore, sSaveName, intEncrypt, strPlugIn, strFile, dblRawSize, dblPrepSize, lngPatch, "", false, "");
                     cRestCopy.bPathID = bPathID;
                     cRestCopy.FullPFolder = sDPath;
                     cRestCopy.PatchName = sPatchFN;
@@ -1935,7 +1933,7 @@ namespace RBDeleteControl
             String strQuery = null;
             try
             {
-                Microsoft.Win32.RegistryKey remoteKey = Microsoft.Win32.RegistryKey.OpenRemoteBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, "");
+                Microsoft.Win32.RegistryKey remoteKey = Microsoft.Win32.Registry.LocalMachine;
                 Microsoft.Win32.RegistryKey regKey = remoteKey.OpenSubKey("Software\\FennoVik, Inc.\\Remote Backup\\Settings");
                 try
                 {
@@ -1973,7 +1971,7 @@ namespace RBDeleteControl
             String str = null;
             try
             {
-                Microsoft.Win32.RegistryKey remoteLocalM = Microsoft.Win32.RegistryKey.OpenRemoteBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, "");
+                Microsoft.Win32.RegistryKey remoteLocalM = Microsoft.Win32.Registry.LocalMachine;
                 Microsoft.Win32.RegistryKey regKey = remoteLocalM.OpenSubKey("Software\\FennoVik, Inc.\\Remote Backup\\Settings");
                 try
                 {
@@ -2139,7 +2137,7 @@ namespace RBDeleteControl
         /// Builds a cRestore from a reader positioned on a row, and resolves the base full file for
         /// patch rows. The caller's reader is closed partway through.
         /// </summary>
-        private Delete.UIControls.cRestore PopulateRestore(OleDbDataReader oleReader)
+        private Restore.UIControls.cRestore PopulateRestore(OleDbDataReader oleReader)
         {
 
            // Variables Declared for the restore class with additional "a" prefix....
@@ -2185,7 +2183,7 @@ namespace RBDeleteControl
             OleDbDataReader dr;
             OleDbDataReader dr2;
 
-            Delete.UIControls.cRestore aaRestCopy;
+            Restore.UIControls.cRestore aaRestCopy;
 
             try
             {
@@ -2538,7 +2536,7 @@ namespace RBDeleteControl
                     }
                 // For patch type 2 the base file details are attached. For type 1 only whether its
                 // own base patch file exists is recorded.
-                aaRestCopy = new Delete.UIControls.cRestore(aintID, aFilename, aExt, astrFolder, aintSetNameID, adtmStamp, astrAttributes, aFilename, aintStoreMethod, assSaveLoc, aintEncrypt, sPlugIn, asFile, dblOrigSize, dblPrepSize, aintPatch, aastrAPatchPath, bBaseFound, sPatchRefPath);
+                aaRestCopy = new Restore.UIControls.cRestore(aintID, aFilename, aExt, astrFolder, aintSetNameID, adtmStamp, astrAttributes, aFilename, aintStoreMethod, assSaveLoc, aintEncrypt, sPlugIn, asFile, dblOrigSize, dblPrepSize, aintPatch, aastrAPatchPath, bBaseFound, sPatchRefPath);
                     if (aintPatch == 2)
                     {
                         aaRestCopy.AddBaseInfo(aBaseID, aBaseFilename, aBaseExt, aBaseFolder, aBaseSetNameID, aBaseStamp, aBaseAttributes, aBaseFilename, aBaseStoreMethod, aBaseSaveLoc, aBaseEncrypt, aBaseOrigSize, aBasePrepSize, bTempPatch);
@@ -2554,7 +2552,7 @@ namespace RBDeleteControl
                 // On any failure an empty cRestore is returned instead of null, after the error
                 // has been shown.
                 MessageBox.Show("Error in retriving file information from the catalog, Error Information: " + eInformation.Message);
-                aaRestCopy = new Delete.UIControls.cRestore();
+                aaRestCopy = new Restore.UIControls.cRestore();
                 return aaRestCopy;
             }
         }
@@ -2565,7 +2563,7 @@ namespace RBDeleteControl
         /// dependent-folder details from the catalog, and sets HasFullInformation to 1 on success
         /// and 2 on failure.
         /// </summary>
-        private Delete.UIControls.cRestore PopulateRestore(Delete.UIControls.cRestore cRestCopy)
+        private Restore.UIControls.cRestore PopulateRestore(Restore.UIControls.cRestore cRestCopy)
         {
            // Variables Declared for the restore class with additional "p" prefix....
             string pFilename = null;
@@ -2607,7 +2605,7 @@ namespace RBDeleteControl
             Boolean bDir = false;
             long lngBasePatch = 0;
             string sBasePatchPath = null;
-            Delete.UIControls.cRestore cRestTemp;
+            Restore.UIControls.cRestore cRestTemp;
 
             try
             {
@@ -3035,7 +3033,7 @@ namespace RBDeleteControl
                     dr.Close();
                 }
                 
-                cRestTemp = new Delete.UIControls.cRestore(pID, pFilename, pExt, pFolder, pSetNameID, pdtmStamp, pAttributes, pFilename, pStoreMethod, pSaveLoc, pEncrypt, sPlugIn, psFile, pdblOrigSize, pdblPrepSize, pintPatch, pastrAPatchPath, bPatchExists, sPatchRefPath);
+                cRestTemp = new Restore.UIControls.cRestore(pID, pFilename, pExt, pFolder, pSetNameID, pdtmStamp, pAttributes, pFilename, pStoreMethod, pSaveLoc, pEncrypt, sPlugIn, psFile, pdblOrigSize, pdblPrepSize, pintPatch, pastrAPatchPath, bPatchExists, sPatchRefPath);
                 cRestTemp.SQLInstance = pSQLInstance;
                 cRestTemp.SQLUser = pSQLUser;
                 cRestTemp.SQLPass = pSQLPass;
@@ -3066,7 +3064,7 @@ namespace RBDeleteControl
                     Manager.WriteLog("Error in retrieving file information from the FullCatalog, Error Information: " + ex.Message, 0);
                 else
                     MessageBox.Show("Error in retrieving file information from the FullCatalog, Error Information: " + ex.Message);
-                cRestTemp = new Delete.UIControls.cRestore();
+                cRestTemp = new Restore.UIControls.cRestore();
                 cRestTemp.HasFullInformation = 2;
                 return cRestTemp;
             }
@@ -3108,7 +3106,7 @@ namespace RBDeleteControl
             {
                 FileInfo df;
                 string a = null;
-                Microsoft.Win32.RegistryKey RemoteLocalM = Microsoft.Win32.RegistryKey.OpenRemoteBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, "");
+                Microsoft.Win32.RegistryKey RemoteLocalM = Microsoft.Win32.Registry.LocalMachine;
                 Microsoft.Win32.RegistryKey regKey = RemoteLocalM.OpenSubKey("Software\\FennoVik, Inc.\\Remote Backup\\Settings");
                 
                 string sCDB = regKey.GetValue("ClientDB").ToString();
@@ -3146,7 +3144,7 @@ namespace RBDeleteControl
         {
             try
             {
-                var remoteLocalM = Microsoft.Win32.RegistryKey.OpenRemoteBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, "");
+                var remoteLocalM = Microsoft.Win32.Registry.LocalMachine;
                 var regKey = remoteLocalM.OpenSubKey("Software\\FennoVik, Inc.\\Remote Backup\\Settings");
                 string flang = null;
                 string sCDB = regKey.GetValue("ClientDB").ToString();
@@ -3226,7 +3224,7 @@ namespace RBDeleteControl
             String str = null;
             try
             {
-                Microsoft.Win32.RegistryKey RemoteLocalM = Microsoft.Win32.RegistryKey.OpenRemoteBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, "");
+                Microsoft.Win32.RegistryKey RemoteLocalM = Microsoft.Win32.Registry.LocalMachine;
                 Microsoft.Win32.RegistryKey regKey = RemoteLocalM.OpenSubKey("Software\\FennoVik, Inc.\\Remote Backup\\Settings");
                 try
                 {
@@ -3270,7 +3268,7 @@ namespace RBDeleteControl
         }
 
         private Dart.PowerTCP.Ftp.Ftp ftp1;
-        private Delete.UIControls.RestoreUI RBrestoreUI;
+        private Restore.UIControls.RestoreUIControl RBrestoreUI;
 
         /// <summary>
         /// Adds a BIT [Delete] column to [Catalog] when the schema lacks it. The SchemaOnly reader
@@ -3322,7 +3320,7 @@ namespace RBDeleteControl
 
         private void InitializeComponent()
         {
-            this.RBrestoreUI = new Delete.UIControls.RestoreUI();
+            this.RBrestoreUI = new Restore.UIControls.RestoreUIControl();
             this.SuspendLayout();
             // 
             // RBrestoreUI
@@ -3337,12 +3335,12 @@ namespace RBDeleteControl
             this.RBrestoreUI.TabIndex = 0;
             this.RBrestoreUI.Load += new System.EventHandler(this.RBrestoreUI_Load);
             this.RBrestoreUI.Cancelled += new System.EventHandler(this.RBrestoreUI_Cancel);
-            this.RBrestoreUI.RestoreFinished += new Delete.UIControls.RestoreDoneEventHandler(this.RBrestoreUI_RestoreFinished);
-            this.RBrestoreUI.RestoreStarted += new Delete.UIControls.RestoreEventHandler(this.RBrestoreUI_RestoreStarted);
-            this.RBrestoreUI.FileInfoRequested += new Delete.UIControls.FileInfoEventHandler(this.RBrestoreUI_FileInfoRequested);
-            this.RBrestoreUI.SearchStarted += new Delete.UIControls.SearchEventHandler(this.RBrestoreUI_SearchStarted);
-            this.RBrestoreUI.Checked += new Delete.UIControls.CheckEventHandler(this.RBrestoreUI_Checked);
-            this.RBrestoreUI.FileRestoreFinished += new Delete.UIControls.FileRestoreDoneEventHandler(this.RBrestoreUI_FileRestoreFinished);
+            this.RBrestoreUI.RestoreFinished += new Restore.UIControls.RestoreDoneEventHandler(this.RBrestoreUI_RestoreFinished);
+            this.RBrestoreUI.RestoreStarted += new Restore.UIControls.RestoreEventHandler(this.RBrestoreUI_RestoreStarted);
+            this.RBrestoreUI.FileInfoRequested += new Restore.UIControls.FileInfoEventHandler(this.RBrestoreUI_FileInfoRequested);
+            this.RBrestoreUI.SearchStarted += new Restore.UIControls.SearchEventHandler(this.RBrestoreUI_SearchStarted);
+            this.RBrestoreUI.Checked += new Restore.UIControls.CheckEventHandler(this.RBrestoreUI_Checked);
+            this.RBrestoreUI.FileRestoreFinished += new Restore.UIControls.FileRestoreDoneEventHandler(this.RBrestoreUI_FileRestoreFinished);
             // 
             // rbRestoreControl
             // 
@@ -3362,13 +3360,13 @@ namespace RBDeleteControl
         /// </summary>
         private void InitializeControls(bool bSilent, string strRedirectPath)
         {
-            this.RBrestoreUI = new RestoreUI(bSilent, strRedirectPath);
+            this.RBrestoreUI = new RestoreUIControl(bSilent, strRedirectPath);
             this.RBrestoreUI.Load += new System.EventHandler(this.RBrestoreUI_Load);
             this.RBrestoreUI.Cancelled += new System.EventHandler(this.RBrestoreUI_Cancel);
-            this.RBrestoreUI.RestoreFinished += new Delete.UIControls.RestoreDoneEventHandler(this.RBrestoreUI_RestoreFinished);
-            this.RBrestoreUI.RestoreStarted += new Delete.UIControls.RestoreEventHandler(this.RBrestoreUI_RestoreStarted);
-            this.RBrestoreUI.FileInfoRequested += new Delete.UIControls.FileInfoEventHandler(this.RBrestoreUI_FileInfoRequested);
-            this.RBrestoreUI.FileRestoreFinished += new Delete.UIControls.FileRestoreDoneEventHandler(this.RBrestoreUI_FileRestoreFinished);
+            this.RBrestoreUI.RestoreFinished += new Restore.UIControls.RestoreDoneEventHandler(this.RBrestoreUI_RestoreFinished);
+            this.RBrestoreUI.RestoreStarted += new Restore.UIControls.RestoreEventHandler(this.RBrestoreUI_RestoreStarted);
+            this.RBrestoreUI.FileInfoRequested += new Restore.UIControls.FileInfoEventHandler(this.RBrestoreUI_FileInfoRequested);
+            this.RBrestoreUI.FileRestoreFinished += new Restore.UIControls.FileRestoreDoneEventHandler(this.RBrestoreUI_FileRestoreFinished);
         }
     }
 }

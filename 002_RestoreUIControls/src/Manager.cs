@@ -996,8 +996,8 @@ namespace Restore.UIControls
 			DataTable dt1 = new DataTable();
 			string strRBSDBPath = null;
 			string strRBSDBConnect = null;
-			RegistryKey RegKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "");
-			RegistryKey Key = RegKey.OpenSubKey(@"Software\Quantum Tech, Inc.\Remote Backup\Settings");
+			RegistryKey RegKey = Registry.LocalMachine;
+			RegistryKey Key = RegKey.OpenSubKey(@"Software\FennoVik, Inc.\Remote Backup\Settings");
 			string strLocationRBS;
 			try
 			{
@@ -2172,8 +2172,8 @@ namespace Restore.UIControls
 		{
 			long hRes;
 			bool boolExecuted = false;
-			RegistryKey RegKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "");
-			RegistryKey Key = RegKey.OpenSubKey(@"Software\Quantum Tech, Inc.\Remote Backup\Settings");
+			RegistryKey RegKey = Registry.LocalMachine;
+			RegistryKey Key = RegKey.OpenSubKey(@"Software\FennoVik, Inc.\Remote Backup\Settings");
 			// Priority is read here but not passed to the patch engine.
 			object result = Key.GetValue("Priority", "0");
             int intPriority = Convert.ToInt32(result);
@@ -2363,9 +2363,9 @@ namespace Restore.UIControls
                 m_objCon.CursorLocation = ADODB.CursorLocationEnum.adUseClient;
 
 
-                RegistryKey RegKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "");
+                RegistryKey RegKey = Registry.LocalMachine;
 
-                RegistryKey KeyPlugin = RegKey.OpenSubKey(@"Software\Quantum Tech, Inc.\Remote Backup\Plugins\SQL Server");
+                RegistryKey KeyPlugin = RegKey.OpenSubKey(@"Software\FennoVik, Inc.\Remote Backup\Plugins\SQL Server");
 
                 try
                 {
@@ -2499,9 +2499,9 @@ namespace Restore.UIControls
 
                             try
                             {
-                                RegKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "");
+                                RegKey = Registry.LocalMachine;
 
-                                KeyPlugin = RegKey.OpenSubKey(@"Software\Quantum Tech, Inc.\Remote Backup\Plugins\SQL Server", true);
+                                KeyPlugin = RegKey.OpenSubKey(@"Software\FennoVik, Inc.\Remote Backup\Plugins\SQL Server", true);
 
                                 if (KeyPlugin != null)
                                 {
@@ -2521,8 +2521,8 @@ namespace Restore.UIControls
                     }
                     else
                     {
-                        cCurrRestore.SubStatus = "SQL Server Restore Failed. Database: " + strDatabaseName + " Data File Location is null, Please create a Registry Key RedirectSQLLocation in Software\\Quantum Tech, Inc.\\Remote Backup\\Plugins\\SQL Server and set this key to a valid path.";
-                        WriteLog("SQL Server Restore Failed. Database: " + strDatabaseName + " Data File Location is null, Please create a Registry Key RedirectSQLLocation in Software\\Quantum Tech, Inc.\\Remote Backup\\Plugins\\SQL Server and set this key to a valid path.", 0);
+                        cCurrRestore.SubStatus = "SQL Server Restore Failed. Database: " + strDatabaseName + " Data File Location is null, Please create a Registry Key RedirectSQLLocation in Software\\FennoVik, Inc.\\Remote Backup\\Plugins\\SQL Server and set this key to a valid path.";
+                        WriteLog("SQL Server Restore Failed. Database: " + strDatabaseName + " Data File Location is null, Please create a Registry Key RedirectSQLLocation in Software\\FennoVik, Inc.\\Remote Backup\\Plugins\\SQL Server and set this key to a valid path.", 0);
                     }
                 }
                 else
@@ -2616,9 +2616,9 @@ namespace Restore.UIControls
             }
             cCurrRestore.SubStatus = "Restoring SharePoint...";
 
-            string strUsername = StringDecrypt(getRegistryKey("Local Machine", @"SOFTWARE\Quantum Tech, Inc.\Remote Backup\Plugins\SharePoint", "Username", ""));
-            string strPassword = StringDecrypt(getRegistryKey("Local Machine", @"SOFTWARE\Quantum Tech, Inc.\Remote Backup\Plugins\SharePoint", "Password", ""));
-            string strDomain = StringDecrypt(getRegistryKey("Local Machine", @"SOFTWARE\Quantum Tech, Inc.\Remote Backup\Plugins\SharePoint", "Domain", ""));
+            string strUsername = StringDecrypt(getRegistryKey("Local Machine", @"SOFTWARE\FennoVik, Inc.\Remote Backup\Plugins\SharePoint", "Username", ""));
+            string strPassword = StringDecrypt(getRegistryKey("Local Machine", @"SOFTWARE\FennoVik, Inc.\Remote Backup\Plugins\SharePoint", "Password", ""));
+            string strDomain = StringDecrypt(getRegistryKey("Local Machine", @"SOFTWARE\FennoVik, Inc.\Remote Backup\Plugins\SharePoint", "Domain", ""));
 
             string strLogArg = strArg;
             // The SQL password is masked before the command line is logged.
@@ -2711,8 +2711,8 @@ namespace Restore.UIControls
             cCurrRestore.SubStatus = "Restoring " + sPlugin + "..";
             try
             {
-                RegistryKey RegKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "");
-                RegistryKey Key = RegKey.OpenSubKey(@"Software\Quantum Tech, Inc.\Remote Backup\Plugins\Exchange Server");
+                RegistryKey RegKey = Registry.LocalMachine;
+                RegistryKey Key = RegKey.OpenSubKey(@"Software\FennoVik, Inc.\Remote Backup\Plugins\Exchange Server");
                 // The 64-bit choice is always read from the Exchange Server plugin key, whatever
                 // plugin is being restored. If the value is missing, the 32-bit session is used.
                 string strs64 = Key.GetValue("64Bit").ToString();
@@ -2727,8 +2727,8 @@ namespace Restore.UIControls
             }
             try
             {
-                RegistryKey RegKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "");
-                RegistryKey Key = RegKey.OpenSubKey(@"Software\Quantum Tech, Inc.\Remote Backup\Plugins\" + sPluginFolder);
+                RegistryKey RegKey = Registry.LocalMachine;
+                RegistryKey Key = RegKey.OpenSubKey(@"Software\FennoVik, Inc.\Remote Backup\Plugins\" + sPluginFolder);
                 sWriterID = Key.GetValue("WriterId", "").ToString();
                 string strIMode;
                 // ExIncrComponent is a semicolon-separated list of incremental components. When it
@@ -2795,14 +2795,14 @@ namespace Restore.UIControls
                 cCurrRestore.SubStatus = sPlugin + " restore finished successfully.";
                 try
                 {
-                    RegistryKey RegKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "");
+                    RegistryKey RegKey = Registry.LocalMachine;
 
-                    RegistryKey KeyPlugin = RegKey.OpenSubKey(@"Software\Quantum Tech, Inc.\Remote Backup\Plugins\Exchange Server(VSS)", true);
+                    RegistryKey KeyPlugin = RegKey.OpenSubKey(@"Software\FennoVik, Inc.\Remote Backup\Plugins\Exchange Server(VSS)", true);
                     if (KeyPlugin == null)
                     {
                         // Falls back to the 32-bit registry view when the key is missing from the
                         // native one.
-                        KeyPlugin = RegKey.OpenSubKey(@"Software\Wow6432Node\Quantum Tech, Inc.\Remote Backup\Plugins\Exchange Server(VSS)", true);
+                        KeyPlugin = RegKey.OpenSubKey(@"Software\Wow6432Node\FennoVik, Inc.\Remote Backup\Plugins\Exchange Server(VSS)", true);
                     }
                     if (KeyPlugin != null)
                     {
@@ -2885,7 +2885,7 @@ namespace Restore.UIControls
                 if (!bRet)
                 {
                     //Getting RBS Reg Path
-                    sSharePointPath = getRegistryKey("Local Machine", @"SOFTWARE\Quantum Tech, Inc.\Remote Backup\Plugins\SharePoint", "stsadm", "");
+                    sSharePointPath = getRegistryKey("Local Machine", @"SOFTWARE\FennoVik, Inc.\Remote Backup\Plugins\SharePoint", "stsadm", "");
                     if (File.Exists(AppendBS(sSharePointPath) + @"stsadm.exe"))
                     {
                         sStsAdmTool = AppendBS(sSharePointPath) + @"stsadm.exe";
@@ -2919,7 +2919,7 @@ namespace Restore.UIControls
 			{
 				if (strType == "Local Machine")
 				{
-					RegKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "");
+					RegKey = Registry.LocalMachine;
 				}
 				RegistryKey Key = RegKey.OpenSubKey(strRegPath);
 				if (Key != null)
@@ -3053,8 +3053,8 @@ namespace Restore.UIControls
 			string strB;
 			try
 			{
-				RegistryKey RegKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "");
-				RegistryKey Key = RegKey.OpenSubKey(@"Software\Quantum Tech, Inc.\Remote Backup\Settings");
+				RegistryKey RegKey = Registry.LocalMachine;
+				RegistryKey Key = RegKey.OpenSubKey(@"Software\FennoVik, Inc.\Remote Backup\Settings");
 				try
 				{
 					strB = Key.GetValue(strKey).ToString();

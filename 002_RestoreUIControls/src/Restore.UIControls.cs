@@ -64,8 +64,8 @@ namespace Restore.UIControls
                     Microsoft.Win32.RegistryKey MyRegLocalKey;
                     Microsoft.Win32.RegistryKey MyRegKey;
 
-                    MyRegLocalKey = Microsoft.Win32.RegistryKey.OpenRemoteBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, "");
-                    MyRegKey = MyRegLocalKey.OpenSubKey(@"Software\Quantum Tech, Inc.\Remote Backup\Plugins\Exchange Server");
+                    MyRegLocalKey = Microsoft.Win32.Registry.LocalMachine;
+                    MyRegKey = MyRegLocalKey.OpenSubKey(@"Software\FennoVik, Inc.\Remote Backup\Plugins\Exchange Server");
 
                     // A missing key or value throws into the catch below and leaves sServer,
                     // sUsername or sPassword null; the connection attempt then runs with those
@@ -499,8 +499,8 @@ namespace Restore.UIControls
 				Microsoft.Win32.RegistryKey MyRegLocalKey;
 				Microsoft.Win32.RegistryKey MyRegKey;
 				
-				MyRegLocalKey = Microsoft.Win32.RegistryKey.OpenRemoteBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, "");
-				MyRegKey = MyRegLocalKey.OpenSubKey(@"Software\Quantum Tech, Inc.\Remote Backup\Plugins\Exchange Server");
+				MyRegLocalKey = Microsoft.Win32.Registry.LocalMachine;
+				MyRegKey = MyRegLocalKey.OpenSubKey(@"Software\FennoVik, Inc.\Remote Backup\Plugins\Exchange Server");
 				
 				// Values are read in order, and the first missing one (GetValue returns null, so
 				// ToString throws) stops the rest. Later settings then keep their defaults: null

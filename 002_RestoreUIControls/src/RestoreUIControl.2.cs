@@ -205,8 +205,8 @@ namespace Restore.UIControls
                        
                 try
 	            {
-                    RegistryKey hkLocalMachine = Microsoft.Win32.RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "");
-                    RegistryKey key = hkLocalMachine.OpenSubKey("Software\\Quantum Tech, Inc.\\Remote Backup\\Settings");
+                    RegistryKey hkLocalMachine = Microsoft.Win32.Registry.LocalMachine;
+                    RegistryKey key = hkLocalMachine.OpenSubKey("Software\\FennoVik, Inc.\\Remote Backup\\Settings");
                     strApplicationFolder = key.GetValue("ApplicationFolder").ToString();
                     if (!(String.IsNullOrEmpty(strApplicationFolder)))
                     {
@@ -244,8 +244,8 @@ namespace Restore.UIControls
 						{
 							strRedirect = fldrRestore.SelectedPath;
                             // Write Redirect To Registry
-                            RegistryKey hkLocalMachine = Microsoft.Win32.RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "");
-                            RegistryKey key = hkLocalMachine.OpenSubKey("Software\\Quantum Tech, Inc.\\Remote Backup\\Settings");
+                            RegistryKey hkLocalMachine = Microsoft.Win32.Registry.LocalMachine;
+                            RegistryKey key = hkLocalMachine.OpenSubKey("Software\\FennoVik, Inc.\\Remote Backup\\Settings", true);
                             try
                             {
                                 key.SetValue("RestoreFolder", strRedirect);
@@ -363,8 +363,8 @@ namespace Restore.UIControls
         {
             try
             {
-                RegistryKey hkLocalMachine = Microsoft.Win32.RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "");
-                RegistryKey key = hkLocalMachine.OpenSubKey("Software\\Quantum Tech, Inc.\\Remote Backup\\Plugins\\Exchange Server");
+                RegistryKey hkLocalMachine = Microsoft.Win32.Registry.LocalMachine;
+                RegistryKey key = hkLocalMachine.OpenSubKey("Software\\FennoVik, Inc.\\Remote Backup\\Plugins\\Exchange Server");
                 string blnExch2010 = key.GetValue("exch2010").ToString();
                 if (blnExch2010 != "")
                 {

@@ -9,7 +9,6 @@ namespace Restore.UIControls
 	using RBReports;
 	using Dart.PowerTCP.Ftp;
 	using Microsoft.Win32;
-	using RBSharedSessions;
 	using System.Threading;
 
 	public partial class RestoreUIControl : System.Windows.Forms.UserControl
@@ -494,7 +493,7 @@ namespace Restore.UIControls
 			string strLocal = null;
 			try
 			{
-				RegistryKey hkml = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "");
+				RegistryKey hkml = Registry.LocalMachine;
 				RegistryKey rk = hkml.OpenSubKey("Software\\FennoVik, Inc.\\Remote Backup\\Settings");
 				try
 				{
@@ -533,7 +532,7 @@ namespace Restore.UIControls
 			string strStatus = null;
 			try
 			{
-				RegistryKey hkml = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "");
+				RegistryKey hkml = Registry.LocalMachine;
 				RegistryKey rk = hkml.OpenSubKey("Software\\FennoVik, Inc.\\Remote Backup\\Settings");
 				try
 				{
@@ -1105,7 +1104,7 @@ namespace Restore.UIControls
 					{
 						// A missing key or 64Bit value throws and skips the exch2010 read too,
 						// leaving both flags false.
-						RegistryKey hkml = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "");
+						RegistryKey hkml = Registry.LocalMachine;
 						RegistryKey rk = hkml.OpenSubKey("Software\\FennoVik, Inc.\\Remote Backup\\Plugins\\Exchange Server");
 						string strBit = rk.GetValue("64Bit").ToString();
 						if (strBit.ToLower() == "true")

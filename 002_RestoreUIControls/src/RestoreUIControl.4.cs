@@ -6,14 +6,9 @@ namespace Restore.UIControls
 	using System.Data;
 
 	using System.Windows.Forms;
-	using SysLibraryNet;
-	using Config = Restore.Logic.Config;
-	using cRestore = Restore.Logic.Restore;
-	using colRestore = Restore.Logic.Restores;
-	using Restore.Logic;
     using Microsoft.Win32;
     using System.IO;
-    using GlacialComponents.Controls.Common;
+    using RBReports;
 
     public partial class RestoreUIControl : System.Windows.Forms.UserControl
 	{
@@ -45,8 +40,8 @@ namespace Restore.UIControls
             @exchpathlist.Add(" ");
             if (cRestoreList.ExchRestoreCount() > 0)
             {
-                RegistryKey rkey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "");
-                RegistryKey rKeyMapB = rkey.OpenSubKey(@"Software\Quantum Tech, Inc.\Remote Backup\Plugins\Exchange Server");
+                RegistryKey rkey = Registry.LocalMachine;
+                RegistryKey rKeyMapB = rkey.OpenSubKey(@"Software\FennoVik, Inc.\Remote Backup\Plugins\Exchange Server");
 
 
                 // Any missing registry value makes ToString throw, and the empty catch swallows
@@ -146,7 +141,7 @@ namespace Restore.UIControls
                                     {
                                         UpdateStatus del2 = new UpdateStatus(AddThreadStatus);
                                         this.Invoke(del2, new object[] { "Update Failed, " + s });
-                                        cRestoreList.UpdateExchItems(s, "Exchange Server Folder Restore Failed, Path(" + s + ") Reason: " + exchBackup.RestoreErrorMessage, cRestore.Status.restore_finished_with_errors);
+                                        cRestoreList.UpdateExchItems(s, "Exchange Server Folder Restore Failed, Path(" + s + ") Reason: " + exchBackup.RestoreErrorMessage, (int)RBReport.eRestoreStatus.Error);
                                         cRestoreList.RemoveExchangeItem(s);
                                         Manager.WriteLog("Exchange Server Folder Restore Failed, Path(" + s + ") Reason: " + exchBackup.RestoreErrorMessage, 0);
                                         bPartialError = true;
@@ -162,7 +157,7 @@ namespace Restore.UIControls
                                     {
                                         UpdateStatus del2 = new UpdateStatus(AddThreadStatus);
                                         this.Invoke(del2, new object[] { "Update Failed, " + s });
-                                        cRestoreList.UpdateExchItems(s, "Exchange Server Folder Restore Failed, Path(" + s + ") Reason: " + exchBackup.RestoreErrorMessage, cRestore.Status.restore_finished_with_errors);
+                                        cRestoreList.UpdateExchItems(s, "Exchange Server Folder Restore Failed, Path(" + s + ") Reason: " + exchBackup.RestoreErrorMessage, (int)RBReport.eRestoreStatus.Error);
                                         cRestoreList.RemoveExchangeItem(s);
                                         Manager.WriteLog("Exchange Server Folder Restore Failed, Path(" + s + ") Reason: " + exchBackup.RestoreErrorMessage, 0);
                                         bPartialError = true;
@@ -182,7 +177,7 @@ namespace Restore.UIControls
                                         cRestoreList.RemoveExchangeItem(s);
 
 
-                                        cRestoreList.UpdateExchItems(s, "Exchange Server Folder Restore Finished Successfully.", cRestore.Status.restore_finished);
+                                        cRestoreList.UpdateExchItems(s, "Exchange Server Folder Restore Finished Successfully.", (int)RBReport.eRestoreStatus.RestoreCompleted);
                                         try
                                         {
                                             // Contains keeps each buffer path once, so a folder
@@ -235,7 +230,7 @@ namespace Restore.UIControls
 
                                     if (exchBackup.hasRestoreErrors)
                                     {
-                                        cRestoreList.UpdateExchItems(s, "Exchange Server Folder Restore Failed, Path(" + s + ") Reason: " + exchBackup.RestoreErrorMessage, cRestore.Status.restore_finished_with_errors);
+                                        cRestoreList.UpdateExchItems(s, "Exchange Server Folder Restore Failed, Path(" + s + ") Reason: " + exchBackup.RestoreErrorMessage, (int)RBReport.eRestoreStatus.Error);
                                         UpdateStatus del2 = new UpdateStatus(AddThreadStatus);
                                         this.Invoke(del2, new object[] { "Update Failed, " + s });
                                         cRestoreList.RemoveExchangeItem(s);
@@ -262,7 +257,7 @@ namespace Restore.UIControls
                                     // as partially failed and keeps its buffer folder.
                                     if (exchBackup.RestoreRecoverableError != null && exchBackup.RestoreRecoverableError != "")
                                     {
-                                        cRestoreList.UpdateExchItems(s, "Exchange Server Folder Restore Partially Failed, Path(" + s + ") Reason: " + exchBackup.RestoreRecoverableError, cRestore.Status.restore_finished_with_errors);
+                                        cRestoreList.UpdateExchItems(s, "Exchange Server Folder Restore Partially Failed, Path(" + s + ") Reason: " + exchBackup.RestoreRecoverableError, (int)RBReport.eRestoreStatus.Error);
                                         UpdateStatus del2 = new UpdateStatus(AddThreadStatus);
                                         this.Invoke(del2, new object[] { "Update Failed, " + s });
                                         cRestoreList.RemoveExchangeItem(s);
@@ -282,7 +277,7 @@ namespace Restore.UIControls
 
                                         cRestoreList.RemoveExchangeItem(s);
 
-                                        cRestoreList.UpdateExchItems(s, "Exchange Server Folder Restore Finished Successfully.", cRestore.Status.restore_finished);
+                                        cRestoreList.UpdateExchItems(s, "Exchange Server Folder Restore Finished Successfully.", (int)RBReport.eRestoreStatus.RestoreCompleted);
 
                                         try
                                         {
@@ -308,7 +303,7 @@ namespace Restore.UIControls
                                 }
                                 else if (!bPartialRestore)
                                 {
-                                    cRestoreList.UpdateExchItems(s, "Exchange Server Folder Restore Failed, Path(" + s + ") Reason: " + exchBackup.RestoreErrorMessage, cRestore.Status.restore_finished_with_errors);
+                                    cRestoreList.UpdateExchItems(s, "Exchange Server Folder Restore Failed, Path(" + s + ") Reason: " + exchBackup.RestoreErrorMessage, (int)RBReport.eRestoreStatus.Error);
                                     UpdateStatus del2 = new UpdateStatus(AddThreadStatus);
                                     this.Invoke(del2, new object[] { "Update Failed, " + s });
                                     cRestoreList.RemoveExchangeItem(s);
@@ -351,7 +346,7 @@ namespace Restore.UIControls
                     // placeholder entry is not part of the new list.
                     ICollection tmpvalues = cRestoreList.ExchangeList;
                     exchpathlist = (ArrayList)tmpvalues;
-                    cRestoreList.UpdateAllExchItems("Exchange Server Login Failed", cRestore.Status.restore_finished_with_errors);
+                    cRestoreList.UpdateAllExchItems("Exchange Server Login Failed", (int)RBReport.eRestoreStatus.Error);
                     cRestoreList.RemoveAllExchangeItems();
                 }
                 foreach (string s in exchpathlist)
@@ -413,8 +408,8 @@ namespace Restore.UIControls
             @exchpathlist.Add(" ");
             if (cRestoreList.ExchRestoreCount() > 0)
             {
-                RegistryKey rkey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "");
-                RegistryKey rKeyMapB = rkey.OpenSubKey(@"Software\Quantum Tech, Inc.\Remote Backup\Plugins\Exchange Server");
+                RegistryKey rkey = Registry.LocalMachine;
+                RegistryKey rKeyMapB = rkey.OpenSubKey(@"Software\FennoVik, Inc.\Remote Backup\Plugins\Exchange Server");
 
 
                 // A missing value stops reading at that point. The fields not yet read keep their
@@ -508,7 +503,7 @@ namespace Restore.UIControls
                                     {
                                         UpdateStatus del2 = new UpdateStatus(AddThreadStatus);
                                         this.Invoke(del2, new object[] { "Update Failed, " + s });
-                                        cRestoreList.UpdateExchItems(s, "Exchange Server Folder Restore Failed, Path(" + s + ") Reason: " + exchBackup.RestoreErrorMessage, cRestore.Status.restore_finished_with_errors);
+                                        cRestoreList.UpdateExchItems(s, "Exchange Server Folder Restore Failed, Path(" + s + ") Reason: " + exchBackup.RestoreErrorMessage, (int)RBReport.eRestoreStatus.Error);
                                         cRestoreList.RemoveExchangeItem(s);
                                         Manager.WriteLog("Exchange Server Folder Restore Failed, Path(" + s + ") Reason: " + exchBackup.RestoreErrorMessage, 0);
                                         bPartialError = true;
@@ -525,7 +520,7 @@ namespace Restore.UIControls
                                         cRestoreList.RemoveExchangeItem(s);
 
 
-                                        cRestoreList.UpdateExchItems(s, "Exchange Server Folder Restore Finished Successfully.", cRestore.Status.restore_finished);
+                                        cRestoreList.UpdateExchItems(s, "Exchange Server Folder Restore Finished Successfully.", (int)RBReport.eRestoreStatus.RestoreCompleted);
                                         try
                                         {
                                             if (exchpathlist.Count > 0)
@@ -574,7 +569,7 @@ namespace Restore.UIControls
                                     if (exchBackup.hasRestoreErrors)
                                     {
                                         
-                                        cRestoreList.UpdateExchItems(s, "Exchange Server Folder Restore Failed, Path(" + s + ") Reason: " + exchBackup.RestoreErrorMessage, cRestore.Status.restore_finished_with_errors);
+                                        cRestoreList.UpdateExchItems(s, "Exchange Server Folder Restore Failed, Path(" + s + ") Reason: " + exchBackup.RestoreErrorMessage, (int)RBReport.eRestoreStatus.Error);
                                         
                                         UpdateStatus del2 = new UpdateStatus(AddThreadStatus);
                                         this.Invoke(del2, new object[] { "Update Failed, " + s });
@@ -603,7 +598,7 @@ namespace Restore.UIControls
                                         cRestoreList.RemoveExchangeItem(s);
 
 
-                                        cRestoreList.UpdateExchItems(s, "Exchange Server Folder Restore Finished Successfully.", cRestore.Status.restore_finished);
+                                        cRestoreList.UpdateExchItems(s, "Exchange Server Folder Restore Finished Successfully.", (int)RBReport.eRestoreStatus.RestoreCompleted);
 
                                         try
                                         {
@@ -627,7 +622,7 @@ namespace Restore.UIControls
                                 }
                                 else if (!bPartialRestore)
                                 {
-                                    cRestoreList.UpdateExchItems(s, "Exchange Server Folder Restore Failed, Path(" + s + ") Reason: " + exchBackup.RestoreErrorMessage, cRestore.Status.restore_finished_with_errors);
+                                    cRestoreList.UpdateExchItems(s, "Exchange Server Folder Restore Failed, Path(" + s + ") Reason: " + exchBackup.RestoreErrorMessage, (int)RBReport.eRestoreStatus.Error);
                                     UpdateStatus del2 = new UpdateStatus(AddThreadStatus);
                                     this.Invoke(del2, new object[] { "Update Failed, " + s });
                                     cRestoreList.RemoveExchangeItem(s);
@@ -663,7 +658,7 @@ namespace Restore.UIControls
                     // After a login failure the pending entries replace the delete list, taken
                     // before they are removed from the restore list.
                     exchpathlist = (ArrayList)tmpvalues;
-                    cRestoreList.UpdateAllExchItems("Exchange Server Login Failed", cRestore.Status.restore_finished_with_errors);
+                    cRestoreList.UpdateAllExchItems("Exchange Server Login Failed", (int)RBReport.eRestoreStatus.Error);
                     cRestoreList.RemoveAllExchangeItems();
                 }
                 foreach (string s in exchpathlist)
@@ -748,7 +743,7 @@ namespace Restore.UIControls
                 {
 
                     strRedirect = fldrRestore.SelectedPath;
-                    RegistryKey rKeySettings = Registry.LocalMachine.OpenSubKey(@"Software\Quantum Tech, Inc.\Remote Backup\Settings");
+                    RegistryKey rKeySettings = Registry.LocalMachine.OpenSubKey(@"Software\FennoVik, Inc.\Remote Backup\Settings", true);
 
                     try
                     {
@@ -763,7 +758,7 @@ namespace Restore.UIControls
             else
             {
                 strRedirect = "";
-                RegistryKey rKeySettings = Registry.LocalMachine.OpenSubKey(@"Software\Quantum Tech, Inc.\Remote Backup\Settings");
+                RegistryKey rKeySettings = Registry.LocalMachine.OpenSubKey(@"Software\FennoVik, Inc.\Remote Backup\Settings", true);
 
                 try
                 {

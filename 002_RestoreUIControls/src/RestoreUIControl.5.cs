@@ -2,10 +2,8 @@ using System;
 using System.Windows.Forms;
 using System.Threading;
 
-using RBCommonLib;
 using RBExch2010;
 using SQLBackupAgent;
-using VSSLIB;
 
 namespace Restore.UIControls
 {

@@ -8,20 +8,9 @@ using System.Threading;
 using System.Security.Cryptography;
 using Microsoft.Win32;
 
-using ICSharpCode.SharpZipLib.Core; 
 
-using Hyfinity;
-using RBS.ExchConnectors.DataClasses;
-using RBS.ExchConnectors.ExchConn;
-using RBConnectorsCommon;
-using RBSysLibNet;
-using SQLBackup;
 using Restore;
-using CConfg;
-using SavedList;
-using CUser;
 using Dart.PowerTCP.Ftp;
-using AdvancedFileFind;
 
 namespace Restore.UIControls
 {
@@ -69,6 +58,13 @@ namespace Restore.UIControls
 	}
 
     #region Custom EventArgs Classes
+
+    public delegate void CheckEventHandler(object sender, FileIDEventArgs e);
+    public delegate void SearchEventHandler(object sender, SelectInfoEventArgs e);
+    public delegate void RestoreEventHandler(object sender, EventArgs e);
+    public delegate void FileInfoEventHandler(object sender, FileEventArgs e);
+    public delegate void FileRestoreDoneEventHandler(object sender, FileIDEventArgs e);
+    public delegate void RestoreDoneEventHandler(object sender, EventArgs e);
 
     /// <summary>
     /// Carries the backup search criteria: search text, backup set, date choice and a From/To

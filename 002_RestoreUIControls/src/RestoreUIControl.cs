@@ -185,9 +185,8 @@ namespace Restore.UIControls
       }
       
       CleanUp();
-      // An empty machine name opens the local HKLM. If the settings key is missing, rkSubKey is
-      // null and the reads below throw, which the catch turns into a retry count of 5.
-      RegistryKey remoteKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "");
+      // If the settings key is missing, rkSubKey is null and the reads below throw, which the catch turns into a retry count of 5.
+      RegistryKey remoteKey = Registry.LocalMachine;
       RegistryKey rkSubKey = remoteKey.OpenSubKey("Software\\FennoVik, Inc.\\Remote Backup\\Settings");
 
       //Getting value from registry  
@@ -306,7 +305,7 @@ namespace Restore.UIControls
       }
       catch(Exception) {}
       bSilentInterface = bSilent;
-      RegistryKey remoteKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "");
+      RegistryKey remoteKey = Registry.LocalMachine;
       RegistryKey rkSubKey = remoteKey.OpenSubKey("Software\\FennoVik, Inc.\\Remote Backup\\Settings");
       
       string strLogFolder = AppDomain.CurrentDomain.BaseDirectory;
@@ -337,7 +336,7 @@ namespace Restore.UIControls
     {
         try
         {
-            RegistryKey remoteKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "");
+            RegistryKey remoteKey = Registry.LocalMachine;
             RegistryKey rkSubKey = remoteKey.OpenSubKey("Software\\FennoVik, Inc.\\Remote Backup\\Settings");
 
             string b = rkSubKey.GetValue("ClientDB").ToString();
@@ -379,7 +378,7 @@ namespace Restore.UIControls
     {
         try
         {
-            RegistryKey remoteKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "");
+            RegistryKey remoteKey = Registry.LocalMachine;
             RegistryKey rkSubKey = remoteKey.OpenSubKey("Software\\FennoVik, Inc.\\Remote Backup\\Settings");
 
             string p = null;

@@ -847,9 +847,8 @@ namespace Restore.UIControls
 
 			Object			obSettingVal;
 					
-			// An empty machine name opens the local machine's registry. A missing settings key
-			// leaves SettingKey null, and the next line then throws.
-			RegistryKey remoteKey=RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "");
+			// A missing settings key leaves SettingKey null, and the next line then throws.
+			RegistryKey remoteKey=Registry.LocalMachine;
 			RegistryKey SettingKey=remoteKey.OpenSubKey("Software\\FennoVik, Inc.\\Remote Backup\\Settings");
 			
 			if(SettingKey.SubKeyCount>0)
@@ -1136,9 +1135,7 @@ namespace Restore.UIControls
 
                         if(this.gbForcePassive == true)
                         {
-                            // These branches set Passive on the ftp field rather than on
-                            // ftpClient. The constructor never assigns that field.
-                            ftp.Passive = true;
+                            ftpClient.Passive = true;
                         }
                         Login(strURL, intPort, sUsername, sPassword);
                     }
@@ -1157,7 +1154,7 @@ namespace Restore.UIControls
                     }
                     if (this.gbForcePassive == true)
                     {
-                            ftp.Passive = true;
+                            ftpClient.Passive = true;
                     }
                         // Any open session is closed before logging in without an account.
                         ftpClient.Close();
@@ -2322,7 +2319,7 @@ namespace Restore.UIControls
         {
             try
             {
-                RegistryKey remoteKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "");
+                RegistryKey remoteKey = Registry.LocalMachine;
                 RegistryKey SettingKey = remoteKey.OpenSubKey("Software\\FennoVik, Inc.\\Remote Backup\\Settings");
                 String DBLoc = SettingKey.GetValue("ClientDB").ToString();
                 this._DBPath = Path.Combine(DBLoc, "backup.mdb");
@@ -2511,7 +2508,7 @@ namespace Restore.UIControls
             String value = null;
             try
             {
-                RegistryKey remoteKey = RegistryKey.OpenRemoteBaseKey(RegistryHive.LocalMachine, "");
+                RegistryKey remoteKey = Registry.LocalMachine;
                 RegistryKey SettingKey = remoteKey.OpenSubKey("Software\\FennoVik, Inc.\\Remote Backup\\Settings");
                 try
                 {

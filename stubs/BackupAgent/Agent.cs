@@ -1,0 +1,202 @@
+// Stand-in for the backup side of the client, which the restore side reads after: it writes the
+// settings key, creates the catalog (backup.mdb, a SQLite file, from the schema that ships with
+// 001_RBDeleteControl) and backs up files into named sets, writing each file's archive (zip with
+// the file's key, then encrypted by the item's encrypt method) to the vault folder and its rows
+// to the catalog.
+using System;
+using System.Globalization;
+using System.IO;
+using System.Security.Cryptography;
+using ICSharpCode.SharpZipLib.Zip;
+using Microsoft.Win32;
+using Mono.Data.Sqlite;
+
+namespace BackupAgent
+{
+	public class Agent
+	{
+		public const string SettingsKey = @"Software\FennoVik, Inc.\Remote Backup\Settings";
+		public const string DateFormat = "yyyy-MM-dd HH:mm:ss";
+
+		public string ClientDB;
+		public string Vault;
+
+		/// <summary>
+		/// Where BackupLocation rows say the archive is kept: server, local, cloud, copy-to-disk.
+		/// </summary>
+		public string BackupLocation = "1000";
+
+		private static RNGCryptoServiceProvider rng = new RNGCryptoServiceProvider();
+
+		public Agent(string strClientDB)
+		{
+			ClientDB = strClientDB;
+			Vault = Path.Combine(strClientDB, "vault");
+		}
+
+		public string DBPath { get { return Path.Combine(ClientDB, "backup.mdb"); } }
+
+		/// <summary>
+		/// Writes the settings key and creates an empty catalog with its Preferences row.
+		/// </summary>
+		public static Agent Init(string strClientDB, string strServerUrl, string strPort, string strUser, string strPassword, string strAccount)
+		{
+			Agent agent = new Agent(strClientDB);
+			Directory.CreateDirectory(agent.Vault);
+			string strTemp = Path.Combine(strClientDB, "temp");
+			Directory.CreateDirectory(Path.Combine(strTemp, "Cache"));
+			Directory.CreateDirectory(Path.Combine(strClientDB, "log"));
+
+			RegistryKey key = Registry.LocalMachine.CreateSubKey(SettingsKey);
+			key.SetValue("ClientDB", strClientDB);
+			key.SetValue("LogFolder", Path.Combine(strClientDB, "log"));
+			key.SetValue("LogLevel", 3);
+			key.SetValue("RetryDownload", 3);
+			key.SetValue("RestoreFolder", "");
+			key.SetValue("Culture", "English US");
+			key.SetValue("DBType", 0);
+
+			if (File.Exists(agent.DBPath))
+				File.Delete(agent.DBPath);
+			SqliteConnection.CreateFile(agent.DBPath);
+			string strSchema = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "catalog.sql"));
+			agent.Execute(strSchema);
+			agent.Execute("INSERT INTO Preferences (FTPLogin, FTPPassword, ServerURL, FTPPort, Authentication, TempPath, PatchRefPath) VALUES (?, ?, ?, ?, ?, ?, ?)",
+				Encrypt(strUser), Encrypt(strPassword), Encrypt(strServerUrl), strPort, Encrypt(strAccount), strTemp, Path.Combine(strClientDB, "patch"));
+			return agent;
+		}
+
+		/// <summary>
+		/// Encrypts a settings or catalog field the way the restore side's DecryptString reads it.
+		/// </summary>
+		public static string Encrypt(string strIn)
+		{
+			return new DESBytes.clsDESBytesClass().EncryptBYTES(strIn ?? "");
+		}
+
+		private SqliteConnection Open()
+		{
+			SqliteConnection con = new SqliteConnection("Data Source=" + DBPath + ";Version=3");
+			con.Open();
+			return con;
+		}
+
+		public long Execute(string strSql, params object[] values)
+		{
+			using (SqliteConnection con = Open())
+			using (SqliteCommand cmd = con.CreateCommand())
+			{
+				cmd.CommandText = strSql;
+				foreach (object value in values)
+					cmd.Parameters.Add(new SqliteParameter { Value = value ?? DBNull.Value });
+				cmd.ExecuteNonQuery();
+				cmd.CommandText = "SELECT last_insert_rowid()";
+				cmd.Parameters.Clear();
+				return (long)cmd.ExecuteScalar();
+			}
+		}
+
+		/// <summary>
+		/// The set's ID, creating the set the first time.
+		/// </summary>
+		public long SetID(string strSet)
+		{
+			using (SqliteConnection con = Open())
+			using (SqliteCommand cmd = con.CreateCommand())
+			{
+				cmd.CommandText = "SELECT ID FROM SetNames WHERE Name = ?";
+				cmd.Parameters.Add(new SqliteParameter { Value = strSet });
+				object id = cmd.ExecuteScalar();
+				if (id != null)
+					return (long)id;
+			}
+			return Execute("INSERT INTO SetNames (Name) VALUES (?)", strSet);
+		}
+
+		/// <summary>
+		/// Records a backup run of the set at the given time.
+		/// </summary>
+		public long AddSet(string strSet, DateTime dtWhen)
+		{
+			long lngSet = SetID(strSet);
+			Execute("INSERT INTO BackupAudit (SetNameID, DateStamp) VALUES (?, ?)", lngSet, dtWhen.ToString(DateFormat));
+			return lngSet;
+		}
+
+		/// <summary>
+		/// The catalog name of a local file: drive Z: stands for the root folder, as under Wine.
+		/// </summary>
+		public static string CatalogName(string strFile)
+		{
+			return "Z:" + Path.GetFullPath(strFile).Replace('/', '\\');
+		}
+
+		/// <summary>
+		/// Backs up one file into the set: writes its archive to the vault and its catalog row.
+		/// Returns the catalog ID.
+		/// </summary>
+		public long Backup(string strSet, string strFile, DateTime dtWhen, int iEncryptMethod)
+		{
+			long lngSet = AddSet(strSet, dtWhen);
+			string strName = CatalogName(strFile);
+			string strKey = NewKey();
+			string strSubFolder = "/" + lngSet;
+			string strStoreName = Path.GetFileName(strFile) + "." + dtWhen.ToString("yyyyMMddHHmmss");
+			string strArchive = Path.Combine(Vault, lngSet.ToString(), strStoreName);
+			Directory.CreateDirectory(Path.GetDirectoryName(strArchive));
+			WriteArchive(strFile, strArchive, strKey, iEncryptMethod, null);
+
+			object lngLongPath = DBNull.Value;
+			string strFilename = strName;
+			if (strName.Length > 255)
+			{
+				lngLongPath = Execute("INSERT INTO LongPaths (LongPath) VALUES (?)", strName);
+				strFilename = strName.Substring(0, 255);
+			}
+			return Execute("INSERT INTO Catalog (DateStamp, SetNameID, Filename, Extension, File, LongPathID, Attributes, StoreMethod, StoreName, SubFolder, EncryptMethod, OrigSize, PrepSize, Status, Patch, ModifiedDate, BackupLocation) VALUES (?, ?, ?, ?, ?, ?, ?, 1, ?, ?, ?, ?, ?, 2, 0, ?, ?)",
+				dtWhen.ToString(DateFormat), lngSet, strFilename, Path.GetExtension(strFile).TrimStart('.'), Path.GetFileName(strFile), lngLongPath, Encrypt(strKey),
+				strStoreName, strSubFolder, iEncryptMethod, (double)new FileInfo(strFile).Length, (double)new FileInfo(strArchive).Length,
+				File.GetLastWriteTime(strFile).ToString(DateFormat), BackupLocation);
+		}
+
+		private static string NewKey()
+		{
+			const string chars = "ABCDEFGHJKLMNPQRSTUVWXYZabcdefghijkmnopqrstuvwxyz23456789";
+			byte[] data = new byte[16];
+			rng.GetBytes(data);
+			char[] key = new char[data.Length];
+			for (int i = 0; i < data.Length; i++)
+				key[i] = chars[data[i] % chars.Length];
+			return new string(key);
+		}
+
+		/// <summary>
+		/// Zips the file under its own name with the key as password, then encrypts the zip:
+		/// method 0 with the key, method 1 not at all, methods 2 and up with algorithm method - 2
+		/// and the key in hex.
+		/// </summary>
+		public static void WriteArchive(string strFile, string strArchive, string strKey, int iEncryptMethod, string strComment)
+		{
+			string strZip = strArchive + ".zip";
+			using (FileStream fs = File.Create(strZip))
+			using (ZipOutputStream zip = new ZipOutputStream(fs))
+			{
+				zip.Password = strKey;
+				if (strComment != null)
+					zip.SetComment(strComment);
+				zip.PutNextEntry(new ZipEntry(Path.GetFileName(strFile)) { Comment = strComment });
+				using (FileStream input = File.OpenRead(strFile))
+					input.CopyTo(zip);
+				zip.CloseEntry();
+			}
+			RBSysLibNet82.cCryptoSys crypto = new RBSysLibNet82.cCryptoSys();
+			if (iEncryptMethod == 0)
+				crypto.EncryptFile(strZip, strArchive, strKey);
+			else if (iEncryptMethod == 1)
+				File.Copy(strZip, strArchive, true);
+			else
+				crypto.EncryptFile((short)(iEncryptMethod - 2), strZip, strArchive, crypto.StringToHex(ref strKey));
+			File.Delete(strZip);
+		}
+	}
+}

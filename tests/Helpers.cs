@@ -1,0 +1,107 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Windows.Forms;
+using BackupAgent;
+
+namespace Tests
+{
+	/// <summary>
+	/// Runs a test's window work on its own STA thread, as a WinForms host does, and answers the
+	/// prompts the code shows.
+	/// </summary>
+	public static class Ui
+	{
+		public static void Run(Action body, int seconds = 120)
+		{
+			Exception error = null;
+			Thread thread = new Thread(() => { try { body(); } catch (Exception e) { error = e; } });
+			thread.SetApartmentState(ApartmentState.STA);
+			thread.Start();
+			if (!thread.Join(seconds * 1000))
+				throw new TimeoutException("The window work did not end in " + seconds + " s.");
+			if (error != null)
+				System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
+		}
+
+		/// <summary>
+		/// Pumps window messages until the condition holds; false when the time runs out.
+		/// </summary>
+		public static bool WaitFor(Func<bool> condition, int seconds = 60)
+		{
+			DateTime end = DateTime.Now.AddSeconds(seconds);
+			while (!condition())
+			{
+				if (DateTime.Now > end)
+					return false;
+				Application.DoEvents();
+				Thread.Sleep(20);
+			}
+			return true;
+		}
+
+		/// <summary>
+		/// Clicks the button on every prompt with this caption that comes up while the returned
+		/// timer runs; Answered counts them.
+		/// </summary>
+		public static Prompt Answer(string caption, string button)
+		{
+			return new Prompt(caption, button);
+		}
+
+		public static T Find<T>(Control root, string name) where T : Control
+		{
+			return (T)root.Controls.Find(name, true).Single();
+		}
+	}
+
+	public class Prompt : IDisposable
+	{
+		private System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
+		public int Answered;
+		public string LastText;
+
+		public Prompt(string caption, string button)
+		{
+			timer.Interval = 100;
+			timer.Tick += (s, e) =>
+			{
+				foreach (Form form in Application.OpenForms.Cast<Form>().ToArray())
+				{
+					Button target = form.Text == caption ? form.Controls.OfType<Button>().FirstOrDefault(b => b.Text == button) : null;
+					if (target != null)
+					{
+						LastText = string.Join(" ", form.Controls.OfType<Label>().Select(l => l.Text));
+						Answered++;
+						target.PerformClick();
+					}
+				}
+			};
+			timer.Start();
+		}
+
+		public void Dispose()
+		{
+			timer.Dispose();
+		}
+	}
+
+	/// <summary>
+	/// A fresh client folder with its settings key and catalog, made by the backup agent.
+	/// </summary>
+	public static class TestCatalog
+	{
+		public static string NewFolder()
+		{
+			string folder = Path.Combine(Path.GetTempPath(), "restore-tests", Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(folder);
+			return folder;
+		}
+
+		public static Agent Create()
+		{
+			return Agent.Init(NewFolder(), "127.0.0.1", "2121", "user", "password", "account");
+		}
+	}
+}
