@@ -11,7 +11,7 @@ using Mono.Data.Sqlite;
 
 namespace System.Data.OleDb
 {
-	public class OleDbConnection : IDisposable
+	internal class OleDbConnection : IDisposable
 	{
 		internal SqliteConnection sqlite;
 
@@ -56,7 +56,7 @@ namespace System.Data.OleDb
 		}
 	}
 
-	public class OleDbParameterCollection
+	internal class OleDbParameterCollection
 	{
 		internal ArrayList values = new ArrayList();
 
@@ -66,7 +66,7 @@ namespace System.Data.OleDb
 		}
 	}
 
-	public class OleDbCommand : IDisposable
+	internal class OleDbCommand : IDisposable
 	{
 		private OleDbParameterCollection parameters = new OleDbParameterCollection();
 
@@ -127,7 +127,7 @@ namespace System.Data.OleDb
 	/// <summary>
 	/// Reads values the way the Jet provider types them: whole numbers, doubles and dates.
 	/// </summary>
-	public class OleDbDataReader : IDisposable
+	internal class OleDbDataReader : IDisposable
 	{
 		private DbDataReader reader;
 
@@ -163,7 +163,7 @@ namespace System.Data.OleDb
 		public void Dispose() { reader.Dispose(); }
 	}
 
-	public class OleDbDataAdapter
+	internal class OleDbDataAdapter
 	{
 		public OleDbDataAdapter() { }
 
