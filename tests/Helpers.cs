@@ -42,7 +42,7 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// Clicks the button on every prompt with this caption that comes up while the returned
+		/// Clicks the button on every prompt with this caption (any caption when null) that comes up while the returned
 		/// timer runs; Answered counts them.
 		/// </summary>
 		public static Prompt Answer(string caption, string button)
@@ -60,7 +60,6 @@ namespace Tests
 	{
 		private System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
 		public int Answered;
-		public string LastText;
 
 		public Prompt(string caption, string button)
 		{
@@ -69,10 +68,9 @@ namespace Tests
 			{
 				foreach (Form form in Application.OpenForms.Cast<Form>().ToArray())
 				{
-					Button target = form.Text == caption ? form.Controls.OfType<Button>().FirstOrDefault(b => b.Text == button) : null;
+					Button target = (form.Visible && (caption == null || form.Text == caption)) ? form.Controls.OfType<Button>().FirstOrDefault(b => b.Text == button) : null;
 					if (target != null)
 					{
-						LastText = string.Join(" ", form.Controls.OfType<Label>().Select(l => l.Text));
 						Answered++;
 						target.PerformClick();
 					}

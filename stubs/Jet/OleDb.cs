@@ -103,6 +103,7 @@ namespace System.Data.OleDb
 			sql = Regex.Replace(sql, @"#([^#']+)#", m => "'" + DateTime.Parse(m.Groups[1].Value, new CultureInfo("en-US")).ToString("yyyy-MM-dd HH:mm:ss") + "'");
 			sql = Regex.Replace(sql, @"\[(\w+)\.(\w+)\]", "[$1].[$2]");
 			sql = Regex.Replace(sql, @"\.(Delete)\b", ".[$1]", RegexOptions.IgnoreCase);
+			sql = Regex.Replace(sql, @"\bIsNull\s*\(", "JetIsNull(", RegexOptions.IgnoreCase);
 			return sql;
 		}
 
@@ -191,9 +192,9 @@ namespace System.Data.OleDb
 	}
 
 	/// <summary>
-	/// Jet's IsNull(x): true (-1) when x is null.
+	/// Jet's IsNull(x), a keyword in SQLite and so renamed: true (-1) when x is null.
 	/// </summary>
-	[SqliteFunction(Name = "IsNull", Arguments = 1, FuncType = FunctionType.Scalar)]
+	[SqliteFunction(Name = "JetIsNull", Arguments = 1, FuncType = FunctionType.Scalar)]
 	internal class JetIsNull : SqliteFunction
 	{
 		public override object Invoke(object[] args)

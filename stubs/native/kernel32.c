@@ -69,12 +69,18 @@ static char *trim(char *s)
 	return s;
 }
 
-/* Looks up key in [section]; returns a malloc'd value or NULL. */
+/* Looks up key in [section] of the file, whose path may use backslashes; returns a malloc'd
+   value or NULL. */
 static char *ini_lookup(const char *file, const char *section, const char *key)
 {
-	char line[4096], *result = NULL;
+	char line[4096], *result = NULL, *path = strdup(file), *c;
 	int in_section = 0;
-	FILE *f = fopen(file, "r");
+	FILE *f;
+	for (c = path; *c; c++)
+		if (*c == '\\')
+			*c = '/';
+	f = fopen(path, "r");
+	free(path);
 	if (!f)
 		return NULL;
 	while (!result && fgets(line, sizeof line, f)) {
