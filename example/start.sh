@@ -16,8 +16,7 @@ if [ ! -f "$run/client/backup.mdb" ]; then
   mono "$agent" backup "$run/client" --set Documents --date "2024-03-15 14:05:09" "$run/files/docs/report.txt" "$run/files/docs/notes.txt"
   mono "$agent" backup "$run/client" --set Logs --date "2024-04-02 09:30:00" "$run/files/logs/service.log"
 fi
-# The catalog names files by drive Z:, the root folder (as under Wine).
-cd "$run" && ln -sfn / "Z:"
+cd "$run"
 if [ -n "${DISPLAY:-}" ]; then
   exec mono "$root/example/bin/Debug/net48/Example.exe" "$@"
 fi

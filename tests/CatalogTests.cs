@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using Mono.Data.Sqlite;
 using RBDeleteControl;
 using Restore.UIControls;
 using Xunit;
@@ -68,13 +67,7 @@ namespace Tests
 
 		private object Delete(long id)
 		{
-			using (SqliteConnection con = new SqliteConnection("Data Source=" + agent.DBPath))
-			{
-				con.Open();
-				SqliteCommand cmd = con.CreateCommand();
-				cmd.CommandText = "SELECT CAST([Delete] AS INTEGER) FROM Catalog WHERE ID = " + id;
-				return cmd.ExecuteScalar();
-			}
+			return TestCatalog.Mark(agent, id);
 		}
 
 		[Fact]

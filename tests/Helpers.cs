@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using BackupAgent;
+using Microsoft.Win32;
 
 namespace Tests
 {
@@ -100,6 +101,38 @@ namespace Tests
 		public static Agent Create()
 		{
 			return Agent.Init(NewFolder(), "127.0.0.1", "2121", "user", "password", "account");
+		}
+
+		/// <summary>
+		/// The settings and catalog rows of archives kept in a local copy: the vault folder.
+		/// </summary>
+		public static Agent CreateWithLocalCopy()
+		{
+			Agent agent = Create();
+			agent.BackupLocation = "0100";
+			RegistryKey settings = Registry.LocalMachine.OpenSubKey(Agent.SettingsKey, true);
+			settings.SetValue("LocalTransfer", "true");
+			settings.SetValue("LocalTransferPath", agent.Vault);
+			return agent;
+		}
+
+		public static string WriteFile(Agent agent, string relative, string text)
+		{
+			string file = Path.Combine(agent.ClientDB, "files", relative);
+			Directory.CreateDirectory(Path.GetDirectoryName(file));
+			File.WriteAllText(file, text);
+			return file;
+		}
+
+		public static object Mark(Agent agent, long id)
+		{
+			using (Mono.Data.Sqlite.SqliteConnection con = new Mono.Data.Sqlite.SqliteConnection("Data Source=" + agent.DBPath))
+			{
+				con.Open();
+				Mono.Data.Sqlite.SqliteCommand cmd = con.CreateCommand();
+				cmd.CommandText = "SELECT CAST([Delete] AS INTEGER) FROM Catalog WHERE ID = " + id;
+				return cmd.ExecuteScalar();
+			}
 		}
 	}
 }

@@ -133,13 +133,13 @@ namespace BackupAgent
 
 		/// <summary>
 		/// Backs up one file into the set: writes its archive to the vault and its catalog row.
-		/// Returns the catalog ID.
+		/// The archive key is new unless one is given. Returns the catalog ID.
 		/// </summary>
-		public long Backup(string strSet, string strFile, DateTime dtWhen, int iEncryptMethod)
+		public long Backup(string strSet, string strFile, DateTime dtWhen, int iEncryptMethod, string strKey = null)
 		{
 			long lngSet = AddSet(strSet, dtWhen);
 			string strName = CatalogName(strFile);
-			string strKey = NewKey();
+			strKey = strKey ?? NewKey();
 			string strSubFolder = "/" + lngSet;
 			string strStoreName = Path.GetFileName(strFile) + "." + dtWhen.ToString("yyyyMMddHHmmss");
 			string strArchive = Path.Combine(Vault, lngSet.ToString(), strStoreName);
@@ -171,9 +171,9 @@ namespace BackupAgent
 		}
 
 		/// <summary>
-		/// Zips the file under its own name with the key as password, then encrypts the zip:
-		/// method 0 with the key, method 1 not at all, methods 2 and up with algorithm method - 2
-		/// and the key in hex.
+		/// Zips the file under its path without the root, with the key as password, then encrypts
+		/// the zip: method 0 with the key, method 1 not at all, methods 2 and up with algorithm
+		/// method - 2 and the key in hex.
 		/// </summary>
 		public static void WriteArchive(string strFile, string strArchive, string strKey, int iEncryptMethod, string strComment)
 		{
@@ -184,7 +184,7 @@ namespace BackupAgent
 				zip.Password = strKey;
 				if (strComment != null)
 					zip.SetComment(strComment);
-				zip.PutNextEntry(new ZipEntry(Path.GetFileName(strFile)) { Comment = strComment });
+				zip.PutNextEntry(new ZipEntry(Path.GetFullPath(strFile).TrimStart('/')) { Comment = strComment });
 				using (FileStream input = File.OpenRead(strFile))
 					input.CopyTo(zip);
 				zip.CloseEntry();

@@ -25,13 +25,32 @@ namespace RBSysLibNet82
 			}
 		}
 
-		private static void Transform(string strIn, string strOut, ICryptoTransform t)
+		private static readonly byte[] Magic = Encoding.ASCII.GetBytes("cCryptoSys file\0");
+
+		/// <summary>
+		/// Encrypted files start with a known block, so that a wrong key is told apart.
+		/// </summary>
+		private static void Encrypt(string strIn, string strOut, ICryptoTransform t)
 		{
 			using (FileStream fIn = File.OpenRead(strIn))
 			using (FileStream fOut = File.Create(strOut))
 			using (CryptoStream cs = new CryptoStream(fOut, t, CryptoStreamMode.Write))
 			{
+				cs.Write(Magic, 0, Magic.Length);
 				fIn.CopyTo(cs);
+			}
+		}
+
+		private static void Decrypt(string strIn, string strOut, ICryptoTransform t)
+		{
+			using (FileStream fIn = File.OpenRead(strIn))
+			using (CryptoStream cs = new CryptoStream(fIn, t, CryptoStreamMode.Read))
+			{
+				byte[] head = new byte[Magic.Length];
+				if (cs.Read(head, 0, head.Length) != head.Length || Convert.ToBase64String(head) != Convert.ToBase64String(Magic))
+					throw new CryptographicException("Wrong key or damaged file");
+				using (FileStream fOut = File.Create(strOut))
+					cs.CopyTo(fOut);
 			}
 		}
 
@@ -42,7 +61,7 @@ namespace RBSysLibNet82
 		{
 			try
 			{
-				Transform(strIn, strOut, Aes(strKey, false));
+				Decrypt(strIn, strOut, Aes(strKey, false));
 				return 0;
 			}
 			catch (Exception ex)
@@ -56,7 +75,7 @@ namespace RBSysLibNet82
 
 		public void EncryptFile(string strIn, string strOut, string strKey)
 		{
-			Transform(strIn, strOut, Aes(strKey, true));
+			Encrypt(strIn, strOut, Aes(strKey, true));
 		}
 
 		/// <summary>
@@ -67,7 +86,7 @@ namespace RBSysLibNet82
 		{
 			try
 			{
-				Transform(strIn, strOut, Aes(iType + ":" + strHexPassword, false));
+				Decrypt(strIn, strOut, Aes(iType + ":" + strHexPassword, false));
 				return false;
 			}
 			catch (Exception)
@@ -80,7 +99,7 @@ namespace RBSysLibNet82
 
 		public void EncryptFile(short iType, string strIn, string strOut, string strHexPassword)
 		{
-			Transform(strIn, strOut, Aes(iType + ":" + strHexPassword, true));
+			Encrypt(strIn, strOut, Aes(iType + ":" + strHexPassword, true));
 		}
 
 		public string StringToHex(ref string strIn)
