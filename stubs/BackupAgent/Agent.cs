@@ -55,6 +55,11 @@ namespace BackupAgent
 			key.SetValue("RestoreFolder", "");
 			key.SetValue("Culture", "English US");
 			key.SetValue("DBType", 0);
+			key.SetValue("UseAccount", "True");
+			key.SetValue("SendVersion", "True");
+			key.SetValue("UsePassive", "True");
+			key.SetValue("ForcePassive", "True");
+			key.SetValue("Timeout", 30);
 
 			if (File.Exists(agent.DBPath))
 				File.Delete(agent.DBPath);
@@ -110,6 +115,9 @@ namespace BackupAgent
 				if (id != null)
 					return (long)id;
 			}
+			// The client keeps each set's schedule under the settings key; the restore reads the
+			// FTP settings only when the key has such subkeys.
+			Registry.LocalMachine.CreateSubKey(SettingsKey + @"\Sets\" + strSet);
 			return Execute("INSERT INTO SetNames (Name) VALUES (?)", strSet);
 		}
 
