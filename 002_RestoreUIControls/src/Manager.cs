@@ -698,6 +698,7 @@ namespace Restore.UIControls
                                     if (bres)
                                     {
                                         cCurrRestore.BasePatchName = AppendBS(strPatchRefPath) + FileNameOnly(sUnPackagedFileName);
+                                        sBase = cCurrRestore.BasePatchName;
                                     }
                                     else
                                     {

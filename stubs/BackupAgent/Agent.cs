@@ -140,30 +140,94 @@ namespace BackupAgent
 		}
 
 		/// <summary>
-		/// Backs up one file into the set: writes its archive to the vault and its catalog row.
-		/// The archive key is new unless one is given. Returns the catalog ID.
+		/// The client's cache of base versions (Preferences.PatchRefPath\BitBackup).
 		/// </summary>
-		public long Backup(string strSet, string strFile, DateTime dtWhen, int iEncryptMethod, string strKey = null)
+		public string PatchCache { get { return Path.Combine(ClientDB, "patch", "BitBackup"); } }
+
+		/// <summary>
+		/// Backs up one file into the set: writes its archive to the vault and its catalog row.
+		/// The archive key is new unless one is given. A base version (iPatch 1) is also kept in
+		/// the patch cache, as its Patch row says. Returns the catalog ID.
+		/// </summary>
+		public long Backup(string strSet, string strFile, DateTime dtWhen, int iEncryptMethod, string strKey = null, int iPatch = 0)
 		{
 			long lngSet = AddSet(strSet, dtWhen);
+			long lngID = Store(lngSet, strFile, strFile, dtWhen, iEncryptMethod, strKey ?? NewKey(), iPatch, null);
+			if (iPatch == 1)
+			{
+				string strBase = Path.GetFileName(strFile) + "." + dtWhen.ToString("yyyyMMddHHmmss");
+				Directory.CreateDirectory(PatchCache);
+				File.Copy(strFile, Path.Combine(PatchCache, strBase), true);
+				Execute("INSERT INTO Patch (CatalogID, FileName, SetNameID, BasePatchName, PatchStatus) VALUES (?, ?, ?, ?, 0)", lngID, Filename(strFile), lngSet, strBase);
+			}
+			return lngID;
+		}
+
+		/// <summary>
+		/// Backs up a newer version of a file as a bsdiff patch of its latest base version (in any
+		/// set), under the base's key and encrypt method; the archive's comment is the base's
+		/// store path. Returns the catalog ID.
+		/// </summary>
+		public long BackupDelta(string strSet, string strFile, DateTime dtWhen)
+		{
+			string strBase, strKey, strBaseStore;
+			int iEncryptMethod;
+			using (SqliteConnection con = Open())
+			using (SqliteCommand cmd = con.CreateCommand())
+			{
+				cmd.CommandText = "SELECT Patch.BasePatchName, Catalog.Attributes, Catalog.SubFolder || '/' || Catalog.StoreName, Catalog.EncryptMethod FROM Catalog INNER JOIN Patch ON Patch.CatalogID = Catalog.ID WHERE Catalog.Filename = ? AND Catalog.Patch = 1 ORDER BY Catalog.DateStamp DESC LIMIT 1";
+				cmd.Parameters.Add(new SqliteParameter { Value = Filename(strFile) });
+				using (SqliteDataReader dr = cmd.ExecuteReader())
+				{
+					if (!dr.Read())
+						throw new InvalidOperationException("No base version of " + strFile);
+					strBase = Path.Combine(PatchCache, dr.GetString(0));
+					string strAttributes = dr.GetString(1);
+					strKey = new DESBytes.clsDESBytesClass().DecryptBYTES(ref strAttributes);
+					strBaseStore = dr.GetString(2);
+					iEncryptMethod = dr.GetInt32(3);
+				}
+			}
+			string strPatch = Path.Combine(ClientDB, "temp", Path.GetFileName(strFile) + ".bsdiff");
+			using (System.Diagnostics.Process bsdiff = System.Diagnostics.Process.Start("bsdiff", "\"" + strBase + "\" \"" + strFile + "\" \"" + strPatch + "\""))
+			{
+				bsdiff.WaitForExit();
+				if (bsdiff.ExitCode != 0)
+					throw new InvalidOperationException("bsdiff failed for " + strFile);
+			}
+			long lngID = Store(AddSet(strSet, dtWhen), strFile, strPatch, dtWhen, iEncryptMethod, strKey, 2, strBaseStore);
+			File.Delete(strPatch);
+			return lngID;
+		}
+
+		/// <summary>
+		/// The Filename column: the catalog name, cut to 255 characters when the whole name goes
+		/// to LongPaths.
+		/// </summary>
+		private static string Filename(string strFile)
+		{
 			string strName = CatalogName(strFile);
-			strKey = strKey ?? NewKey();
+			return strName.Length > 255 ? strName.Substring(0, 255) : strName;
+		}
+
+		/// <summary>
+		/// Writes the archive of strContent under strFile's name, and strFile's catalog row.
+		/// </summary>
+		private long Store(long lngSet, string strFile, string strContent, DateTime dtWhen, int iEncryptMethod, string strKey, int iPatch, string strComment)
+		{
+			string strName = CatalogName(strFile);
 			string strSubFolder = "/" + lngSet;
 			string strStoreName = Path.GetFileName(strFile) + "." + dtWhen.ToString("yyyyMMddHHmmss");
 			string strArchive = Path.Combine(Vault, lngSet.ToString(), strStoreName);
 			Directory.CreateDirectory(Path.GetDirectoryName(strArchive));
-			WriteArchive(strFile, strArchive, strKey, iEncryptMethod, null);
+			WriteArchive(strFile, strContent, strArchive, strKey, iEncryptMethod, strComment);
 
 			object lngLongPath = DBNull.Value;
-			string strFilename = strName;
 			if (strName.Length > 255)
-			{
 				lngLongPath = Execute("INSERT INTO LongPaths (LongPath) VALUES (?)", strName);
-				strFilename = strName.Substring(0, 255);
-			}
-			return Execute("INSERT INTO Catalog (DateStamp, SetNameID, Filename, Extension, File, LongPathID, Attributes, StoreMethod, StoreName, SubFolder, EncryptMethod, OrigSize, PrepSize, Status, Patch, ModifiedDate, BackupLocation) VALUES (?, ?, ?, ?, ?, ?, ?, 1, ?, ?, ?, ?, ?, 2, 0, ?, ?)",
-				dtWhen.ToString(DateFormat), lngSet, strFilename, Path.GetExtension(strFile).TrimStart('.'), Path.GetFileName(strFile), lngLongPath, Encrypt(strKey),
-				strStoreName, strSubFolder, iEncryptMethod, (double)new FileInfo(strFile).Length, (double)new FileInfo(strArchive).Length,
+			return Execute("INSERT INTO Catalog (DateStamp, SetNameID, Filename, Extension, File, LongPathID, Attributes, StoreMethod, StoreName, SubFolder, EncryptMethod, OrigSize, PrepSize, Status, Patch, ModifiedDate, BackupLocation) VALUES (?, ?, ?, ?, ?, ?, ?, 1, ?, ?, ?, ?, ?, 2, ?, ?, ?)",
+				dtWhen.ToString(DateFormat), lngSet, Filename(strFile), Path.GetExtension(strFile).TrimStart('.'), Path.GetFileName(strFile), lngLongPath, Encrypt(strKey),
+				strStoreName, strSubFolder, iEncryptMethod, (double)new FileInfo(strFile).Length, (double)new FileInfo(strArchive).Length, iPatch,
 				File.GetLastWriteTime(strFile).ToString(DateFormat), BackupLocation);
 		}
 
@@ -179,11 +243,11 @@ namespace BackupAgent
 		}
 
 		/// <summary>
-		/// Zips the file under its path without the root, with the key as password, then encrypts
-		/// the zip: method 0 with the key, method 1 not at all, methods 2 and up with algorithm
-		/// method - 2 and the key in hex.
+		/// Zips strContent under strFile's path without the root, with the key as password, then
+		/// encrypts the zip: method 0 with the key, method 1 not at all, methods 2 and up with
+		/// algorithm method - 2 and the key in hex.
 		/// </summary>
-		public static void WriteArchive(string strFile, string strArchive, string strKey, int iEncryptMethod, string strComment)
+		private static void WriteArchive(string strFile, string strContent, string strArchive, string strKey, int iEncryptMethod, string strComment)
 		{
 			string strZip = strArchive + ".zip";
 			using (FileStream fs = File.Create(strZip))
@@ -193,7 +257,7 @@ namespace BackupAgent
 				if (strComment != null)
 					zip.SetComment(strComment);
 				zip.PutNextEntry(new ZipEntry(Path.GetFullPath(strFile).TrimStart('/')) { Comment = strComment });
-				using (FileStream input = File.OpenRead(strFile))
+				using (FileStream input = File.OpenRead(strContent))
 					input.CopyTo(zip);
 				zip.CloseEntry();
 			}

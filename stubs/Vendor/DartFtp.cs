@@ -114,8 +114,15 @@ namespace Dart.PowerTCP.Ftp
 			ServerPort = intPort;
 			control = new TcpClient();
 			control.ReceiveTimeout = control.SendTimeout = Timeout;
-			if (!control.ConnectAsync(strServer, intPort).Wait(Timeout))
-				throw new IOException("Connection to " + strServer + ":" + intPort + " timed out");
+			try
+			{
+				if (!control.ConnectAsync(strServer, intPort).Wait(Timeout))
+					throw new IOException("Connection to " + strServer + ":" + intPort + " timed out");
+			}
+			catch (AggregateException e)
+			{
+				throw e.InnerException;
+			}
 			reader = new StreamReader(control.GetStream(), Latin1);
 			writer = new StreamWriter(control.GetStream(), Latin1) { NewLine = "\r\n", AutoFlush = true };
 			if (ConnectedChanged != null)

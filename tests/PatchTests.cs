@@ -1,0 +1,103 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Windows.Forms;
+using GlacialComponents.Controls;
+using Microsoft.Win32;
+using RBDeleteControl;
+using Restore.UIControls;
+using Xunit;
+
+namespace Tests
+{
+	/// <summary>
+	/// A newer version backed up as a bsdiff patch of its base, restored from the local copy.
+	/// </summary>
+	[Collection("ui")]
+	public class PatchTests
+	{
+		private BackupAgent.Agent agent = TestCatalog.CreateWithLocalCopy();
+		private string file, folder;
+		private long baseId;
+
+		public PatchTests()
+		{
+			StringBuilder text = new StringBuilder();
+			for (int i = 0; i < 2000; i++)
+				text.AppendLine("line " + i + " of the first version");
+			file = TestCatalog.WriteFile(agent, "docs/report.txt", text.ToString());
+			baseId = agent.Backup("Full", file, new DateTime(2024, 3, 15, 14, 5, 9), 0, null, 1);
+			File.WriteAllText(file, text.ToString().Replace("line 1000 of the first", "line 1000 of the second") + "and a new ending\n");
+			folder = Path.Combine(agent.ClientDB, "restored");
+			Registry.LocalMachine.OpenSubKey(BackupAgent.Agent.SettingsKey, true).SetValue("RestoreFolder", folder);
+		}
+
+		private string Restored { get { return Path.Combine(folder, Path.GetFullPath(file).Substring(1)); } }
+
+		/// <summary>
+		/// Ticks the one version and restores it; returns the Error tab's rows.
+		/// </summary>
+		private string[][] Restore(long id)
+		{
+			string[][] errors = null;
+			Ui.Run(() =>
+			{
+				using (Prompt noServer = Ui.Answer("Connection Failed", "No"))
+				using (rbDeleteControl dialog = new rbDeleteControl())
+				{
+					int finished = 0;
+					dialog.Controls.OfType<RestoreUIControl>().Single().RestoreFinished += (s, e) => finished++;
+					dialog.Show();
+					Ui.Find<Button>(dialog, "btnSearch").PerformClick();
+					TreeView tree = Ui.Find<TreeView>(dialog, "tvwSelection");
+					Func<TreeNodeCollection, TreeNode> find = null;
+					find = nodes => nodes.Cast<TreeNode>().Select(n => (n.Tag as cRestore)?.RcdID == id && n.Nodes.Count == 0 ? n : find(n.Nodes)).FirstOrDefault(n => n != null);
+					find(tree.Nodes).Checked = true;
+					Ui.Find<Button>(dialog, "btnRestore").PerformClick();
+					Assert.True(Ui.WaitFor(() => finished > 0));
+					GlacialList list = Ui.Find<GlacialList>(dialog, "EProgressGLList");
+					errors = Enumerable.Range(0, list.Items.Count).Select(i => list.Items[i].SubItems.Select(s => s.Text).ToArray()).ToArray();
+				}
+			});
+			return errors;
+		}
+
+		[Theory]
+		[InlineData("Full")]
+		[InlineData("Delta")]
+		public void ThePatchVersionIsRebuiltFromItsFetchedBase(string deltaSet)
+		{
+			long deltaId = agent.BackupDelta(deltaSet, file, new DateTime(2024, 4, 2, 9, 30, 0));
+			Directory.Delete(agent.PatchCache, true);
+
+			Assert.Empty(Restore(deltaId));
+
+			Assert.Equal(File.ReadAllText(file), File.ReadAllText(Restored));
+		}
+
+		[Fact]
+		public void ABaseVersionIsCopiedFromThePatchCache()
+		{
+			string first = File.ReadAllText(Path.Combine(agent.PatchCache, "report.txt.20240315140509"));
+			File.Delete(Directory.GetFiles(agent.Vault, "report.txt.20240315140509", SearchOption.AllDirectories).Single());
+
+			Assert.Empty(Restore(baseId));
+
+			Assert.Equal(first, File.ReadAllText(Restored));
+		}
+
+		[Fact]
+		public void AMissingBaseEndsInTheDownloadError()
+		{
+			long deltaId = agent.BackupDelta("Full", file, new DateTime(2024, 4, 2, 9, 30, 0));
+			Directory.Delete(agent.PatchCache, true);
+			File.Delete(Directory.GetFiles(agent.Vault, "report.txt.20240315140509", SearchOption.AllDirectories).Single());
+
+			string[][] errors = Restore(deltaId);
+
+			Assert.Equal("Error in downloading file from server.", errors.Single()[4]);
+			Assert.False(File.Exists(Restored));
+		}
+	}
+}
