@@ -201,6 +201,28 @@ namespace BackupAgent
 		}
 
 		/// <summary>
+		/// Backs up a plug-in item (a SQL Server backup file, or a zip of the files of a System
+		/// State, Active Directory or VSS backup) under the plug-in's name. A differential gives the
+		/// catalog ID of the full backup it depends on, whose SubFolder its DependentFolder names.
+		/// </summary>
+		public long BackupPlugin(string strSet, string strPlugin, string strItemFile, DateTime dtWhen, long lngFullID = 0)
+		{
+			long lngID = Backup(strSet, strItemFile, dtWhen, 0);
+			Execute("UPDATE Catalog SET Plugin = ?, DependentFolder = (SELECT SubFolder FROM Catalog WHERE ID = ?) WHERE ID = ?", strPlugin, lngFullID, lngID);
+			return lngID;
+		}
+
+		/// <summary>
+		/// The SQL Server instance and login (none for Windows authentication) of a set's
+		/// SQL Server backups.
+		/// </summary>
+		public void SetSqlLogin(string strSet, string strInstance, string strUser, string strPassword)
+		{
+			Execute("UPDATE SetNames SET SQLInstance = ?, SQLUser = ?, SQLPass = ? WHERE ID = ?", strInstance,
+				strUser == null ? null : Encrypt(strUser), strUser == null ? null : Encrypt(strPassword), SetID(strSet));
+		}
+
+		/// <summary>
 		/// The Filename column: the catalog name, cut to 255 characters when the whole name goes
 		/// to LongPaths.
 		/// </summary>
@@ -216,9 +238,9 @@ namespace BackupAgent
 		private long Store(long lngSet, string strFile, string strContent, DateTime dtWhen, int iEncryptMethod, string strKey, int iPatch, string strComment)
 		{
 			string strName = CatalogName(strFile);
-			string strSubFolder = "/" + lngSet;
+			string strSubFolder = "/" + lngSet + "/" + dtWhen.ToString("yyyyMMddHHmmss");
 			string strStoreName = Path.GetFileName(strFile) + "." + dtWhen.ToString("yyyyMMddHHmmss");
-			string strArchive = Path.Combine(Vault, lngSet.ToString(), strStoreName);
+			string strArchive = Path.Combine(Vault + strSubFolder, strStoreName);
 			Directory.CreateDirectory(Path.GetDirectoryName(strArchive));
 			WriteArchive(strFile, strContent, strArchive, strKey, iEncryptMethod, strComment);
 

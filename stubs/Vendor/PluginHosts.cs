@@ -1,14 +1,58 @@
 // Stand-ins for the plug-in hosts the restore engine hands plug-in backups to: ADODB with the SQL
 // Server backup agent, the VSS writers (VssLibrary, RemoteExchClient) and the Exchange sessions
-// (ExchangeBackup, RemoteExchClient, RBExch2010).
+// (ExchangeBackup, RemoteExchClient, RBExch2010). Each checks what it is given, keeps a copy in a
+// folder of its own and records the request (PluginHosts.Hosts).
 using System;
 using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Text.RegularExpressions;
+using Microsoft.Win32;
+
+namespace PluginHosts
+{
+	/// <summary>
+	/// Where the host stand-ins keep what they are given ($RESTORE_HOSTS, else a folder under the
+	/// temp folder), and their record of requests, one line each: fields joined by '|'. The
+	/// native stand-ins (stubs/native) write to the same record.
+	/// </summary>
+	internal static class Hosts
+	{
+		public static string Folder
+		{
+			get { return Environment.GetEnvironmentVariable("RESTORE_HOSTS") ?? Path.Combine(Path.GetTempPath(), "restore-hosts"); }
+		}
+
+		public static void Record(params object[] fields)
+		{
+			Directory.CreateDirectory(Folder);
+			lock (typeof(Hosts))
+				File.AppendAllText(Path.Combine(Folder, "requests.log"), string.Join("|", fields) + "\n");
+		}
+
+		public static void CopyFolder(string strFrom, string strTo)
+		{
+			strFrom = Path.GetFullPath(strFrom);
+			foreach (string strFile in Directory.GetFiles(strFrom, "*", SearchOption.AllDirectories))
+			{
+				string strTarget = Path.Combine(strTo, strFile.Substring(strFrom.Length).TrimStart('/', '\\'));
+				Directory.CreateDirectory(Path.GetDirectoryName(strTarget));
+				File.Copy(strFile, strTarget, true);
+			}
+		}
+	}
+}
 
 namespace ADODB
 {
 	public enum ObjectStateEnum { adStateClosed = 0, adStateOpen = 1 }
 	public enum CursorLocationEnum { adUseServer = 2, adUseClient = 3 }
 
+	/// <summary>
+	/// A connection to a SQL Server instance of the stand-in: an instance is registered under
+	/// Software\Microsoft\Microsoft SQL Server\INSTANCE (Setup\SQLPath its data root, Logins its
+	/// SQL logins as user = password). Windows authentication is the current user, always let in.
+	/// </summary>
 	public class Connection
 	{
 		public int State;
@@ -17,9 +61,29 @@ namespace ADODB
 		public CursorLocationEnum CursorLocation;
 		public int CommandTimeout;
 
+		internal string Instance
+		{
+			get { return Regex.Match(ConnectionString ?? "", @"Server\s*=\s*([^;]*)", RegexOptions.IgnoreCase).Groups[1].Value.Trim(); }
+		}
+
+		internal RegistryKey InstanceKey
+		{
+			get { return Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Microsoft SQL Server\" + Instance); }
+		}
+
 		public void Open(string strConnection, string strUser, string strPassword, int iOptions)
 		{
-			throw new NotImplementedException("Plug-in restores: SQL Server, System State / Active Directory, VSS (J11, J12, J13)");
+			ConnectionString = strConnection;
+			PluginHosts.Hosts.Record("ADODB.Open", Instance, strUser);
+			if (Instance == "" || InstanceKey == null)
+				throw new Exception("[DBNETLIB][ConnectionOpen (Connect()).]SQL Server does not exist or access denied.");
+			if (!string.IsNullOrEmpty(strUser))
+			{
+				RegistryKey logins = InstanceKey.OpenSubKey("Logins");
+				if (logins == null || (string)logins.GetValue(strUser) != strPassword)
+					throw new Exception("Login failed for user '" + strUser + "'.");
+			}
+			State = (int)ObjectStateEnum.adStateOpen;
 		}
 
 		public void Close()
@@ -31,39 +95,85 @@ namespace ADODB
 
 namespace SQLBackupAgent
 {
+	/// <summary>
+	/// Restores databases of the stand-in instance: a database is the folder DATA\NAME holding
+	/// copies of its backup files.
+	/// </summary>
 	public class SQLBackup
 	{
 		public ADODB.Connection ADO_SQLConnection;
 
+		/// <summary>
+		/// The instance's data folder, its root written "///" (three characters for the drive
+		/// root the caller checks).
+		/// </summary>
 		public string GetDbDefaultLocation(string strBackupFile)
 		{
-			throw new NotImplementedException("Plug-in restores: SQL Server, System State / Active Directory, VSS (J11, J12, J13)");
+			if (!File.Exists(strBackupFile))
+				throw new FileNotFoundException("Cannot open backup device '" + strBackupFile + "'.");
+			return "//" + Path.Combine((string)ADO_SQLConnection.InstanceKey.OpenSubKey("Setup").GetValue("SQLPath"), "Data") + "/";
 		}
 
+		/// <summary>
+		/// Restores the backup files (from index 1: a full backup, then its differential).
+		/// </summary>
 		public bool RestoreBackupSet(string strDatabase, string strDataFolder, ref Array arrFiles)
 		{
-			throw new NotImplementedException("Plug-in restores: SQL Server, System State / Active Directory, VSS (J11, J12, J13)");
+			List<string> files = new List<string>();
+			for (int i = 1; i < arrFiles.Length; i++)
+			{
+				string strFile = (string)arrFiles.GetValue(i);
+				if (string.IsNullOrEmpty(strFile))
+					continue;
+				if (!File.Exists(strFile))
+					return false;
+				files.Add(strFile);
+			}
+			string strTarget = Path.Combine(strDataFolder, strDatabase);
+			Directory.CreateDirectory(strTarget);
+			foreach (string strFile in files)
+				File.Copy(strFile, Path.Combine(strTarget, Path.GetFileName(strFile)), true);
+			PluginHosts.Hosts.Record("RestoreBackupSet", strDatabase, strDataFolder, string.Join(";", files));
+			return files.Count > 0;
 		}
 	}
 }
 
 namespace VssLibrary
 {
+	/// <summary>
+	/// A VSS writer restore: the folders listed, in order, are copied into the writer's store.
+	/// </summary>
 	public class Session
 	{
+		private List<string> items = new List<string>();
+		private List<string> folders = new List<string>();
+		private string strError = "";
+
 		public void AddtoRestoreList(string strFolder, string strBackupType, bool bHasMoreRestore, bool bComponentMode)
 		{
-			throw new NotImplementedException("Plug-in restores: SQL Server, System State / Active Directory, VSS (J11, J12, J13)");
+			folders.Add(strFolder);
+			items.Add(strFolder + ";" + strBackupType + ";" + bHasMoreRestore + ";" + bComponentMode);
 		}
 
 		public bool PerformRestore(string strWriterId, string[] arrIncrComponents)
 		{
-			throw new NotImplementedException("Plug-in restores: SQL Server, System State / Active Directory, VSS (J11, J12, J13)");
+			for (int i = 0; i < folders.Count; i++)
+			{
+				if (!Directory.Exists(folders[i]) || Directory.GetFiles(folders[i], "*", SearchOption.AllDirectories).Length == 0)
+				{
+					strError = "Nothing to restore in " + folders[i];
+					return false;
+				}
+				PluginHosts.Hosts.CopyFolder(folders[i], Path.Combine(PluginHosts.Hosts.Folder, "vss", strWriterId, (i + 1).ToString()));
+			}
+			PluginHosts.Hosts.Record("PerformRestore", GetType().FullName, strWriterId, string.Join(";", arrIncrComponents), string.Join("|", items.ToArray()));
+			return folders.Count > 0;
 		}
 
 		public string GetSessionError()
 		{
-			return "";
+			return strError;
 		}
 	}
 }
