@@ -43,12 +43,26 @@ namespace Tests
 		}
 
 		/// <summary>
-		/// Clicks the button on every prompt with this caption (any caption when null) that comes up while the returned
-		/// timer runs; Answered counts them.
+		/// Clicks the button on every prompt with this caption (any caption when null) that comes
+		/// up while the returned timer runs; Answered counts them.
 		/// </summary>
 		public static Prompt Answer(string caption, string button)
 		{
-			return new Prompt(caption, button);
+			return new Prompt(caption, form =>
+			{
+				Button target = form.Controls.OfType<Button>().FirstOrDefault(b => b.Text == button);
+				if (target != null)
+					target.PerformClick();
+				return target != null;
+			});
+		}
+
+		/// <summary>
+		/// The text of a message box (Mono draws it rather than holding it in a label).
+		/// </summary>
+		public static string MessageText(Form messageBox)
+		{
+			return (string)messageBox.GetType().GetField("msgbox_text", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).GetValue(messageBox);
 		}
 
 		public static T Find<T>(Control root, string name) where T : Control
@@ -62,19 +76,19 @@ namespace Tests
 		private System.Windows.Forms.Timer timer = new System.Windows.Forms.Timer();
 		public int Answered;
 
-		public Prompt(string caption, string button)
+		/// <summary>
+		/// Acts on every visible form with this caption (any caption when null) that comes up while
+		/// the timer runs; Answered counts the forms the action took.
+		/// </summary>
+		public Prompt(string caption, Func<Form, bool> act)
 		{
 			timer.Interval = 100;
 			timer.Tick += (s, e) =>
 			{
 				foreach (Form form in Application.OpenForms.Cast<Form>().ToArray())
 				{
-					Button target = (form.Visible && (caption == null || form.Text == caption)) ? form.Controls.OfType<Button>().FirstOrDefault(b => b.Text == button) : null;
-					if (target != null)
-					{
+					if (form.Visible && (caption == null || form.Text == caption) && act(form))
 						Answered++;
-						target.PerformClick();
-					}
 				}
 			};
 			timer.Start();

@@ -201,15 +201,34 @@ namespace BackupAgent
 		}
 
 		/// <summary>
-		/// Backs up a plug-in item (a SQL Server backup file, or a zip of the files of a System
-		/// State, Active Directory or VSS backup) under the plug-in's name. A differential gives the
-		/// catalog ID of the full backup it depends on, whose SubFolder its DependentFolder names.
+		/// Backs up a plug-in item (a SQL Server backup file, a zip of the files of a System State,
+		/// Active Directory, VSS or SharePoint backup, or an Exchange item's export) under the
+		/// plug-in's name. A differential gives the catalog ID of the full backup it depends on,
+		/// whose SubFolder its DependentFolder names; an Exchange item gives its mailbox path.
 		/// </summary>
-		public long BackupPlugin(string strSet, string strPlugin, string strItemFile, DateTime dtWhen, long lngFullID = 0)
+		public long BackupPlugin(string strSet, string strPlugin, string strItemFile, DateTime dtWhen, long lngFullID = 0, string strItem = null)
 		{
 			long lngID = Backup(strSet, strItemFile, dtWhen, 0);
-			Execute("UPDATE Catalog SET Plugin = ?, DependentFolder = (SELECT SubFolder FROM Catalog WHERE ID = ?) WHERE ID = ?", strPlugin, lngFullID, lngID);
+			Execute("UPDATE Catalog SET Plugin = ?, DependentFolder = (SELECT SubFolder FROM Catalog WHERE ID = ?), File = coalesce(?, File) WHERE ID = ?", strPlugin, lngFullID, strItem, lngID);
 			return lngID;
+		}
+
+		/// <summary>
+		/// Writes values of a plug-in's settings key.
+		/// </summary>
+		public static void PluginSettings(string strPlugin, params string[] nameValues)
+		{
+			RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\FennoVik, Inc.\Remote Backup\Plugins\" + strPlugin);
+			for (int i = 0; i + 1 < nameValues.Length; i += 2)
+				key.SetValue(nameValues[i], nameValues[i + 1]);
+		}
+
+		/// <summary>
+		/// Encrypts a plug-in setting (a login) the way the restore side's StringDecrypt reads it.
+		/// </summary>
+		public static string StringEncrypt(string strIn)
+		{
+			return new RBSysLibNet82.cCryptoSys().stringEncrypt(strIn, "");
 		}
 
 		/// <summary>

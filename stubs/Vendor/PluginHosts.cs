@@ -178,12 +178,55 @@ namespace VssLibrary
 	}
 }
 
+namespace PluginHosts
+{
+	/// <summary>
+	/// The Exchange servers of the stand-in: a server is registered under
+	/// Software\Microsoft\Exchange\Servers\NAME, whose Logins hold its accounts (user = password);
+	/// a restored item goes into the server's mailbox store, exchange\NAME\ITEM in the hosts
+	/// folder.
+	/// </summary>
+	internal static class Exchange
+	{
+		public static bool LogsIn(string strServer, string strUser, string strPassword)
+		{
+			RegistryKey logins = string.IsNullOrEmpty(strServer) ? null : Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Exchange\Servers\" + strServer + @"\Logins");
+			return logins != null && strUser != null && (string)logins.GetValue(strUser) == strPassword;
+		}
+
+		/// <summary>
+		/// Copies an item's files (the folder RefPath\Exchange Server\Exchange Server\ITEM, or one
+		/// file of it) into the mailbox store; returns the error, or null.
+		/// </summary>
+		public static string Restore(object session, string strServer, string strPath)
+		{
+			string strFolder = Directory.Exists(strPath) ? strPath : Path.GetDirectoryName(Path.GetFullPath(strPath));
+			if (!Directory.Exists(strFolder) || Directory.GetFiles(strFolder).Length == 0)
+				return "Nothing to restore in " + strPath;
+			string strItem = strPath.Substring(strPath.LastIndexOf("Exchange Server") + "Exchange Server".Length).Trim('\\', '/');
+			string strStore = Path.Combine(Hosts.Folder, "exchange", strServer, strItem.Replace('\\', '/'));
+			if (Directory.Exists(strPath))
+				Hosts.CopyFolder(strPath, strStore);
+			else
+			{
+				Directory.CreateDirectory(Path.GetDirectoryName(strStore));
+				File.Copy(strPath, strStore, true);
+			}
+			Hosts.Record("ExchangeRestore", session.GetType().FullName, strServer, strItem);
+			return null;
+		}
+	}
+}
+
 namespace RemoteExchClient
 {
 	public class VssClient : VssLibrary.Session
 	{
 	}
 
+	/// <summary>
+	/// The 64-bit Exchange client, reached over its own connection.
+	/// </summary>
 	public class ExchangeClient
 	{
 		public bool isOpened;
@@ -193,31 +236,41 @@ namespace RemoteExchClient
 		public string RestoreErrorMessage;
 		public string RestoreRecoverableError;
 		public string SessionError;
+		private string strServer;
 
 		public bool CreateConn()
 		{
-			throw new NotImplementedException("Plug-in restores: SharePoint and Exchange (J14, J15)");
+			return true;
 		}
 
-		public void Open(string strServer, string strDomain, string strUser, string strPassword)
+		public void Open(string strFQDN, string strDomain, string strUser, string strPassword)
 		{
-			throw new NotImplementedException("Plug-in restores: SharePoint and Exchange (J14, J15)");
+			strServer = strFQDN;
+			isOpened = PluginHosts.Exchange.LogsIn(strFQDN, strUser, strPassword);
+			SessionError = isOpened ? "" : "Logon failure: unknown user name or bad password.";
 		}
 
 		public bool startRestore(string strFolder, bool bOverwrite)
 		{
-			throw new NotImplementedException("Plug-in restores: SharePoint and Exchange (J14, J15)");
+			initiateRestore(strFolder, bOverwrite);
+			return isRestoreSuccess;
 		}
 
 		public void initiateRestore(string strFolder, bool bOverwrite)
 		{
-			throw new NotImplementedException("Plug-in restores: SharePoint and Exchange (J14, J15)");
+			RestoreErrorMessage = PluginHosts.Exchange.Restore(this, strServer, strFolder);
+			isRestoreSuccess = RestoreErrorMessage == null;
+			hasRestoreErrors = !isRestoreSuccess;
+			isRestoreRunning = false;
 		}
 	}
 }
 
 namespace ExchangeBackup
 {
+	/// <summary>
+	/// The Exchange 2007 session.
+	/// </summary>
 	public class Session
 	{
 		public bool IsOpened;
@@ -227,26 +280,36 @@ namespace ExchangeBackup
 		public string RestoreErrorMessage;
 		public string RestoreRecoverableError;
 		public string SessionError;
+		private string strServer;
 
-		public void Open(string strServer, string strDomain, string strUser, string strPassword)
+		public void Open(string strFQDN, string strDomain, string strUser, string strPassword)
 		{
-			throw new NotImplementedException("Plug-in restores: SharePoint and Exchange (J14, J15)");
+			strServer = strFQDN;
+			IsOpened = PluginHosts.Exchange.LogsIn(strFQDN, strUser, strPassword);
+			SessionError = IsOpened ? "" : "Logon failure: unknown user name or bad password.";
 		}
 
 		public bool startRestore(string strFolder, bool bOverwrite)
 		{
-			throw new NotImplementedException("Plug-in restores: SharePoint and Exchange (J14, J15)");
+			initiateRestore(strFolder, bOverwrite);
+			return isRestoreSuccess;
 		}
 
 		public void initiateRestore(string strFolder, bool bOverwrite)
 		{
-			throw new NotImplementedException("Plug-in restores: SharePoint and Exchange (J14, J15)");
+			RestoreErrorMessage = PluginHosts.Exchange.Restore(this, strServer, strFolder);
+			isRestoreSuccess = RestoreErrorMessage == null;
+			hasRestoreErrors = !isRestoreSuccess;
+			isRestoreRunning = false;
 		}
 	}
 }
 
 namespace RBExch2010
 {
+	/// <summary>
+	/// The Exchange 2010 session (remote PowerShell): restores an item file by file.
+	/// </summary>
 	public class session
 	{
 		public bool IsRestore;
@@ -258,21 +321,26 @@ namespace RBExch2010
 		public string Version;
 		public int LogLevel;
 		public bool hasRestoreErrors;
+		private string strError = "";
 
 		public string GetExchangeServers()
 		{
-			throw new NotImplementedException("Plug-in restores: SharePoint and Exchange (J14, J15)");
+			if (PluginHosts.Exchange.LogsIn(ExchServerName, ExchUsername, ExchPassword))
+				return ExchServerName;
+			strError = "Access denied for " + ExchUsername + " on " + ExchServerName;
+			return "";
 		}
 
-		public string Messages() { return ""; }
+		public string Messages() { return strError; }
 
 		public void StartRestore(string strItem, string strFolder, string strFile)
 		{
-			throw new NotImplementedException("Plug-in restores: SharePoint and Exchange (J14, J15)");
+			strError = PluginHosts.Exchange.Restore(this, ExchServerName, Path.Combine(strFolder, Path.GetFileName(strFile))) ?? "";
+			hasRestoreErrors = strError != "";
 		}
 
 		public bool isRestoreRunning() { return false; }
-		public bool isRestoreSucessful() { return false; }
-		public string sessionerror() { return ""; }
+		public bool isRestoreSucessful() { return strError == ""; }
+		public string sessionerror() { return strError; }
 	}
 }

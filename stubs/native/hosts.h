@@ -6,7 +6,7 @@
 #include <string.h>
 #include <sys/stat.h>
 
-static void unix_path(char *p)
+static inline void unix_path(char *p)
 {
 	for (; *p; p++)
 		if (*p == '\\')
@@ -37,7 +37,7 @@ static void record(const char *line)
 
 /* Moves the entries of the folder (backslashes allowed) into the hosts folder's store, as the
    operating system's restore takes them; returns how many, -1 when it is no folder. */
-static int take_entries(const char *folder, const char *store)
+static inline int take_entries(const char *folder, const char *store)
 {
 	char *p = strdup(folder), from[4096], to[4096];
 	DIR *d;

@@ -1,0 +1,203 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using GlacialComponents.Controls;
+using ICSharpCode.SharpZipLib.Zip;
+using Microsoft.Win32;
+using RBDeleteControl;
+using Restore.UIControls;
+using Xunit;
+using Agent = BackupAgent.Agent;
+
+namespace Tests
+{
+	/// <summary>
+	/// SharePoint and Exchange restores handed to their host stand-ins, from the local copy.
+	/// </summary>
+	[Collection("ui")]
+	public class SharePointExchangeTests : IDisposable
+	{
+		private Agent agent = TestCatalog.CreateWithLocalCopy();
+		private string hosts, restored;
+
+		public SharePointExchangeTests()
+		{
+			hosts = Path.Combine(agent.ClientDB, "hosts");
+			restored = Path.Combine(agent.ClientDB, "restored");
+			Environment.SetEnvironmentVariable("RESTORE_HOSTS", hosts);
+			Registry.LocalMachine.OpenSubKey(Agent.SettingsKey, true).SetValue("RestoreFolder", restored);
+		}
+
+		public void Dispose()
+		{
+			Environment.SetEnvironmentVariable("RESTORE_HOSTS", null);
+			Manager.SPNewRestore = false;
+			Manager.SPSQLInstance = Manager.SPSQLUsername = Manager.SPSQLPassword = null;
+		}
+
+		private string RefPath { get { return Path.Combine(agent.ClientDB, "temp"); } }
+
+		private string[] Requests(string name)
+		{
+			string log = Path.Combine(hosts, "requests.log");
+			return File.Exists(log) ? File.ReadAllLines(log).Where(l => l.StartsWith(name + "|")).ToArray() : new string[0];
+		}
+
+		private string ItemFile(string name, string text)
+		{
+			string file = Path.Combine(agent.ClientDB, "plugins", name);
+			Directory.CreateDirectory(Path.GetDirectoryName(file));
+			File.WriteAllText(file, text);
+			return file;
+		}
+
+		/// <summary>
+		/// Ticks every item and restores, with the prompt handlers the test brings up; returns the
+		/// Error tab's rows and the status text.
+		/// </summary>
+		private Tuple<string[][], string> RestoreAll(Func<Prompt[]> prompts)
+		{
+			Tuple<string[][], string> result = null;
+			Ui.Run(() =>
+			{
+				Prompt[] handlers = prompts();
+				using (Prompt plugin = Ui.Answer("Plugin Restore", "Yes"))
+				using (Prompt noServer = Ui.Answer("Connection Failed", "No"))
+				using (rbDeleteControl dialog = new rbDeleteControl())
+				{
+					int finished = 0;
+					dialog.Controls.OfType<RestoreUIControl>().Single().RestoreFinished += (s, e) => finished++;
+					dialog.Show();
+					Ui.Find<Button>(dialog, "btnSearch").PerformClick();
+					Ui.Find<TreeView>(dialog, "tvwSelection").Nodes[0].Checked = true;
+					Ui.Find<Button>(dialog, "btnRestore").PerformClick();
+					Assert.True(Ui.WaitFor(() => finished > 0));
+					GlacialList errors = Ui.Find<GlacialList>(dialog, "EProgressGLList");
+					result = Tuple.Create(Enumerable.Range(0, errors.Items.Count).Select(i => errors.Items[i].SubItems.Select(s => s.Text).ToArray()).ToArray(),
+						Ui.Find<StatusStrip>(dialog, "statusStrip1").Items["lblStatus"].Text);
+				}
+				foreach (Prompt handler in handlers)
+					handler.Dispose();
+			});
+			return result;
+		}
+
+		private void BackupSharePointItem()
+		{
+			string source = Path.Combine(agent.ClientDB, "farm");
+			Directory.CreateDirectory(source);
+			File.WriteAllText(Path.Combine(source, "spbackup.xml"), "<SPBackupRestoreHistory/>");
+			string zip = Path.Combine(agent.ClientDB, "plugins", "SharePoint", "Backup Items", "WSS_Content.zip");
+			Directory.CreateDirectory(Path.GetDirectoryName(zip));
+			new FastZip().CreateZip(zip, source, false, null);
+			agent.BackupPlugin("SharePoint", "SharePoint", zip, new DateTime(2024, 3, 15, 14, 5, 9));
+			Agent.PluginSettings("SharePoint", "stsadm", AppDomain.CurrentDomain.BaseDirectory, "Username", Agent.StringEncrypt("spadmin"),
+				"Password", Agent.StringEncrypt("sp-password"), "Domain", Agent.StringEncrypt("CORP"));
+		}
+
+		[Fact]
+		public void ASharePointItemIsRestoredOverTheOriginalByStsadmAsTheStoredAccount()
+		{
+			BackupSharePointItem();
+
+			Tuple<string[][], string> result = RestoreAll(() => new[] { Ui.Answer("SharePoint Restore - Overwrite or New", "Yes") });
+
+			Assert.Empty(result.Item1);
+			string temp = RefPath + "\\SharePoint-Temp";
+			Assert.Equal("stsadm|-o|restore|-directory|" + temp + "|-item|WSS_Content|-restoremethod|overwrite|-suppressprompt", Requests("stsadm").Single());
+			Assert.Equal("LogonUser|CORP|spadmin", Requests("LogonUser").Single());
+			Assert.Equal("<SPBackupRestoreHistory/>", File.ReadAllText(Path.Combine(hosts, "sharepoint", "WSS_Content", "spbackup.xml")));
+		}
+
+		[Fact]
+		public void TheNewServerDialogRefusesAnEmptyInstanceAndHandsItsAnswersToTheRestore()
+		{
+			BackupSharePointItem();
+			string refusal = null;
+
+			RestoreAll(() => new[]
+			{
+				Ui.Answer("SharePoint Restore - Overwrite or New", "No"),
+				new Prompt("SharePoint Restore", form =>
+				{
+					Button ok = form.Controls.OfType<Button>().Single(b => b.Text == "&Ok");
+					if (refusal == null)
+					{
+						ok.PerformClick();
+						return true;
+					}
+					Ui.Find<TextBox>(form, "txtSQLInstance").Text = "SPSQL2";
+					Ui.Find<ComboBox>(form, "cmbSQlAuth").SelectedIndex = 1;
+					Ui.Find<TextBox>(form, "txtUser").Text = "sqladmin";
+					Ui.Find<TextBox>(form, "txtPass").Text = "sql-password";
+					ok.PerformClick();
+					return true;
+				}),
+				new Prompt("", form =>
+				{
+					refusal = Ui.MessageText(form);
+					form.Controls.OfType<Button>().Single().PerformClick();
+					return true;
+				})
+			});
+
+			Assert.Equal("Please enter a valid SQL Instance Name", refusal);
+			Assert.Equal("stsadm|-o|restore|-directory|" + RefPath + "\\SharePoint-Temp|-item|WSS_Content|-restoremethod|new|-suppressprompt|-username|sqladmin|-password|sql-password|-newdatabaseserver|SPSQL2", Requests("stsadm").Single());
+		}
+
+		private static string Last(string item)
+		{
+			return item.Substring(item.LastIndexOf('\\') + 1);
+		}
+
+		/// <summary>
+		/// An Exchange server MAIL01 of the stand-in with bob's account, the Exchange settings with
+		/// the given password, and two mailbox items and a public folder backed up.
+		/// </summary>
+		private string[] BackupExchangeItems(string password, string x64, string exch2010)
+		{
+			Registry.LocalMachine.CreateSubKey(@"Software\Microsoft\Exchange\Servers\MAIL01\Logins").SetValue("bob", "mail-password");
+			Agent.PluginSettings("Exchange Server", "ServerName", "MAIL01", "FQDN", "MAIL01", "Domain", "CORP", "EncryptionMethod", "1",
+				"Username", Agent.StringEncrypt("bob"), "Password", Agent.StringEncrypt(password), "RestoreOverwrite", "true", "64Bit", x64, "exch2010", exch2010);
+			string[] items = { @"Exchange Server\MailBoxes\Bob\Inbox", @"Exchange Server\MailBoxes\Ann\Sent Items", @"Exchange Server\Public Folders\Projects" };
+			foreach (string item in items)
+				agent.BackupPlugin("Exchange", "Exchange Server", ItemFile(Last(item) + ".dat", "messages of " + item), new DateTime(2024, 3, 15, 14, 5, 9), 0, item);
+			return items;
+		}
+
+		[Theory]
+		[InlineData("false", "", "ExchangeBackup.Session")]
+		[InlineData("true", "", "RemoteExchClient.ExchangeClient")]
+		[InlineData("false", "2010", "RBExch2010.session")]
+		public void ExchangeItemsGoIntoTheMailboxesThroughTheSessionTheSettingsChoose(string x64, string exch2010, string session)
+		{
+			string[] items = BackupExchangeItems("mail-password", x64, exch2010);
+
+			Tuple<string[][], string> result = RestoreAll(() => new[] { Ui.Answer("Restore to PST file?", "No") });
+
+			Assert.Empty(result.Item1);
+			Assert.Equal("Restore Complete.", result.Item2);
+			foreach (string item in items)
+			{
+				string file = Last(item) + ".dat";
+				string mailbox = item.Substring("Exchange Server\\".Length);
+				Assert.Contains(Requests("ExchangeRestore"), r => r.StartsWith("ExchangeRestore|" + session + "|MAIL01|" + mailbox));
+				Assert.Equal("messages of " + item, File.ReadAllText(Path.Combine(hosts, "exchange", "MAIL01", mailbox.Replace('\\', '/'), file)));
+			}
+		}
+
+		[Fact]
+		public void AWrongExchangePasswordFailsEveryItemWithTheLoginMessage()
+		{
+			string[] items = BackupExchangeItems("not-the-password", "false", "");
+
+			Tuple<string[][], string> result = RestoreAll(() => new Prompt[0]);
+
+			Assert.Equal(items.Length, result.Item1.Length);
+			Assert.All(result.Item1, row => Assert.Equal("Exchange Server Login Failed", row[4]));
+			Assert.Equal("Restore Completed With Errors.", result.Item2);
+			Assert.Empty(Requests("ExchangeRestore"));
+		}
+	}
+}
