@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using BackupAgent;
+using Xunit;
 using Microsoft.Win32;
 
 namespace Tests
@@ -68,6 +69,64 @@ namespace Tests
 		public static T Find<T>(Control root, string name) where T : Control
 		{
 			return (T)root.Controls.Find(name, true).Single();
+		}
+	}
+
+	/// <summary>
+	/// What a restore in the dialog left: the tree's first root, the Error tab's rows and the
+	/// status text.
+	/// </summary>
+	public class RestoreRun
+	{
+		public TreeNode Root;
+		public string[][] Errors;
+		public string Status;
+
+		/// <summary>
+		/// Restores in the dialog as a user does: lists every file, ticks one item (every item
+		/// when id is 0), presses Start Restore and waits for RestoreFinished. The plug-in and
+		/// connection prompts are answered, and the test's own prompt handlers are up too.
+		/// </summary>
+		public static RestoreRun InDialog(long id = 0, string connectionAnswer = "No", Func<Prompt[]> prompts = null)
+		{
+			RestoreRun run = new RestoreRun();
+			Ui.Run(() =>
+			{
+				Prompt[] handlers = prompts == null ? new Prompt[0] : prompts();
+				using (Prompt plugin = Ui.Answer("Plugin Restore", "Yes"))
+				using (Prompt connection = Ui.Answer("Connection Failed", connectionAnswer))
+				using (Prompt restart = Ui.Answer("System State Restore", "OK"))
+				using (RBDeleteControl.rbDeleteControl dialog = new RBDeleteControl.rbDeleteControl())
+				{
+					int finished = 0;
+					dialog.Controls.OfType<Restore.UIControls.RestoreUIControl>().Single().RestoreFinished += (s, e) => finished++;
+					dialog.Show();
+					Ui.Find<Button>(dialog, "btnSearch").PerformClick();
+					TreeView tree = Ui.Find<TreeView>(dialog, "tvwSelection");
+					(id == 0 ? tree.Nodes[0] : Leaf(tree.Nodes, id)).Checked = true;
+					Ui.Find<Button>(dialog, "btnRestore").PerformClick();
+					Assert.True(Ui.WaitFor(() => finished > 0));
+					GlacialComponents.Controls.GlacialList errors = Ui.Find<GlacialComponents.Controls.GlacialList>(dialog, "EProgressGLList");
+					run.Root = tree.Nodes[0];
+					run.Errors = Enumerable.Range(0, errors.Items.Count).Select(i => errors.Items[i].SubItems.Select(s => s.Text).ToArray()).ToArray();
+					run.Status = Ui.Find<StatusStrip>(dialog, "statusStrip1").Items["lblStatus"].Text;
+				}
+				foreach (Prompt handler in handlers)
+					handler.Dispose();
+			});
+			return run;
+		}
+
+		private static TreeNode Leaf(TreeNodeCollection nodes, long id)
+		{
+			foreach (TreeNode node in nodes)
+			{
+				Restore.UIControls.cRestore item = node.Tag as Restore.UIControls.cRestore;
+				TreeNode found = (item != null && item.RcdID == id && node.Nodes.Count == 0) ? node : Leaf(node.Nodes, id);
+				if (found != null)
+					return found;
+			}
+			return null;
 		}
 	}
 

@@ -2,11 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Windows.Forms;
-using GlacialComponents.Controls;
 using Microsoft.Win32;
-using RBDeleteControl;
-using Restore.UIControls;
 using Xunit;
 
 namespace Tests
@@ -35,34 +31,6 @@ namespace Tests
 
 		private string Restored { get { return Path.Combine(folder, Path.GetFullPath(file).Substring(1)); } }
 
-		/// <summary>
-		/// Ticks the one version and restores it; returns the Error tab's rows.
-		/// </summary>
-		private string[][] Restore(long id)
-		{
-			string[][] errors = null;
-			Ui.Run(() =>
-			{
-				using (Prompt noServer = Ui.Answer("Connection Failed", "No"))
-				using (rbDeleteControl dialog = new rbDeleteControl())
-				{
-					int finished = 0;
-					dialog.Controls.OfType<RestoreUIControl>().Single().RestoreFinished += (s, e) => finished++;
-					dialog.Show();
-					Ui.Find<Button>(dialog, "btnSearch").PerformClick();
-					TreeView tree = Ui.Find<TreeView>(dialog, "tvwSelection");
-					Func<TreeNodeCollection, TreeNode> find = null;
-					find = nodes => nodes.Cast<TreeNode>().Select(n => (n.Tag as cRestore)?.RcdID == id && n.Nodes.Count == 0 ? n : find(n.Nodes)).FirstOrDefault(n => n != null);
-					find(tree.Nodes).Checked = true;
-					Ui.Find<Button>(dialog, "btnRestore").PerformClick();
-					Assert.True(Ui.WaitFor(() => finished > 0));
-					GlacialList list = Ui.Find<GlacialList>(dialog, "EProgressGLList");
-					errors = Enumerable.Range(0, list.Items.Count).Select(i => list.Items[i].SubItems.Select(s => s.Text).ToArray()).ToArray();
-				}
-			});
-			return errors;
-		}
-
 		[Theory]
 		[InlineData("Full")]
 		[InlineData("Delta")]
@@ -71,7 +39,7 @@ namespace Tests
 			long deltaId = agent.BackupDelta(deltaSet, file, new DateTime(2024, 4, 2, 9, 30, 0));
 			Directory.Delete(agent.PatchCache, true);
 
-			Assert.Empty(Restore(deltaId));
+			Assert.Empty(RestoreRun.InDialog(deltaId).Errors);
 
 			Assert.Equal(File.ReadAllText(file), File.ReadAllText(Restored));
 		}
@@ -82,7 +50,7 @@ namespace Tests
 			string first = File.ReadAllText(Path.Combine(agent.PatchCache, "report.txt.20240315140509"));
 			File.Delete(Directory.GetFiles(agent.Vault, "report.txt.20240315140509", SearchOption.AllDirectories).Single());
 
-			Assert.Empty(Restore(baseId));
+			Assert.Empty(RestoreRun.InDialog(baseId).Errors);
 
 			Assert.Equal(first, File.ReadAllText(Restored));
 		}
@@ -94,7 +62,7 @@ namespace Tests
 			Directory.Delete(agent.PatchCache, true);
 			File.Delete(Directory.GetFiles(agent.Vault, "report.txt.20240315140509", SearchOption.AllDirectories).Single());
 
-			string[][] errors = Restore(deltaId);
+			string[][] errors = RestoreRun.InDialog(deltaId).Errors;
 
 			Assert.Equal("Error in downloading file from server.", errors.Single()[4]);
 			Assert.False(File.Exists(Restored));

@@ -1,12 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Windows.Forms;
-using GlacialComponents.Controls;
 using ICSharpCode.SharpZipLib.Zip;
 using Microsoft.Win32;
-using RBDeleteControl;
-using Restore.UIControls;
 using Xunit;
 
 namespace Tests
@@ -55,37 +51,6 @@ namespace Tests
 			return zip;
 		}
 
-		/// <summary>
-		/// Ticks the item (every item when 0) and restores; returns the tree's root and the Error
-		/// tab's rows.
-		/// </summary>
-		private Tuple<TreeNode, string[][]> Restore(long id = 0)
-		{
-			Tuple<TreeNode, string[][]> result = null;
-			Ui.Run(() =>
-			{
-				using (Prompt plugin = Ui.Answer("Plugin Restore", "Yes"))
-				using (Prompt noServer = Ui.Answer("Connection Failed", "No"))
-				using (Prompt restart = Ui.Answer("System State Restore", "OK"))
-				using (rbDeleteControl dialog = new rbDeleteControl())
-				{
-					int finished = 0;
-					dialog.Controls.OfType<RestoreUIControl>().Single().RestoreFinished += (s, e) => finished++;
-					dialog.Show();
-					Ui.Find<Button>(dialog, "btnSearch").PerformClick();
-					TreeView tree = Ui.Find<TreeView>(dialog, "tvwSelection");
-					Func<TreeNodeCollection, TreeNode> find = null;
-					find = nodes => nodes.Cast<TreeNode>().Select(n => (n.Tag as cRestore)?.RcdID == id && n.Nodes.Count == 0 ? n : find(n.Nodes)).FirstOrDefault(n => n != null);
-					(id == 0 ? tree.Nodes[0] : find(tree.Nodes)).Checked = true;
-					Ui.Find<Button>(dialog, "btnRestore").PerformClick();
-					Assert.True(Ui.WaitFor(() => finished > 0));
-					GlacialList errors = Ui.Find<GlacialList>(dialog, "EProgressGLList");
-					result = Tuple.Create(tree.Nodes[0], Enumerable.Range(0, errors.Items.Count).Select(i => errors.Items[i].SubItems.Select(s => s.Text).ToArray()).ToArray());
-				}
-			});
-			return result;
-		}
-
 		private void RegisterSqlInstance(string instance, string user, string password)
 		{
 			RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\Microsoft\Microsoft SQL Server\" + instance);
@@ -103,11 +68,11 @@ namespace Tests
 			agent.BackupPlugin("Databases", "SQL Server", bak, new DateTime(2024, 3, 15, 14, 5, 9));
 			agent.SetSqlLogin("Databases", "SALESDB", "sa", "sql-password");
 
-			Tuple<TreeNode, string[][]> result = Restore();
+			RestoreRun result = RestoreRun.InDialog();
 
-			Assert.Empty(result.Item2);
-			Assert.Equal("SQL Server", result.Item1.Text);
-			Assert.Equal(5, result.Item1.ImageIndex);
+			Assert.Empty(result.Errors);
+			Assert.Equal("SQL Server", result.Root.Text);
+			Assert.Equal(5, result.Root.ImageIndex);
 			string data = "//" + Path.Combine(agent.ClientDB, "sqlserver", "Data") + "/";
 			Assert.Equal("RestoreBackupSet|Sales|" + data + "|" + Path.Combine(RefPath, "SQL Server") + "/Sales.bak", Requests("RestoreBackupSet").Single().Replace('\\', '/'));
 			Assert.Equal("backup of the Sales database", File.ReadAllText(Path.Combine(agent.ClientDB, "sqlserver", "Data", "Sales", "Sales.bak")));
@@ -123,7 +88,7 @@ namespace Tests
 			agent.BackupPlugin("Databases", "SQL Server", bak, new DateTime(2024, 3, 15, 14, 5, 9));
 			agent.SetSqlLogin("Databases", "SALESDB", "sa", "not-the-password");
 
-			string[] error = Restore().Item2.Single();
+			string[] error = RestoreRun.InDialog().Errors.Single();
 
 			Assert.Equal("Error in restoring SQL Databases, File: " + BackupAgent.Agent.CatalogName(bak) + " , Error: Login failed for user 'sa'.", error[4]);
 			Assert.Empty(Requests("RestoreBackupSet"));
@@ -137,11 +102,11 @@ namespace Tests
 			string zip = ItemZip(plugin.Replace(" ", "") + ".zip", "registry.dat", "hive", "ntds.dit", "directory");
 			agent.BackupPlugin("System", plugin, zip, new DateTime(2024, 3, 15, 14, 5, 9));
 
-			Tuple<TreeNode, string[][]> result = Restore();
+			RestoreRun result = RestoreRun.InDialog();
 
-			Assert.Empty(result.Item2);
-			Assert.Equal(plugin, result.Item1.Text);
-			Assert.Equal(icon, result.Item1.ImageIndex);
+			Assert.Empty(result.Errors);
+			Assert.Equal(plugin, result.Root.Text);
+			Assert.Equal(icon, result.Root.ImageIndex);
 			Assert.Equal(request.Replace("{machine}", Environment.MachineName) + RefPath + "\\" + plugin + "\\" + folder + "|3", Requests(request.Split('|')[0]).Single());
 			Assert.Equal("hive", File.ReadAllText(Path.Combine(hosts, store, "registry.dat")));
 		}
@@ -156,7 +121,7 @@ namespace Tests
 			long full = agent.BackupPlugin("Exchange", "Exchange Server(VSS)", ItemZip("First Storage Group.zip", "mailbox.edb", "database"), new DateTime(2024, 3, 15, 14, 5, 9));
 			long differential = agent.BackupPlugin("Exchange", "Exchange Server(VSS)", ItemZip("First Storage Group.zip", "E00.log", "new log"), new DateTime(2024, 3, 16, 14, 5, 9), full);
 
-			Assert.Empty(Restore(differential).Item2);
+			Assert.Empty(RestoreRun.InDialog(differential).Errors);
 
 			string parts = RefPath + @"\Exchange Server(VSS)\Exchange Server(VSS)";
 			Assert.Equal("PerformRestore|" + writer + "|{76fe1ac4-15f7-4bcd-987e-8e1acb462fb7}|*.chk|" + parts + "\\1;Full;True;False|" + parts + "\\2;Differential;False;False", Requests("PerformRestore").Single());

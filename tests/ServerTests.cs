@@ -4,11 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Windows.Forms;
 using BackupServer;
 using Microsoft.Win32;
-using RBDeleteControl;
-using Restore.UIControls;
 using Xunit;
 
 namespace Tests
@@ -61,31 +58,6 @@ namespace Tests
 			return Path.Combine(restored, Path.GetFullPath(files[id]).Substring(1));
 		}
 
-		/// <summary>
-		/// Ticks every file, starts the restore and waits for it to finish, answering the
-		/// connection prompts; returns the status text.
-		/// </summary>
-		private string RestoreAll(string connectionAnswer = "No", int seconds = 60)
-		{
-			string status = null;
-			Ui.Run(() =>
-			{
-				using (Prompt connection = Ui.Answer("Connection Failed", connectionAnswer))
-				using (rbDeleteControl dialog = new rbDeleteControl())
-				{
-					int finished = 0;
-					dialog.Controls.OfType<RestoreUIControl>().Single().RestoreFinished += (s, e) => finished++;
-					dialog.Show();
-					Ui.Find<Button>(dialog, "btnSearch").PerformClick();
-					Ui.Find<TreeView>(dialog, "tvwSelection").Nodes[0].Checked = true;
-					Ui.Find<Button>(dialog, "btnRestore").PerformClick();
-					Ui.WaitFor(() => finished > 0, seconds);
-					status = Ui.Find<StatusStrip>(dialog, "statusStrip1").Items["lblStatus"].Text;
-				}
-			});
-			return status;
-		}
-
 		[Fact]
 		public void StartRestoreDownloadsDecryptsAndRestoresEachFile()
 		{
@@ -93,7 +65,7 @@ namespace Tests
 			long a = Backup("docs/a.txt", "over the server, method 0", 0);
 			long b = Backup("docs/b.dat", "over the server, method 4", 4);
 
-			Assert.Equal("Restore Complete.", RestoreAll());
+			Assert.Equal("Restore Complete.", RestoreRun.InDialog().Status);
 
 			Assert.All(files.Keys, id => Assert.Equal(File.ReadAllText(files[id]), File.ReadAllText(Restored(id))));
 			Assert.Equal(2, server.Commands.Count(c => c.StartsWith("RETR /1/")));
@@ -114,7 +86,7 @@ namespace Tests
 			Settings().SetValue("ForcePassive", forcePassive.ToString());
 			long a = Backup("docs/a.txt", "login variant", 0);
 
-			Assert.Equal("Restore Complete.", RestoreAll());
+			Assert.Equal("Restore Complete.", RestoreRun.InDialog().Status);
 
 			Assert.Equal(File.ReadAllText(files[a]), File.ReadAllText(Restored(a)));
 			Assert.Contains(usePassive || forcePassive ? "PASV" : "PORT", server.Commands.Select(c => c.Split(' ')[0]));
@@ -126,7 +98,7 @@ namespace Tests
 			Setup("sales", Marker.Double, "not-the-password");
 			long a = Backup("docs/a.txt", "never restored", 0);
 
-			Assert.Equal("Restore Completed With Errors.", RestoreAll());
+			Assert.Equal("Restore Completed With Errors.", RestoreRun.InDialog().Status);
 
 			Assert.False(File.Exists(Restored(a)));
 			Assert.Contains(Directory.GetFiles(Path.Combine(agent.ClientDB, "log")), log => File.ReadAllText(log).Contains("Please Check the Username, Password and Account Group. Response: 530"));
@@ -142,7 +114,7 @@ namespace Tests
 			Setup("sales", Marker.Double, serverUrl: "127.0.0.1:" + down + ";127.0.0.1:{port}");
 			long a = Backup("docs/a.txt", "from the second server", 0);
 
-			Assert.Equal("Restore Complete.", RestoreAll("Yes"));
+			Assert.Equal("Restore Complete.", RestoreRun.InDialog(0, "Yes").Status);
 
 			Assert.Equal(File.ReadAllText(files[a]), File.ReadAllText(Restored(a)));
 		}

@@ -2,10 +2,8 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using GlacialComponents.Controls;
 using ICSharpCode.SharpZipLib.Zip;
 using Microsoft.Win32;
-using RBDeleteControl;
 using Restore.UIControls;
 using Xunit;
 using Agent = BackupAgent.Agent;
@@ -52,37 +50,6 @@ namespace Tests
 			return file;
 		}
 
-		/// <summary>
-		/// Ticks every item and restores, with the prompt handlers the test brings up; returns the
-		/// Error tab's rows and the status text.
-		/// </summary>
-		private Tuple<string[][], string> RestoreAll(Func<Prompt[]> prompts)
-		{
-			Tuple<string[][], string> result = null;
-			Ui.Run(() =>
-			{
-				Prompt[] handlers = prompts();
-				using (Prompt plugin = Ui.Answer("Plugin Restore", "Yes"))
-				using (Prompt noServer = Ui.Answer("Connection Failed", "No"))
-				using (rbDeleteControl dialog = new rbDeleteControl())
-				{
-					int finished = 0;
-					dialog.Controls.OfType<RestoreUIControl>().Single().RestoreFinished += (s, e) => finished++;
-					dialog.Show();
-					Ui.Find<Button>(dialog, "btnSearch").PerformClick();
-					Ui.Find<TreeView>(dialog, "tvwSelection").Nodes[0].Checked = true;
-					Ui.Find<Button>(dialog, "btnRestore").PerformClick();
-					Assert.True(Ui.WaitFor(() => finished > 0));
-					GlacialList errors = Ui.Find<GlacialList>(dialog, "EProgressGLList");
-					result = Tuple.Create(Enumerable.Range(0, errors.Items.Count).Select(i => errors.Items[i].SubItems.Select(s => s.Text).ToArray()).ToArray(),
-						Ui.Find<StatusStrip>(dialog, "statusStrip1").Items["lblStatus"].Text);
-				}
-				foreach (Prompt handler in handlers)
-					handler.Dispose();
-			});
-			return result;
-		}
-
 		private void BackupSharePointItem()
 		{
 			string source = Path.Combine(agent.ClientDB, "farm");
@@ -101,9 +68,9 @@ namespace Tests
 		{
 			BackupSharePointItem();
 
-			Tuple<string[][], string> result = RestoreAll(() => new[] { Ui.Answer("SharePoint Restore - Overwrite or New", "Yes") });
+			RestoreRun result = RestoreRun.InDialog(0, "No", () => new[] { Ui.Answer("SharePoint Restore - Overwrite or New", "Yes") });
 
-			Assert.Empty(result.Item1);
+			Assert.Empty(result.Errors);
 			string temp = RefPath + "\\SharePoint-Temp";
 			Assert.Equal("stsadm|-o|restore|-directory|" + temp + "|-item|WSS_Content|-restoremethod|overwrite|-suppressprompt", Requests("stsadm").Single());
 			Assert.Equal("LogonUser|CORP|spadmin", Requests("LogonUser").Single());
@@ -116,7 +83,7 @@ namespace Tests
 			BackupSharePointItem();
 			string refusal = null;
 
-			RestoreAll(() => new[]
+			RestoreRun.InDialog(0, "No", () => new[]
 			{
 				Ui.Answer("SharePoint Restore - Overwrite or New", "No"),
 				new Prompt("SharePoint Restore", form =>
@@ -174,10 +141,10 @@ namespace Tests
 		{
 			string[] items = BackupExchangeItems("mail-password", x64, exch2010);
 
-			Tuple<string[][], string> result = RestoreAll(() => new[] { Ui.Answer("Restore to PST file?", "No") });
+			RestoreRun result = RestoreRun.InDialog(0, "No", () => new[] { Ui.Answer("Restore to PST file?", "No") });
 
-			Assert.Empty(result.Item1);
-			Assert.Equal("Restore Complete.", result.Item2);
+			Assert.Empty(result.Errors);
+			Assert.Equal("Restore Complete.", result.Status);
 			foreach (string item in items)
 			{
 				string file = Last(item) + ".dat";
@@ -192,11 +159,11 @@ namespace Tests
 		{
 			string[] items = BackupExchangeItems("not-the-password", "false", "");
 
-			Tuple<string[][], string> result = RestoreAll(() => new Prompt[0]);
+			RestoreRun result = RestoreRun.InDialog();
 
-			Assert.Equal(items.Length, result.Item1.Length);
-			Assert.All(result.Item1, row => Assert.Equal("Exchange Server Login Failed", row[4]));
-			Assert.Equal("Restore Completed With Errors.", result.Item2);
+			Assert.Equal(items.Length, result.Errors.Length);
+			Assert.All(result.Errors, row => Assert.Equal("Exchange Server Login Failed", row[4]));
+			Assert.Equal("Restore Completed With Errors.", result.Status);
 			Assert.Empty(Requests("ExchangeRestore"));
 		}
 	}
