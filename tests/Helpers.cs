@@ -108,7 +108,7 @@ namespace Tests
 					Assert.True(Ui.WaitFor(() => finished > 0));
 					GlacialComponents.Controls.GlacialList errors = Ui.Find<GlacialComponents.Controls.GlacialList>(dialog, "EProgressGLList");
 					run.Root = tree.Nodes[0];
-					run.Errors = Enumerable.Range(0, errors.Items.Count).Select(i => errors.Items[i].SubItems.Select(s => s.Text).ToArray()).ToArray();
+					run.Errors = Enumerable.Range(0, ((ListView)errors).Items.Count).Select(i => errors.Items[i].SubItems.Select(s => s.Text).ToArray()).ToArray();
 					run.Status = Ui.Find<StatusStrip>(dialog, "statusStrip1").Items["lblStatus"].Text;
 				}
 				foreach (Prompt handler in handlers)

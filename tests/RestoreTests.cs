@@ -95,7 +95,7 @@ namespace Tests
 					ChooseFolder(dialog, folder);
 					SelectAllAndStart(dialog);
 					GlacialList progress = Ui.Find<GlacialList>(dialog, "ProgressGLList");
-					Assert.True(Ui.WaitFor(() => { fileRows = Math.Max(fileRows, progress.Items.Count); return restoreFinished > 0; }));
+					Assert.True(Ui.WaitFor(() => { fileRows = Math.Max(fileRows, ((ListView)progress).Items.Count); return restoreFinished > 0; }));
 
 					Assert.Equal(1, redirect.Answered);
 					Assert.Equal(1, restoreFinished);
@@ -202,7 +202,7 @@ namespace Tests
 					Assert.Equal("good", File.ReadAllText(restored));
 					Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(restored), "bad.txt")));
 					GlacialList errors = Ui.Find<GlacialList>(dialog, "EProgressGLList");
-					Assert.Equal(1, errors.Items.Count);
+					Assert.Equal(1, ((ListView)errors).Items.Count);
 					Assert.Equal("bad.txt", Row(errors, 0)[0]);
 					Assert.Equal("Error in Decrypting File.", Row(errors, 0)[4]);
 					Assert.Equal("Restore Completed With Errors.", Ui.Find<StatusStrip>(dialog, "statusStrip1").Items["lblStatus"].Text);

@@ -293,6 +293,5 @@ namespace DartFtp
 
 	public class FtpClass
 	{
-		public bool Passive;
 	}
 }

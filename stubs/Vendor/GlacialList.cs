@@ -69,7 +69,6 @@ namespace GlacialComponents.Controls
 		private ListView.ListViewItemCollection Rows { get { return ((ListView)owner).Items; } }
 
 		public GLItem this[int index] { get { return (GLItem)Rows[index].Tag; } }
-		public int Count { get { return Rows.Count; } }
 
 		public GLItem Add(string strText)
 		{
