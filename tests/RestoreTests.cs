@@ -202,7 +202,7 @@ namespace Tests
 					Assert.Equal("good", File.ReadAllText(restored));
 					Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(restored), "bad.txt")));
 					GlacialList errors = Ui.Find<GlacialList>(dialog, "EProgressGLList");
-					Assert.Equal(1, ((ListView)errors).Items.Count);
+					Assert.Single(((ListView)errors).Items);
 					Assert.Equal("bad.txt", Row(errors, 0)[0]);
 					Assert.Equal("Error in Decrypting File.", Row(errors, 0)[4]);
 					Assert.Equal("Restore Completed With Errors.", Ui.Find<StatusStrip>(dialog, "statusStrip1").Items["lblStatus"].Text);

@@ -78,6 +78,21 @@ namespace Tests
 		}
 
 		[Fact]
+		public void ASiteCollectionIsRestoredToTheSiteItsFileNames()
+		{
+			string bak = ItemFile(@"SharePoint/Site Collections/http%1%2%2portal%2sites%2hr.bak", "site collection backup");
+			agent.BackupPlugin("SharePoint", "SharePoint", bak, new DateTime(2024, 3, 15, 14, 5, 9));
+			Agent.PluginSettings("SharePoint", "stsadm", AppDomain.CurrentDomain.BaseDirectory);
+
+			RestoreRun result = RestoreRun.InDialog();
+
+			Assert.Empty(result.Errors);
+			Assert.StartsWith("http://portal/sites/hr - ", result.Root.Nodes[0].Text);
+			Assert.Equal("stsadm|-o|restore|-url|http://portal/sites/hr|-filename|" + RefPath + "\\SharePoint\\http%1%2%2portal%2sites%2hr.bak|-overwrite", Requests("stsadm").Single());
+			Assert.Equal("site collection backup", File.ReadAllText(Path.Combine(hosts, "sharepoint", "http%1%2%2portal%2sites%2hr", "http%1%2%2portal%2sites%2hr.bak")));
+		}
+
+		[Fact]
 		public void TheNewServerDialogRefusesAnEmptyInstanceAndHandsItsAnswersToTheRestore()
 		{
 			BackupSharePointItem();
@@ -152,6 +167,19 @@ namespace Tests
 				Assert.Contains(Requests("ExchangeRestore"), r => r.StartsWith("ExchangeRestore|" + session + "|MAIL01|" + mailbox));
 				Assert.Equal("messages of " + item, File.ReadAllText(Path.Combine(hosts, "exchange", "MAIL01", mailbox.Replace('\\', '/'), file)));
 			}
+		}
+
+		[Fact]
+		public void Exchange2010ItemsAreCopiedAsPstFilesToTheRestoreFolder()
+		{
+			string[] items = BackupExchangeItems("mail-password", "false", "2010");
+
+			RestoreRun result = RestoreRun.InDialog(0, "No", () => new[] { Ui.Answer("Restore to PST file?", "Yes") });
+
+			Assert.Empty(result.Errors);
+			Assert.Empty(Requests("ExchangeRestore"));
+			foreach (string item in items)
+				Assert.Equal("messages of " + item, File.ReadAllText(Path.Combine(restored, item.Replace('\\', '/'), Last(item) + ".pst")));
 		}
 
 		[Fact]

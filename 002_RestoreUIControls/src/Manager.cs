@@ -124,7 +124,7 @@ namespace Restore.UIControls
 		{
 			string strT = UnAppendBS(strInput);
 			string strRet = null;
-			int i = strT.LastIndexOf(@"\");
+			int i = strT.LastIndexOfAny(new char[] { '\\', Path.DirectorySeparatorChar });
 			if (i > 0)
 			{
 				// Returns the last folder name, not the parent path. For example "C:\a\b\" gives

@@ -163,7 +163,7 @@ namespace Restore.UIControls
                                 {
                                     // Each file of the item is restored by its file name alone;
                                     // the folder is passed separately as strImportpath.
-                                    rExch2010.StartRestore(strPath, strImportpath, FileNameOnly(s));
+                                    rExch2010.StartRestore(strPath, strImportpath, System.IO.Path.GetFileName(s));
                                     // Polls the session until it reports the file finished. A
                                     // cancel returns at once, so the temp-folder deletion below
                                     // does not run for this call.
@@ -332,7 +332,7 @@ namespace Restore.UIControls
 
                                 foreach (string s in files)
                                 {
-                                    filename = FileNameOnly(s);
+                                    filename = System.IO.Path.GetFileName(s);
                                     // Only the text before the first dot is kept, e.g.
                                     // "Inbox.edb.bak" becomes "Inbox.pst". Two files with the same
                                     // first part map to the same PST, and the later copy replaces

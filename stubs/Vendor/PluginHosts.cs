@@ -335,7 +335,7 @@ namespace RBExch2010
 
 		public void StartRestore(string strItem, string strFolder, string strFile)
 		{
-			strError = PluginHosts.Exchange.Restore(this, ExchServerName, Path.Combine(strFolder, Path.GetFileName(strFile))) ?? "";
+			strError = PluginHosts.Exchange.Restore(this, ExchServerName, Path.Combine(strFolder, strFile)) ?? "";
 			hasRestoreErrors = strError != "";
 		}
 
