@@ -51,22 +51,27 @@ namespace Tests
 			return zip;
 		}
 
-		private void RegisterSqlInstance(string instance, string user, string password)
+		/// <summary>
+		/// A SQL Server instance SALESDB of the stand-in with the login sa, and a backup of its
+		/// Sales database in a set whose login has the given password; returns the backup file.
+		/// </summary>
+		private string BackupSalesDatabase(string password)
 		{
-			RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\Microsoft\Microsoft SQL Server\" + instance);
+			RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\Microsoft\Microsoft SQL Server\SALESDB");
 			key.CreateSubKey("Setup").SetValue("SQLPath", Path.Combine(agent.ClientDB, "sqlserver"));
-			key.CreateSubKey("Logins").SetValue(user, password);
+			key.CreateSubKey("Logins").SetValue("sa", "sql-password");
+			string bak = Path.Combine(agent.ClientDB, "plugins", "Sales.bak");
+			Directory.CreateDirectory(Path.GetDirectoryName(bak));
+			File.WriteAllText(bak, "backup of the Sales database");
+			agent.BackupPlugin("Databases", "SQL Server", bak, new DateTime(2024, 3, 15, 14, 5, 9));
+			agent.SetSqlLogin("Databases", "SALESDB", "sa", password);
+			return bak;
 		}
 
 		[Fact]
 		public void ASqlServerBackupIsRestoredIntoItsDatabase()
 		{
-			RegisterSqlInstance("SALESDB", "sa", "sql-password");
-			string bak = Path.Combine(agent.ClientDB, "plugins", "Sales.bak");
-			Directory.CreateDirectory(Path.GetDirectoryName(bak));
-			File.WriteAllText(bak, "backup of the Sales database");
-			agent.BackupPlugin("Databases", "SQL Server", bak, new DateTime(2024, 3, 15, 14, 5, 9));
-			agent.SetSqlLogin("Databases", "SALESDB", "sa", "sql-password");
+			BackupSalesDatabase("sql-password");
 
 			RestoreRun result = RestoreRun.InDialog();
 
@@ -81,12 +86,7 @@ namespace Tests
 		[Fact]
 		public void ARefusedSqlLoginEndsInTheItemsError()
 		{
-			RegisterSqlInstance("SALESDB", "sa", "sql-password");
-			string bak = Path.Combine(agent.ClientDB, "plugins", "Sales.bak");
-			Directory.CreateDirectory(Path.GetDirectoryName(bak));
-			File.WriteAllText(bak, "backup of the Sales database");
-			agent.BackupPlugin("Databases", "SQL Server", bak, new DateTime(2024, 3, 15, 14, 5, 9));
-			agent.SetSqlLogin("Databases", "SALESDB", "sa", "not-the-password");
+			string bak = BackupSalesDatabase("not-the-password");
 
 			string[] error = RestoreRun.InDialog().Errors.Single();
 

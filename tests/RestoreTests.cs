@@ -126,19 +126,8 @@ namespace Tests
 			Directory.SetCurrentDirectory(agent.ClientDB);
 			try
 			{
-				Ui.Run(() =>
-				{
-					using (Prompt noServer = Ui.Answer("Connection Failed", "No"))
-					using (rbDeleteControl dialog = new rbDeleteControl())
-					{
-						int restoreFinished = 0;
-						Control(dialog).RestoreFinished += (s, e) => restoreFinished++;
-						dialog.Show();
-						SelectAllAndStart(dialog);
-						Assert.True(Ui.WaitFor(() => restoreFinished > 0));
-						Assert.Equal(File.ReadAllText(files[a]), File.ReadAllText(Restored(folder, a)));
-					}
-				});
+				Assert.Equal("Restore Complete.", RestoreRun.InDialog().Status);
+				Assert.Equal(File.ReadAllText(files[a]), File.ReadAllText(Restored(folder, a)));
 			}
 			finally
 			{
@@ -187,27 +176,14 @@ namespace Tests
 			string redirectFolder = Path.Combine(agent.ClientDB, "restored");
 			SetRestoreFolder(redirectFolder);
 
-			Ui.Run(() =>
-			{
-				using (Prompt noServer = Ui.Answer("Connection Failed", "No"))
-				using (rbDeleteControl dialog = new rbDeleteControl())
-				{
-					int restoreFinished = 0;
-					Control(dialog).RestoreFinished += (s, e) => restoreFinished++;
-					dialog.Show();
-					SelectAllAndStart(dialog);
-					Assert.True(Ui.WaitFor(() => restoreFinished > 0));
+			RestoreRun run = RestoreRun.InDialog();
 
-					string restored = Restored(redirectFolder, good);
-					Assert.Equal("good", File.ReadAllText(restored));
-					Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(restored), "bad.txt")));
-					GlacialList errors = Ui.Find<GlacialList>(dialog, "EProgressGLList");
-					Assert.Single(((ListView)errors).Items);
-					Assert.Equal("bad.txt", Row(errors, 0)[0]);
-					Assert.Equal("Error in Decrypting File.", Row(errors, 0)[4]);
-					Assert.Equal("Restore Completed With Errors.", Ui.Find<StatusStrip>(dialog, "statusStrip1").Items["lblStatus"].Text);
-				}
-			});
+			string restored = Restored(redirectFolder, good);
+			Assert.Equal("good", File.ReadAllText(restored));
+			Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(restored), "bad.txt")));
+			Assert.Equal("bad.txt", run.Errors.Single()[0]);
+			Assert.Equal("Error in Decrypting File.", run.Errors.Single()[4]);
+			Assert.Equal("Restore Completed With Errors.", run.Status);
 		}
 
 		[Fact]
