@@ -17,9 +17,7 @@ namespace Restore.UIControls
 		/// </summary>
 		public string IniReadValue(string Section, string Key)
 		{
-			string sRetVal = new string(' ', 1024);
-			RestoreUIControl.GetPrivateProfileString(Section, Key, "", sRetVal, 1024, strPath);
-			return sRetVal.Split('\0')[0];
+			return RestoreUIControl.GetIniFileString(strPath, Section, Key, "");
 		}
 	}
 }

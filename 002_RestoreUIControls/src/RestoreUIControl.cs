@@ -355,7 +355,7 @@ namespace Restore.UIControls
         }
     }
 
-    private static string GetIniFileString(string iniFile, string category, string key, string defaultValue)
+    internal static string GetIniFileString(string iniFile, string category, string key, string defaultValue)
     {
         try
         {

@@ -3,7 +3,6 @@
 // (ExchangeBackup, RemoteExchClient, RBExch2010). Each checks what it is given, keeps a copy in a
 // folder of its own and records the request (PluginHosts.Hosts).
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Text.RegularExpressions;
