@@ -111,6 +111,25 @@ namespace Tests
 		}
 
 		[Fact]
+		public void ASelectionFromTheLocalAndTheCloudCopyRestoresEveryFile()
+		{
+			RegistryKey settings = Registry.LocalMachine.OpenSubKey(BackupAgent.Agent.SettingsKey, true);
+			settings.SetValue("CS", "true");
+			settings.SetValue("CSPath", agent.Vault);
+			for (int i = 0; i < 6; i++)
+			{
+				agent.BackupLocation = i < 3 ? "0100" : "0010";
+				Backup("docs/file" + i + ".txt", "kept in the " + (i < 3 ? "local" : "cloud") + " copy, file " + i, 0);
+			}
+			string folder = Path.Combine(agent.ClientDB, "restored");
+			SetRestoreFolder(folder);
+
+			Assert.Equal("Restore Complete.", RestoreRun.InDialog().Status);
+
+			Assert.All(files.Keys, id => Assert.Equal(File.ReadAllText(files[id]), File.ReadAllText(Restored(folder, id))));
+		}
+
+		[Fact]
 		public void TheOverrideIniTurnsOnTheLocalCopyOfAServerOnlyCatalog()
 		{
 			agent.BackupLocation = "1000";

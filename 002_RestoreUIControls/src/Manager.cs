@@ -1105,10 +1105,6 @@ namespace Restore.UIControls
 			strKey = Key;
 			strSN = StoreName;
 			strDestPath = DestPath;
-			// Local and cloud flags come from the restore list, not from the parameters, so the
-			// bLocalFile argument is overwritten and bCSFile is never read.
-			bLocalFile = cRestList.bLocal;
-			bCSBackup = cRestList.bCloud;
 
 			sLocalBackupDir = cCurrRestore.LocalPath;
 			sCSBackupDir = cCurrRestore.CloudPath;
@@ -1139,7 +1135,7 @@ namespace Restore.UIControls
 						strEFName = AppendBS(sLocalBackupDir) +System.IO.Path.Combine(sSubFolder, strSN);
 
 					}
-					else if (bCSBackup && sCSBackupDir!="")
+					else if (bCSFile && sCSBackupDir!="")
 					{
 						strEFName = AppendBS(sCSBackupDir) + System.IO.Path.Combine(sSubFolder, strSN);
 					}
@@ -1155,7 +1151,7 @@ namespace Restore.UIControls
 					{
 						strEFName = AppendBS(sLocalBackupDir) + System.IO.Path.Combine(sSubFolder, strSN);
 					}
-					else if (bCSBackup && sCSBackupDir != "")
+					else if (bCSFile && sCSBackupDir != "")
 					{
 						strEFName = AppendBS(sCSBackupDir) + System.IO.Path.Combine(sSubFolder, strSN);
 					}
@@ -1172,7 +1168,7 @@ namespace Restore.UIControls
 				{
 					strEFName = AppendBS(sLocalBackupDir) + System.IO.Path.Combine(sSubFolder, strSN);
 				}
-				else if (bCSBackup && sCSBackupDir != "")
+				else if (bCSFile && sCSBackupDir != "")
 				{
 					strEFName = AppendBS(sCSBackupDir) + System.IO.Path.Combine(sSubFolder, strSN);
 				}
@@ -1192,9 +1188,9 @@ namespace Restore.UIControls
 					WriteLog("bLocalFile : " + bLocalFile.ToString(), 2);
 					WriteLog("sLocalBackupDir : " + sLocalBackupDir, 2);
 				}
-				if (bCSBackup)
+				if (bCSFile)
 				{
-					WriteLog("bCSBackup : " + bCSBackup.ToString(), 2);
+					WriteLog("bCSFile : " + bCSFile.ToString(), 2);
 					WriteLog("sCSBackupDir : " + sCSBackupDir, 2);
 				}
 				cRest.SubStatus = "Downloaded File doesn't Exist";
@@ -1218,7 +1214,7 @@ namespace Restore.UIControls
 				}
 				if (File.Exists(strDT))
 				{
-					if (bLocalFile && bCSBackup)
+					if (bLocalFile && bCSFile)
 					{
 						File.Delete(strEFName);
 					}
@@ -1252,7 +1248,7 @@ namespace Restore.UIControls
 							{
 								// The downloaded encrypted copy and the decrypted intermediate are
 								// deleted only when both local and cloud flags are set.
-								if (bLocalFile && bCSBackup)
+								if (bLocalFile && bCSFile)
 								{
 									if (fEncrpt.Exists && fEncrpt.ToString().Contains(".zqx"))
 									{
@@ -1317,7 +1313,7 @@ namespace Restore.UIControls
 
 							if (!bRet)
 							{
-								if (bLocalFile && bCSBackup)
+								if (bLocalFile && bCSFile)
 								{
 									if (fEncrpt.Exists && fEncrpt.ToString().Contains(".zqx"))
 									{
@@ -1484,7 +1480,7 @@ namespace Restore.UIControls
 			{
 				if (File.Exists(strUFN))
 				{
-					if (bLocalFile && bCSBackup)
+					if (bLocalFile && bCSFile)
 					{
 						File.Delete(strUFN);
 					}
