@@ -67,5 +67,23 @@ namespace Tests
 			Assert.Equal("Error in downloading file from server.", errors.Single()[4]);
 			Assert.False(File.Exists(Restored));
 		}
+
+		[Fact]
+		public void ADeltaWhoseBaseIsInAnotherSetAndMissingEndsInAnErrorWhileTheOtherFilesRestore()
+		{
+			agent.BackupDelta("Delta", file, new DateTime(2024, 4, 2, 9, 30, 0));
+			string[] others = Enumerable.Range(1, 3).Select(i => TestCatalog.WriteFile(agent, "docs/other" + i + ".txt", "other file " + i)).ToArray();
+			foreach (string other in others)
+				agent.Backup("Delta", other, new DateTime(2024, 4, 2, 9, 30, 0), 0);
+			Directory.Delete(agent.PatchCache, true);
+			File.Delete(Directory.GetFiles(agent.Vault, "report.txt.20240315140509", SearchOption.AllDirectories).Single());
+
+			RestoreRun run = RestoreRun.InDialog();
+
+			Assert.Equal("Restore Completed With Errors.", run.Status);
+			Assert.Equal(new[] { "report.txt", "report.txt" }, run.Errors.Select(row => row[0]));
+			Assert.False(File.Exists(Restored));
+			Assert.All(others, other => Assert.Equal(File.ReadAllText(other), File.ReadAllText(Path.Combine(folder, Path.GetFullPath(other).Substring(1)))));
+		}
 	}
 }

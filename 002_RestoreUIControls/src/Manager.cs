@@ -684,11 +684,10 @@ namespace Restore.UIControls
                                     cCurrRestore.Status = 1;
                                     cCurrRestore.SubStatus = "Collecting Information to download Base File";
                                     cRestList.AddBaseDownload(cCurrRestore);
-                                    // Blocks this worker until another party takes the item out of
-                                    // status 1, presumably once the base file has been fetched.
-                                    // The loop checks once a second and has no timeout, so the
-                                    // item must leave status 1 or this thread never returns.
-                                    while (cCurrRestore.Status == 1)
+                                    // Blocks this worker while the base download waits (0) or runs
+                                    // (1), until RestoreBaseFTP sets 2 (fetched) or 5 (failed after
+                                    // its retries). The loop checks once a second, with no timeout.
+                                    while (cCurrRestore.Status == 1 || cCurrRestore.Status == 0)
                                     {
                                         Thread.Sleep(1000);
                                     }

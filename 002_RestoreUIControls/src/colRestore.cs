@@ -1636,9 +1636,8 @@ namespace Restore.UIControls
         }
 
         /// <summary>
-        /// Same idea as RestoreFTP, but for an entry on the base download list. The retry count
-        /// starts again at zero on every call, so the retry limit can only be reached within a
-        /// single call.
+        /// Same idea as RestoreFTP, but for an entry on the base download list. Each failed call
+        /// counts one retry, and the entry fails (Status 5) once the retry limit is reached.
         /// </summary>
         public void RestoreBaseFTP(object obj)
         {
@@ -1659,9 +1658,6 @@ namespace Restore.UIControls
             sDownload = Manager.AppendBS(sCache) + sHostFile;
 
             this.cCurrRestore.SubStatus = "Downloading base file from server";
-            // Because the count is reset here, the check against intDownloadRetryCount below
-            // normally sees 1 and sets Status back to 0, unless the limit is 1 or less.
-            this.cCurrRestore.DownloadRetryCount = 0;
             sFilename = this.cCurrRestore.FileName;
             sFilename = sFilename.Substring(sFilename.LastIndexOf(@"\") + 1);
             Manager.WriteLog("calling RestoreBaseFTP()..",0);
