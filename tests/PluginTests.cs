@@ -107,7 +107,8 @@ namespace Tests
 			Assert.Empty(result.Errors);
 			Assert.Equal(plugin, result.Root.Text);
 			Assert.Equal(icon, result.Root.ImageIndex);
-			Assert.Equal(request.Replace("{machine}", Environment.MachineName) + RefPath + "\\" + plugin + "\\" + folder + "|3", Requests(request.Split('|')[0]).Single());
+			Assert.Equal(request.Replace("{machine}", Environment.MachineName) + RefPath + "\\" + plugin + "\\" + folder + "|2", Requests(request.Split('|')[0]).Single());
+			Assert.Equal(new[] { "ntds.dit", "registry.dat" }, Directory.GetFiles(Path.Combine(hosts, store)).Select(Path.GetFileName).OrderBy(name => name));
 			Assert.Equal("hive", File.ReadAllText(Path.Combine(hosts, store, "registry.dat")));
 		}
 

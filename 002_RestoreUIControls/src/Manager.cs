@@ -2258,9 +2258,7 @@ namespace Restore.UIControls
                 ZipArchive zArch = new ZipArchive(new Xceed.FileSystem.DiskFile(sFileName));
                 DiskFolder zDFolder = new Xceed.FileSystem.DiskFolder(sDestPath);
                 zArch.CopyFilesTo(zDFolder, true, true, null);
-                // Deletes the item's original path (cCurrRestore.FileName), not the archive that
-                // was just opened.
-                File.Delete(cCurrRestore.FileName);
+                File.Delete(sFileName);
             }
             catch (Exception er)
             {
