@@ -117,7 +117,7 @@ namespace RBDeleteControl
       }
 
         [DllImport("KERNEL32.DLL", EntryPoint = "GetPrivateProfileStringW", ExactSpelling = true, CharSet = CharSet.Unicode, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
-        public static extern int GetPrivateProfileString(String lpAppName, String lpKeyName, String lpDefault, String lpReturnString, int nSize, String lpFilename);
+        public static extern int GetPrivateProfileString(String lpAppName, String lpKeyName, String lpDefault, StringBuilder lpReturnString, int nSize, String lpFilename);
 
         [DllImport("KERNEL32.DLL", EntryPoint = "WritePrivateProfileStringW", ExactSpelling = true, CharSet = CharSet.Unicode, SetLastError = true, CallingConvention = CallingConvention.StdCall)]
         public static extern int WritePrivateProfileString(String lpAppName, String lpKeyName, String lpString, String lpFilename);
@@ -532,6 +532,9 @@ namespace RBDeleteControl
                 // The hook is active here, so the Yes/No captions come from BUT_YES/BUT_NO, either
                 // translated or the English defaults.
                 DialogResult result = MessageBox.Show(sMsg1, sMsg2, MessageBoxButtons.YesNo, MessageBoxIcon.Question, MessageBoxDefaultButton.Button3);
+                // Unhooking right after the dialog keeps later message boxes in this process, such
+                // as a search error below, from being relabelled.
+                UnhookWindowsHookEx(_hook);
                 if (result == DialogResult.Yes)
                 {
                     // SChecked is raised for the duration of the "-1" search so that the reloaded
@@ -548,9 +551,6 @@ namespace RBDeleteControl
                     ResetMarkedFiles();
                 }
                 colRestore.SChecked = false;
-                // Unhooking right after the dialog keeps later message boxes in this process from
-                // being relabelled.
-                UnhookWindowsHookEx(_hook);
             }
             if (bSwitchDelete)
             {
@@ -1219,11 +1219,15 @@ namespace RBDeleteControl
                         {
                             bPatchExists = true;
                         }
+                        else
+                            bPatchExists = false;
 
                         // The display name and the original name are both passed strFile, which is
                         // the Filename column, not the resolved long path.
                         cRestCopy = new Restore.UIControls.cRestore (lngID, strFile, strX, sTSubPath, lngSNID, dtStamp, sAttrib, strFile, intStore, sSaveName, intEncrypt, sPlugIn, sFile, dblRawSize, dblPrepSize, lngPatch, "", false, "");
                         cRestCopy.bPathID = bPathID;
+                        if (bPathID)
+                            cRestCopy.LongPathID = Convert.ToInt64(strOrigPath);
                         cRestCopy.FullPFolder = sDPath;
                         cRestCopy.PatchName = sPatchFN;
                         cRestCopy.bPatchExists = bPatchExists;
@@ -1529,8 +1533,11 @@ namespace RBDeleteControl
                     {
                         bPatchExists = true;
                     }
+                    else
+                        bPatchExists = false;
                     cRestCopy = new Restore.UIControls.cRestore (lngId, FNL, strX, strSubFolder, lngSetID, strStamp, strAttrib, FNL, intStore, sSaveName, intEncrypt, strPlugIn, strFile, dblRawSize, dblPrepSize, lngPatch, "", false, "");
                     cRestCopy.bPathID = bPathID;
+                    cRestCopy.LongPathID = lngOrigPathID;
                     cRestCopy.FullPFolder = sDPath;
                     cRestCopy.PatchName = sPatchFN;
                     cRestCopy.bPatchExists = bPatchExists;
@@ -1576,7 +1583,7 @@ namespace RBDeleteControl
                         }
                         else if (strPlugIn.Length > 15)
                         {
-                            if (strPlugIn.Substring(1, 15) == "Exchange Server")
+                            if (strPlugIn.Substring(0, 15) == "Exchange Server")
                             {
                                 sNode = "Exchange Server";
                                 sTFN = dr.GetString(dr.GetOrdinal("File"));
@@ -1711,8 +1718,9 @@ namespace RBDeleteControl
 
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show("Error in marking the file for delete, Error: " + ex.Message);
             }
 
         }
@@ -1868,6 +1876,7 @@ namespace RBDeleteControl
                 {
                     sPatchRefPath = dr.GetString(0);
                 }
+                dr.Close();
             }
             catch (Exception)
             {
@@ -1915,6 +1924,7 @@ namespace RBDeleteControl
                 {
                     sRef = dr.GetString(0);
                 }
+                dr.Close();
             }
             catch (Exception)
             {
@@ -2016,6 +2026,7 @@ namespace RBDeleteControl
                 {
                     dtTempTime = dr.GetDateTime(0) ;
                 }
+                dr.Close();
 
             }
             catch (Exception)
@@ -2047,6 +2058,7 @@ namespace RBDeleteControl
                 {
                     bRet = true;
                 }
+                dr.Close();
             }
             catch (Exception)
             {
@@ -2338,7 +2350,6 @@ namespace RBDeleteControl
                             SQLTemp = "SELECT * FROM Catalog WHERE LongPathID = " + lngLongPathID + " AND SetNameID = " + aintSetNameID + " AND ID < " + aintID + " AND Patch = 1 ORDER BY DateStamp DESC";
                         else
                             SQLTemp = "SELECT * FROM Catalog WHERE Filename = '" + aFilename.Replace("'", "''") + "' AND SetNameID = " + aintSetNameID + " AND ID < " + aintID + " AND Patch = 1 ORDER BY DateStamp DESC";
-                        SQLTemp = "SELECT * FROM Catalog";
                         cmdL.CommandText = SQLTemp;
                         dr = cmdL.ExecuteReader();
                         if (!dr.HasRows)
@@ -2620,6 +2631,7 @@ namespace RBDeleteControl
                 cmd.Connection = oleDB;
                 pID = cRestCopy.RcdID;
                 bPathID = cRestCopy.bPathID;
+                lngLongPathID = cRestCopy.LongPathID;
                 pFilename = cRestCopy.FileName;
                 psFile = cRestCopy.File;
                 pExt = cRestCopy.Ext;
@@ -2777,14 +2789,6 @@ namespace RBDeleteControl
                             {
                                 pBasePrepSize = dr.GetDouble(dr.GetOrdinal("PrepSize"));
                             }
-                            if (pBaseFilename.Length > 255)
-                            {
-                                SQLTemp = pBaseFilename.Substring(0, 250);
-                            }
-                            else
-                            {
-                                SQLTemp = pBaseFilename;
-                            }
                             // The base row reader is closed before the long path lookup, because
                             // this connection holds a single active reader at a time.
                             dr.Close();
@@ -2800,6 +2804,14 @@ namespace RBDeleteControl
                                     pBaseFilename = dr2.GetString(dr2.GetOrdinal("LongPath"));
                                 }
                                 dr2.Close();
+                            }
+                            if (pBaseFilename.Length > 255)
+                            {
+                                SQLTemp = pBaseFilename.Substring(0, 250);
+                            }
+                            else
+                            {
+                                SQLTemp = pBaseFilename;
                             }
 
                             SQLTemp = "SELECT * FROM Patch WHERE FileName = '" + SQLTemp.Replace("'", "''") + "' AND SetNameID = " + pSetNameID + " AND PatchStatus = 0";
@@ -2985,7 +2997,7 @@ namespace RBDeleteControl
                                 if (pRcdID == dr.GetInt32(dr.GetOrdinal("CatalogID")))
                                 {
                                     sBasePatchPath = RBrestoreUI.AppendBS(getPatchRefPath()) + dr.GetString(dr.GetOrdinal("BasePatchName"));
-                                    File.Exists(sBasePatchPath);
+                                    bTempPatch = File.Exists(sBasePatchPath);
                                 }
                             }
                         }
@@ -3021,7 +3033,7 @@ namespace RBDeleteControl
                         {
                             pSQLUser = RBrestoreUI.DecryptString(dr.GetString(dr.GetOrdinal("SQLUser")));
                         }
-                        if (dr.GetValue(dr.GetOrdinal("SQLUser")) == System.DBNull.Value)
+                        if (dr.GetValue(dr.GetOrdinal("SQLPass")) == System.DBNull.Value)
                         {
                             pSQLPass = "";
                         }
@@ -3072,7 +3084,7 @@ namespace RBDeleteControl
 
 
         /// <summary>
-        /// Adds a leading '/' to a folder that lacks one, or changes a folder that starts with '/'.
+        /// Adds a leading '/' to a folder that lacks one, or drops it from a folder that starts with '/'.
         /// Empty input is returned unchanged.
         /// </summary>
         public string FirstSlash(string strA)
@@ -3082,7 +3094,7 @@ namespace RBDeleteControl
             {
                 if(strA.StartsWith("/"))
                 {
-                    sRet = strA.Substring(0, strA.Length - 2);
+                    sRet = strA.Substring(1);
                 }
                 else
                     sRet = "/" + strA;
@@ -3124,12 +3136,11 @@ namespace RBDeleteControl
         private static String GetIniFileString(String iniFile, String category, String key,
                                               String defaultValue)
         {
-            // GetPrivateProfileString writes into this buffer in place, so it is pre-sized to the
-            // 1024 characters passed as nSize. The result ends at the first NUL, and the split
-            // below cuts off that NUL and the padding after it.
-            string sbRet = new string(' ', 1024);
+            // GetPrivateProfileString writes into this buffer, sized to the 1024 characters passed
+            // as nSize.
+            StringBuilder sbRet = new StringBuilder(1024);
             GetPrivateProfileString(category, key, defaultValue, sbRet, 1024, iniFile);
-            string s = sbRet;
+            string s = sbRet.ToString();
             char[] a = { '\0' };
             // With no match and an empty default, the first piece is an empty string.
             // GetCultureCode relies on that for an unknown culture name.

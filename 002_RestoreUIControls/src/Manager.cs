@@ -411,8 +411,8 @@ namespace Restore.UIControls
 						// Expects a name of the form yyyyMMddHHmm right before the last dot. For
 						// example "x201103041530.zip" gives 03/04/2011 15:30 (MM/dd order). A
 						// parse failure falls back to the fixed default.
-						d = sIn.Substring(i - 8, 2) + sIn.Substring(i - 6, 2) + sIn.Substring(i - 12, 4);
-						t = sIn.Substring(i - 4, 2) + sIn.Substring(i - 2, 2);
+						d = sIn.Substring(i - 8, 2) + "/" + sIn.Substring(i - 6, 2) + "/" + sIn.Substring(i - 12, 4);
+						t = sIn.Substring(i - 4, 2) + ":" + sIn.Substring(i - 2, 2);
 						dtReturn = Convert.ToDateTime(d + " " + t);
 					}
 				}
@@ -925,7 +925,7 @@ namespace Restore.UIControls
                     }
                     else if (cCurrRestore.PlugIn.Length >= 14)
                     {
-                        if (cCurrRestore.PlugIn.Substring(1, 15) == "Exchange Server")
+                        if (cCurrRestore.PlugIn.Substring(0, 15) == "Exchange Server")
                         {
                             cCurrRestore.SubStatus = "Waiting for Exchange Data to be Restored...";
                             cCurrRestore.ExchangeItem = cCurrRestore.PlugIn;
@@ -1198,15 +1198,15 @@ namespace Restore.UIControls
 
 
 			// A zero-length store file is copied straight to the destination under its original
-			// name, without decrypting or unzipping. sUnZipFile is set here so the existence check
-			// at the end can confirm the copy.
+			// name, over any file there, without decrypting or unzipping. sUnZipFile is set here
+			// so the existence check at the end can confirm the copy.
 			if (fEncrpt.Length == 0)
 			{
 				strDT = AppendBS(strDestPath) + FileNameOnly(strFN);
 				sUnZipFile = strDT;
 				try
 				{
-					fEncrpt.CopyTo(strDT);
+					fEncrpt.CopyTo(strDT, true);
 				}
 				catch (Exception er)
 				{
@@ -1956,7 +1956,7 @@ namespace Restore.UIControls
                 }
                 else if (sPlugin.Length >= 14)
                 {
-                    if (sPlugin.Substring(1, 15) == "Exchange Server")
+                    if (sPlugin.Substring(0, 15) == "Exchange Server")
                     {
                         strDPath = AppendBS(strRefPath) + @"Exchange Server\";
                     }
@@ -2023,7 +2023,7 @@ namespace Restore.UIControls
             }
             else if (sPlugin.Length >= 14)
             {
-                if (sPlugin.Substring(1, 15) == "Exchange Server")
+                if (sPlugin.Substring(0, 15) == "Exchange Server")
                 {
                     strRDest = AppendBS(strRefPath) + @"Exchange Server\" + cExchFile;
                 }
@@ -2183,9 +2183,8 @@ namespace Restore.UIControls
                 hRes = RestoreUIControl.PwaGetRunningStatus();
                 // PwaGetRunningStatus: a negative value means failure, 65535 or more means
                 // finished, and anything else means still running (checked again every second).
-                // After finishing, the loop continues until the output file exists and is
-                // non-empty, unless one of the expected sizes is zero. Without that it could spin
-                // forever.
+                // A finished patch must have left the output file, non-empty unless one of the
+                // expected sizes is zero; otherwise the patch failed.
                 while (!boolExecuted)
                 {
                     if (hRes < 0)
@@ -2222,6 +2221,11 @@ namespace Restore.UIControls
                                 {
                                 }
                             }
+                        }
+                        else
+                        {
+                            cCurrRestore.SubStatus = "Error on Applying Patch: couldn't apply patch, ERROR CODE: " + hRes + " Filename: " + cCurrRestore.FileName;
+                            return false;
                         }
                     }
                     else
@@ -2275,7 +2279,7 @@ namespace Restore.UIControls
                     bSysStateRestoreCompleted = true;
                     try
                     {
-                        Directory.Delete(sDestPath);
+                        Directory.Delete(sDestPath, true);
                     }
                     catch (Exception er) { }
                 }
@@ -2292,7 +2296,7 @@ namespace Restore.UIControls
                 if (bRet)
                 {
                     cCurrRestore.SubStatus = "Reboot the Computer in Normal Mode for the Active Directory to take effect.";
-                    Directory.Delete(sDestPath);
+                    Directory.Delete(sDestPath, true);
                 }
                 else
                 {

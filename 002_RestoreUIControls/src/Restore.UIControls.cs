@@ -38,6 +38,7 @@ namespace Restore.UIControls
                 try
                 {
                     rExch2010 = new RBExch2010.session();
+                    gExch2010Connected = false;
                     // IsRestore must be set before the session is used so it runs in restore mode.
                     rExch2010.IsRestore = true;	// Set this property to TRUE to tell the Exchange DLL that it's a restore.
                     rExch2010.RestoreLog = Manager.LogFile;
@@ -92,9 +93,8 @@ namespace Restore.UIControls
                     #region |   Authenticate Exchange Server |
                     try
                     {
-                        // gExch2010Connected is kept between calls, so once it is set the server
-                        // name, credentials and temp path are not applied to the new session
-                        // again.
+                        // gExch2010Connected is cleared with each new session above, so the
+                        // server name, credentials and temp path are applied to every session.
                         if (gExch2010Connected == false)
                         {
                             RestoreUIControl.UpdateStatus oUpdate = new RestoreUIControl.UpdateStatus(AddThreadStatus);
@@ -203,9 +203,6 @@ namespace Restore.UIControls
                                     RestoreUIControl.UpdateStatus oUpdate1 = new RestoreUIControl.UpdateStatus(AddThreadStatus);
                                     this.Invoke(oUpdate1, new object[] { "Update Successful, " + strPath });
                                     cRestoreList.RemoveExchangeItem(strPath);
-                                    // bIsError is cleared on each success, so the final result
-                                    // depends on whether the last item processed failed.
-                                    bIsError = false;
                                     rExch2010.hasRestoreErrors = false; // Reset properties
                                     hasExchangeRestoreErrors = true;
                                     try
@@ -260,21 +257,23 @@ namespace Restore.UIControls
                         // Set up flags for errors
                         bIsError = true;
                         // Need to set all current Files as failed.
-                        arrPath = cRestoreList.ExchangeList;
+                        arrPath = (ArrayList)cRestoreList.ExchangeList.Clone();
                         // On a failed login every queued item is marked failed and dropped from
-                        // the list, so none is attempted.
+                        // the list, so none is attempted. A copy of the list is walked, since
+                        // the items are removed from the list itself.
                         foreach (string strPath in arrPath)
                         {
                             cRestoreList.UpdateExchItems(strPath, "Exchange Server Login Failed", 5);
                             cRestoreList.RemoveExchangeItem(strPath);
+                            string strImportpath = System.IO.Path.Combine(Manager.AppendBS(Manager.RefPath) + "Exchange Server", strPath);
                             if (arrDelete.Count > 0)
                             {
-                                if (!(arrDelete.Contains(strPath)))
-                                { arrDelete.Add(strPath); }
+                                if (!(arrDelete.Contains(strImportpath)))
+                                { arrDelete.Add(strImportpath); }
                             }
                             else
                             {
-                                arrDelete.Add(strPath);
+                                arrDelete.Add(strImportpath);
                             }
                         }
                         // Blocks this worker for 10 seconds (10000 ms) before the temp folders are
@@ -316,12 +315,15 @@ namespace Restore.UIControls
                         RestoreUIControl.UpdateStatus oUpdate = new RestoreUIControl.UpdateStatus(AddThreadStatus);
                         this.Invoke(oUpdate, new object[] { "Restoring Exchange data to PST format" });
 
-                        arrPath = cRestoreList.ExchangeList;
+                        // A copy of the list is walked, since each item is removed from the list
+                        // itself once it is handled.
+                        arrPath = (ArrayList)cRestoreList.ExchangeList.Clone();
                         foreach (string strPath in arrPath)
                         {
                             Manager.WriteLog("Restore Exchange Item " + strPath, 0);
                             string strImportpath = System.IO.Path.Combine(Manager.AppendBS(Manager.RefPath) + "Exchange Server", strPath);
                             Manager.WriteLog("Item path: " + strImportpath, 0);
+                            bool bItemError = false;
                             try
                             {
                                 string[] files = System.IO.Directory.GetFiles(strImportpath);
@@ -387,6 +389,7 @@ namespace Restore.UIControls
                                             this.Invoke(oUpdate17, new object[] { "Copy Failed, " + strPath });
                                             cRestoreList.UpdateExchItems(strPath, "Exchange Item Copy Failed.", 5);
                                             cRestoreList.RemoveExchangeItem(strPath);
+                                            bItemError = true;
                                             bIsError = true;
                                             hasExchangeRestoreErrors = true;
                                         }
@@ -396,20 +399,19 @@ namespace Restore.UIControls
                                         cRestoreList.UpdateExchItems(strPath, "Exchange Item restore failed. Redirected path does not exist.", 5);
                                         Manager.WriteLog("Exchange Redirected path does not exist.", 0);
                                         cRestoreList.RemoveExchangeItem(strPath);
+                                        bItemError = true;
                                         bIsError = true;
                                         hasExchangeRestoreErrors = true;
                                     }
                                 }
 
-                                // bIsError is shared by the whole method, so success is reported
-                                // here only while no failure has been recorded in this method.
-                                if (!bIsError)
+                                // Success is reported when no file of this item failed.
+                                if (!bItemError)
                                 {
                                     cRestoreList.UpdateExchItems(strPath, "Exchange Server Folder Restore Finished Successfully.", 4);
                                     RestoreUIControl.UpdateStatus oUpdate1 = new RestoreUIControl.UpdateStatus(AddThreadStatus);
                                     this.Invoke(oUpdate1, new object[] { "Copy Successful, " + strPath });
                                     cRestoreList.RemoveExchangeItem(strPath);
-                                    bIsError = false;
                                 }
                             }
                             catch (Exception ex)
@@ -591,6 +593,8 @@ namespace Restore.UIControls
 									{
 										RestoreUIControl.UpdateStatus oUpdate2 = new RestoreUIControl.UpdateStatus(AddThreadStatus);
 										this.Invoke(oUpdate2, new object[]{"Update Failed, " + strPath});
+										cRestoreList.UpdateExchItems(strPath, "Exchange Server Folder Restore Failed, Path(" + strPath + ") Reason: " + RBEx.RestoreErrorMessage, 5);
+										cRestoreList.RemoveExchangeItem(strPath);
 										Manager.WriteLog("Exchange Server Folder Restore Failed, Path(" + strPath + ") Reason: " + RBEx.RestoreErrorMessage, 0);
 										bIsError2 = true;
 										hasExchangeRestoreErrors = true;
@@ -619,9 +623,9 @@ namespace Restore.UIControls
 											{
 												RestoreUIControl.UpdateStatus oUpdate2 = new RestoreUIControl.UpdateStatus(AddThreadStatus);
 												this.Invoke(oUpdate2, new object[]{"Update Failed, " + strPath});
-												cRestoreList.UpdateExchItems(strPath, "Exchange Server Folder Restore Failed, Path(" + strPath + ") Reason: " + RBEx.RestoreErrorMessage, 5);
+												cRestoreList.UpdateExchItems(strPath, "Exchange Server Folder Restore Failed, Path(" + strPath + ") Reason: " + RBEx.RestoreRecoverableError, 5);
 												cRestoreList.RemoveExchangeItem(strPath);
-												Manager.WriteLog("Exchange Server Folder Restore Failed, Path(" + strPath + ") Reason: " + RBEx.RestoreErrorMessage, 0);
+												Manager.WriteLog("Exchange Server Folder Restore Failed, Path(" + strPath + ") Reason: " + RBEx.RestoreRecoverableError, 0);
 												bIsError2 = true;
 												RBEx.RestoreErrorMessage = ""; // Reset properties
 												RBEx.hasRestoreErrors = false;
@@ -665,6 +669,7 @@ namespace Restore.UIControls
 								{
                                     // Returns before the restore finishes; the loop below waits on
                                     // isRestoreRunning.
+                                    bRetry = false;
                                     RBEx.initiateRestore(strImportpath, bOverWrite);
 									//Wait until restore finishes or aborts.
 									while(RBEx.isRestoreRunning==true)
@@ -790,17 +795,19 @@ namespace Restore.UIControls
 						// Set up flags for errors
 						bIsError = true;
 						// Need to set all current Files as failed.
-						arrPath = cRestoreList.ExchangeList;
+						arrPath = (ArrayList)cRestoreList.ExchangeList.Clone();
 						// On a failed login every queued item is marked failed and dropped from
-						// the list, so none is attempted.
+						// the list, so none is attempted. A copy of the list is walked, since
+						// the items are removed from the list itself.
 						foreach (string strPath in arrPath)
 						{
 							cRestoreList.UpdateExchItems(strPath, "Exchange Server Login Failed", 5);
 							cRestoreList.RemoveExchangeItem(strPath);
+							string strImportpath = System.IO.Path.Combine(Manager.AppendBS(Manager.RefPath) + "Exchange Server", strPath);
 							if(arrDelete.Count > 0)
-							{ if(!(arrDelete.Contains(strPath))) {arrDelete.Add(strPath);}}
+							{ if(!(arrDelete.Contains(strImportpath))) {arrDelete.Add(strImportpath);}}
 							else
-							{arrDelete.Add(strPath);}
+							{arrDelete.Add(strImportpath);}
 						}
 						// Blocks this worker for 10 seconds (10000 ms) before the temp folders are
 						// deleted.

@@ -52,7 +52,7 @@ namespace Restore.UIControls
             {
                 if (cNode == null)
                 {
-                    i = sNodeTag.IndexOf("\\", i);
+                    i = sNodeTag.IndexOf("\\", Math.Max(i, 0));
                     while (i > 0)
                     {
                         strNodeName = GetChild(sNodeTag, i);
@@ -210,7 +210,7 @@ namespace Restore.UIControls
                     strApplicationFolder = key.GetValue("ApplicationFolder").ToString();
                     if (!(String.IsNullOrEmpty(strApplicationFolder)))
                     {
-                        strApplicationFolder = strApplicationFolder.Substring(0, 2) + "RestoreControloverride";
+                        strApplicationFolder = strApplicationFolder.Substring(0, 2) + "\\RestoreControloverride";
                         if (!(Directory.Exists(strApplicationFolder)))
                         {
                             strApplicationFolder = @"C:\RestoreControloverride";

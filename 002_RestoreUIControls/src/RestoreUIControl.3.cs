@@ -635,8 +635,8 @@ namespace Restore.UIControls
 			AddStatus("Connecting to server...");
 			curServer = CurrentServer(false);
 
-			// Without a prompt the loop only exits on a successful connection or a 530 reply. With
-			// a prompt, Cancel or No also stop it.
+			// Without a prompt the loop stops on a successful connection, a 530 reply or once every
+			// configured server has failed. With a prompt, Cancel or No also stop it.
 			while (!fLoginSuccess)
 			{
 				if (curServer != null && curServer != "")
@@ -699,11 +699,12 @@ namespace Restore.UIControls
 
 						if (bPrompt)
 						{
-							if (MessageBox.Show(passMessage, "Connection Failed", MessageBoxButtons.YesNoCancel) == DialogResult.Yes)
+							DialogResult dlgRes = MessageBox.Show(passMessage, "Connection Failed", MessageBoxButtons.YesNoCancel);
+							if (dlgRes == DialogResult.Yes)
 							{
 								curServer = failover;
 							}
-							else if (MessageBox.Show(passMessage, "Connection Failed", MessageBoxButtons.YesNoCancel) == DialogResult.Cancel)
+							else if (dlgRes == DialogResult.Cancel)
 							{
 								break;
 							}
@@ -737,6 +738,7 @@ namespace Restore.UIControls
 						else
 						{
 							AddStatus(cRestoreList.FtpError);
+							break;
 						}
 					}
 				}
@@ -950,6 +952,7 @@ namespace Restore.UIControls
 						Manager.CanClose = true;
 						cRestoreList.ReleaseFTPComponent();
 						OnCancelled(e);
+						completed = true;
 					}
 					else
 					{
@@ -998,9 +1001,9 @@ namespace Restore.UIControls
 									cRestoreList.Logout();
 								}
 
-								// Unlike the timer version, this compares against successful
-								// downloads only.
-								if ((cRestoreList.RestoreDoneCount + cRestoreList.RestoreErrorCount) < cRestoreList.DownloadDoneCount)
+								// As in the timer version, failed downloads count on the download
+								// side, since each one also counts as a restore error.
+								if ((cRestoreList.RestoreDoneCount + cRestoreList.RestoreErrorCount) < (cRestoreList.DownloadDoneCount + cRestoreList.DownloadErrorCount))
 								{
 									try
 									{

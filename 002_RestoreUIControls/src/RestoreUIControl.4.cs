@@ -125,12 +125,12 @@ namespace Restore.UIControls
                             // until it stops running.
                             if (strbufferpath.Contains("Exchange Server\\Public Folders"))
                             {
-                                // When startRestore returns false, the failure is logged, but
-                                // nothing here removes the item or updates its status.
                                 if (!exchBackup.startRestore(strbufferpath, bOverwrite))
                                 {
                                     UpdateStatus del2 = new UpdateStatus(AddThreadStatus);
                                     this.Invoke(del2, new object[] { "Update Failed, " + s });
+                                    cRestoreList.UpdateExchItems(s, "Exchange Server Folder Restore Failed, Path(" + s + ") Reason: " + exchBackup.RestoreErrorMessage, (int)RBReport.eRestoreStatus.Error);
+                                    cRestoreList.RemoveExchangeItem(s);
                                     Manager.WriteLog("Exchange Server Folder Restore Failed, Path(" + s + ") Reason: " + exchBackup.RestoreErrorMessage, 0);
                                     bPartialError = true;
                                     hasExchangeRestoreErrors = true;
@@ -206,6 +206,7 @@ namespace Restore.UIControls
                             }
                             else
                             {
+                                bPartialRestore = false;
                                 exchBackup.initiateRestore(strbufferpath, bOverwrite);
                                 
 
@@ -242,8 +243,7 @@ namespace Restore.UIControls
                                         // bPartialRestore records that this item's failure was
                                         // already reported. The branch below then does not report
                                         // it a second time when isRestoreSuccess is false. The
-                                        // flag is declared once per call and never reset, so it
-                                        // also holds for every later item.
+                                        // flag is cleared before each item's restore starts.
                                         bPartialRestore = true;
                                         hasExchangeRestoreErrors = true;
 
@@ -321,14 +321,13 @@ namespace Restore.UIControls
                         catch (Exception universal_err)
                         {
                             // The item is removed so the restarted enumerator does not pick it up
-                            // again. This handler sets hasExchangeRestoreErrors but not
-                            // bPartialError, and the final assignment below follows bPartialError
-                            // only.
+                            // again.
                             cRestoreList.RemoveExchangeItem(s);
                             
                             UpdateStatus del2 = new UpdateStatus(AddThreadStatus);
                             this.Invoke(del2, new object[] { "Error in Updating Exchange Objects,Error: " + universal_err.Message });
                             
+                            bPartialError = true;
                             hasExchangeRestoreErrors = true;
                         }
                         exchList = cRestoreList.ExchangeList;
@@ -341,11 +340,10 @@ namespace Restore.UIControls
                     UpdateStatus del = new UpdateStatus(AddThreadStatus);
                     this.Invoke(del, new object[] { "Error: " + exchBackup.SessionError });
                     bPartialError = true;
-                    // After a login failure the delete list is replaced by the pending entries
-                    // taken from ExchangeList. This happens before RemoveAllExchangeItems, and the
-                    // placeholder entry is not part of the new list.
-                    ICollection tmpvalues = cRestoreList.ExchangeList;
-                    exchpathlist = (ArrayList)tmpvalues;
+                    // After a login failure the buffer folders of the pending entries of
+                    // ExchangeList go on the delete list, before RemoveAllExchangeItems.
+                    foreach (string s in cRestoreList.ExchangeList)
+                        exchpathlist.Add(System.IO.Path.Combine((Manager.AppendBS(Manager.RefPath) + "Exchange Server"), s));
                     cRestoreList.UpdateAllExchItems("Exchange Server Login Failed", (int)RBReport.eRestoreStatus.Error);
                     cRestoreList.RemoveAllExchangeItems();
                 }
@@ -493,6 +491,8 @@ namespace Restore.UIControls
                                 {
                                     UpdateStatus del2 = new UpdateStatus(AddThreadStatus);
                                     this.Invoke(del2, new object[] { "Update Failed, " + s });
+                                    cRestoreList.UpdateExchItems(s, "Exchange Server Folder Restore Failed, Path(" + s + ") Reason: " + exchBackup.RestoreErrorMessage, (int)RBReport.eRestoreStatus.Error);
+                                    cRestoreList.RemoveExchangeItem(s);
                                     Manager.WriteLog("Exchange Server Folder Restore Failed, Path(" + s + ") Reason: " + exchBackup.RestoreErrorMessage, 0);
                                     bPartialError = true;
                                     hasExchangeRestoreErrors = true;
@@ -547,7 +547,7 @@ namespace Restore.UIControls
                             }
                             else
                             {
-
+                                bPartialRestore = false;
                                 exchBackup.initiateRestore(strbufferpath, bOverwrite);
 
 
@@ -580,7 +580,7 @@ namespace Restore.UIControls
                                         exchBackup.hasRestoreErrors = false;
                                         // Marks this item's failure as already reported, so the
                                         // not-success branch below does not report it again. The
-                                        // flag is not reset for later items.
+                                        // flag is cleared before each item's restore starts.
                                         bPartialRestore = true;
                                         hasExchangeRestoreErrors = true;
 
@@ -642,6 +642,7 @@ namespace Restore.UIControls
                             UpdateStatus del2 = new UpdateStatus(AddThreadStatus);
                             this.Invoke(del2, new object[] { "Error in Updating Exchange Objects,Error: " + universal_err.Message });
 
+                            bPartialError = true;
                             hasExchangeRestoreErrors = true;
                         }
                         exchList = cRestoreList.ExchangeList;
@@ -654,10 +655,10 @@ namespace Restore.UIControls
                     UpdateStatus del = new UpdateStatus(AddThreadStatus);
                     this.Invoke(del, new object[] { "Error: " + exchBackup.SessionError });
                     bPartialError = true;
-                    ICollection tmpvalues = cRestoreList.ExchangeList;
-                    // After a login failure the pending entries replace the delete list, taken
-                    // before they are removed from the restore list.
-                    exchpathlist = (ArrayList)tmpvalues;
+                    // After a login failure the buffer folders of the pending entries go on the
+                    // delete list, before they are removed from the restore list.
+                    foreach (string s in cRestoreList.ExchangeList)
+                        exchpathlist.Add(System.IO.Path.Combine((Manager.AppendBS(Manager.RefPath) + "Exchange Server"), s));
                     cRestoreList.UpdateAllExchItems("Exchange Server Login Failed", (int)RBReport.eRestoreStatus.Error);
                     cRestoreList.RemoveAllExchangeItems();
                 }
@@ -932,6 +933,7 @@ namespace Restore.UIControls
                                             else
                                             {
                                                 AddStatus("Unable to connect to server..");
+                                                cRestoreList.DownloadinProgress = false;
                                             }
 
 
@@ -971,6 +973,7 @@ namespace Restore.UIControls
                                             else
                                             {
                                                 AddStatus("Unable to connect to server..");
+                                                cRestoreList.DownloadinProgress = false;
                                             }
                                         }
                                         UpdateProgressItem(cRestItem);

@@ -33,6 +33,7 @@ namespace Restore.UIControls
 						Manager.CanClose = true;
 						cRestoreList.ReleaseFTPComponent();
 						OnCancelled(e);
+						bExitLoop = true;
 					}
 					else if (cRestoreList.Count > 0)
 					{
@@ -88,9 +89,10 @@ namespace Restore.UIControls
                                             }
                                             else
                                             {
-                                                // DownloadinProgress stays true on this path, so no
-                                                // further download starts on later ticks.
+                                                // Nothing was queued, so a later tick tries the
+                                                // download again.
                                                 AddStatus("Unable to connect to server..");
+                                                cRestoreList.DownloadinProgress = false;
                                             }
                                         }
                                     }
@@ -121,6 +123,7 @@ namespace Restore.UIControls
                                             else
                                             {
                                                 AddStatus("Unable to connect to server..");
+                                                cRestoreList.DownloadinProgress = false;
                                             }
                                         }
                                     }
@@ -129,7 +132,7 @@ namespace Restore.UIControls
 						}
 
                         //Start restore for files that have been downloaded.
-                        if (cRestoreList.RestoreDoneCount + cRestoreList.RestoreErrorCount < cRestoreList.DownloadDoneCount)
+                        if (cRestoreList.RestoreDoneCount + cRestoreList.RestoreErrorCount < cRestoreList.DownloadDoneCount + cRestoreList.DownloadErrorCount)
                         {
                             try
                             {

@@ -104,7 +104,7 @@ namespace Restore.UIControls
        string lpAppName,        // points to section name 
        string lpKeyName,       // points to key name 
        string lpDefault,        // points to default string 
-       string lpReturnString,   // points to destination buffer
+       System.Text.StringBuilder lpReturnString,   // points to destination buffer
        int nSize,             // size of destination buffer
        string lpFilename);     // points to initialization filename
  
@@ -359,14 +359,12 @@ namespace Restore.UIControls
     {
         try
         {
-            // The buffer is pre-filled with spaces and marshalled as a Unicode string; the text
-            // read is taken up to the first NUL, so values longer than 1023 characters are cut
+            // The buffer holds 1024 characters, so values longer than 1023 characters are cut
             // short. Any failure yields an empty string, not the default.
-            string sRetVal = new string(' ', 1024);
+            System.Text.StringBuilder sRetVal = new System.Text.StringBuilder(1024);
             GetPrivateProfileString(category, key, defaultValue, sRetVal, 1024, iniFile);
-            // Splitting on NUL drops the terminator and the unused space padding; when the key is
-            // missing, the result is the default passed in.
-            return sRetVal.Split('\0')[0];
+            // When the key is missing, the result is the default passed in.
+            return sRetVal.ToString();
         }
         catch (Exception _et)
         {
@@ -754,14 +752,17 @@ namespace Restore.UIControls
                             // Icons 7 to 11 are the Exchange sub-folder icons from CustomIcon;
                             // nodes carrying them share one colRestore so several items can be
                             // gathered under them. Other nodes hold a single cRestore.
+                            // A parent that already holds items keeps them.
                             if ((imgIndex > 6) && (imgIndex < 12))
                             {
-                               selRootNode.Tag = my_colExchRest; 
+                               if (selRootNode.Tag == null)
+                                   selRootNode.Tag = my_colExchRest; 
                                selTreeNode.Tag = my_colExchRest;
                             }
                             else
                             {
-                                selRootNode.Tag = my_cRest;
+                                if (selRootNode.Tag == null)
+                                    selRootNode.Tag = my_cRest;
                                 selTreeNode.Tag = my_cRest;
                             }
                             // The new node becomes the parent for the next segment, so the tree
@@ -841,6 +842,12 @@ namespace Restore.UIControls
                     {
                         selTreeNode.Tag = my_cRest;
                     }
+                    selRootNode = selTreeNode;
+                }
+                else if (selTreeNode.FullPath == Manager.UnAppendBS(strFullNode))
+                {
+                    // The node for this path exists already and is reused, as in the
+                    // multi-level branch.
                     selRootNode = selTreeNode;
                 }
                 else

@@ -209,8 +209,9 @@ namespace Restore.UIControls
 
 		private void SpRedirectRestore_Load(object sender, System.EventArgs e)
 		{
-			// Reset on each load, so a reused dialog does not report an earlier cancel.
-			bCancalled = false;
+			// Counts as cancelled until Ok accepts the input, so closing the window any other way
+			// cancels too.
+			bCancalled = true;
 			// Moving the index from -1 to 0 raises SelectedIndexChanged, which disables the user
 			// and password boxes, so the dialog opens on Windows authentication.
 			cmbSQlAuth.SelectedIndex = 0;
@@ -271,13 +272,13 @@ namespace Restore.UIControls
                     Manager.SPSQLUsername = txtUser.Text;
                     Manager.SPSQLPassword = txtPass.Text;
                 }
+                bCancalled = false;
                 Close();
             }
 		}
 
 		private void button2_Click(object sender, System.EventArgs e)
 		{
-			// Only this button sets bCancalled; closing the window any other way leaves it false.
 			bCancalled = true;
 			Close();
 		}

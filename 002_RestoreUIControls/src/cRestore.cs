@@ -85,6 +85,7 @@ namespace Restore.UIControls
 		public bool bPatchExists { get; set; }
 		public string BasePatchName { get; set; }
 		public bool bPathID { get; set; }
+		public long LongPathID { get; set; }
 		public string FullPFolder { get; set; }
 		public string DependentFolder { get; set; }
 		public bool HasDependentFile { get; set; }

@@ -759,6 +759,7 @@ namespace Restore.UIControls
             if (this.ExchList.Count > 0)
             {
                 IEnumerator exchI = this.ExchList.GetEnumerator();
+                exchI.MoveNext();
                 return (string)exchI.Current;
             }
             else
@@ -1792,9 +1793,9 @@ namespace Restore.UIControls
                     ftpresult = ftpClient.Get(objPath, sDownload);
                     lngFileLength = lngFileLength + ftpresult.Count;
                     Manager.WriteLog("File transferred - " + sOriFileName + ", CompSize: " + dblCompSize.ToString() + " ,Length: " + lngFileLength.ToString(), 0);
-                    // A short transfer loops straight back without logging out, so a server that
-                    // keeps sending too few bytes keeps this loop running.
-                    if (lngFileLength < Convert.ToInt64(dblCompSize))
+                    // A short transfer loops straight back without logging out, as long as the Get
+                    // brought new bytes; one that brings none ends the loop.
+                    if (lngFileLength < Convert.ToInt64(dblCompSize) && ftpresult.Count > 0)
                     {
                         Manager.WriteLog("File transferred - " + sOriFileName + ", CompSize: " + dblCompSize.ToString() + " ,Length" + lngFileLength.ToString(), 0);
                         continue;
@@ -2067,9 +2068,7 @@ namespace Restore.UIControls
 				if (Reply.StartsWith("\r")) 
 				{   
 					this.mFTPReplyCode = Reply.Substring(3,3); 
-					// Taking length minus 2 from offset 3 runs one character past the end, so a
-					// reply starting with a carriage return makes Substring throw.
-					this.mFTPReplyString = Reply.Substring(3,Reply.Length-2); 
+					this.mFTPReplyString = Reply.Substring(3,Reply.Length-3); 
 				}
 				else
 				{
@@ -2093,8 +2092,7 @@ namespace Restore.UIControls
 		}
         /// <summary>
         /// Appends the data from a finished asynchronous Get to the file named in the request
-        /// state. The copy uses bData, which this class never allocates, so the write depends on
-        /// that buffer being set elsewhere.
+        /// state, through bData.
         /// </summary>
         private void ftpClient_EndGet(object sender, Dart.PowerTCP.Ftp.FileEventArgs e)
         {
@@ -2107,6 +2105,7 @@ namespace Restore.UIControls
                     strFileDownloadName = (string)e.State;
                     if (OpenStreamExistingInputFile(ref fDownloadStream, ref this.strFileDownloadName))
                     {
+                        bData = new byte[Convert.ToInt32(e.Stream.Length)];
                         e.Stream.Read(bData, 0, Convert.ToInt32(e.Stream.Length));
                         fDownloadStream.Write(bData, 0, Convert.ToInt32(e.Stream.Length));
                         fDownloadStream.Close();
@@ -2325,13 +2324,13 @@ namespace Restore.UIControls
                     if (_DBPath == null)
                         _DBPath = @"C:\Program Files\Remote Backup\backup.mdb";
                     // intDBType 0 selects the Access database at _DBPath. 1 selects SQL Server,
-                    // using sign-in with the given name and password when sDBUser is empty, and
+                    // using sign-in with the given name and password when sDBUser is set, and
                     // Windows authentication otherwise.
                     if (this.intDBType == 0)
                         _ConnString = @"Provider=Microsoft.Jet.OLEDB.4.0;User ID=Admin;Data Source=" + _DBPath;
                     else if (this.intDBType == 1)
                     {
-                        if (sDBUser == null || sDBUser == "")
+                        if (sDBUser != null && sDBUser != "")
                             this._ConnString = "Provider=SQLOLEDB;Data Source=" + sDBServer + ";Initial Catalog=" + this.sDBDatabase + ";UserId=" + this.sDBUser + ";Password=" + sDBPass + ";";
                         else
                             this._ConnString = "Provider=SQLOLEDB;Data Source=" + sDBServer + ";Initial Catalog=" + this.sDBDatabase + ";Integrated Security=SSPI;";
@@ -2379,6 +2378,7 @@ namespace Restore.UIControls
         public void GetOverrideVaues(string filepath, string filename)
         {
             bflagOverride = false;
+            sOverrideBackupLoc = "";
             sOverrideLocalPath = "";
             sOverrideCloudPath = "";
             bServer = false;
@@ -2425,8 +2425,6 @@ namespace Restore.UIControls
                         CSBackupDir = sCSBackupDir;
                         iflagOverride = 3;
                         bflagOverride = true;
-                        // sOverrideBackupLoc is not reset at the start of this method, so a second
-                        // call adds to the text left by the first.
                         if (sOverrideBackupLoc == "")
                         {
                             sOverrideBackupLoc = "Cloud";
