@@ -96,6 +96,12 @@ namespace Tests
 					Assert.Equal(deepId, longPath.RcdID);
 					Assert.Equal(BackupAgent.Agent.CatalogName(deep), longPath.FileName);
 
+					string inbox = Path.Combine(agent.ClientDB, "files", "Inbox.dat");
+					File.WriteAllText(inbox, "mail");
+					agent.BackupPlugin("Exchange", "Exchange Server 2007", inbox, new DateTime(2024, 3, 15, 14, 5, 9), 0, @"Exchange Server\MailBoxes\Bob\Inbox");
+					Search(dialog, "Inbox");
+					Assert.Equal("Exchange Server", tree.Nodes.Cast<TreeNode>().Single().Text);
+
 					Search(dialog, "nothing-like-this");
 					Assert.Empty(tree.Nodes);
 					Assert.Equal("Select files to delete (0 Files)", Status(dialog));

@@ -44,6 +44,60 @@ namespace Tests
 			Assert.Equal(File.ReadAllText(file), File.ReadAllText(Restored));
 		}
 
+		/// <summary>
+		/// A delta archive under a key of its own is rebuilt from the base its catalog row finds:
+		/// here the delta names its base's folder with a leading '/', which the base's own row
+		/// keeps without it.
+		/// </summary>
+		[Fact]
+		public void ADeltaNamingItsBaseFolderIsRebuiltFromThatBase()
+		{
+			long deltaId = agent.BackupDelta("Full", file, new DateTime(2024, 4, 2, 9, 30, 0), "the delta's own key");
+			Directory.Delete(agent.PatchCache, true);
+			agent.Execute("UPDATE Catalog SET SubFolder = substr(SubFolder, 2) WHERE ID = ?", baseId);
+			agent.Execute("UPDATE Catalog SET FullPFolder = '/' || (SELECT SubFolder FROM Catalog WHERE ID = ?) WHERE ID = ?", baseId, deltaId);
+
+			Assert.Empty(RestoreRun.InDialog(deltaId).Errors);
+
+			Assert.Equal(File.ReadAllText(file), File.ReadAllText(Restored));
+		}
+
+		[Fact]
+		public void ADeltaOfAFileNamedByItsLongPathIsRebuiltFromItsBase()
+		{
+			string deep = TestCatalog.WriteFile(agent, Path.Combine(new string('d', 130), new string('e', 130), "deep.txt"), "the first version of a deeply kept file\n");
+			long deepBase = agent.Backup("Full", deep, new DateTime(2024, 3, 15, 14, 5, 9), 0, null, 1);
+			File.AppendAllText(deep, "and its second version\n");
+			long deltaId = agent.BackupDelta("Full", deep, new DateTime(2024, 4, 2, 9, 30, 0), "the delta's own key");
+			// The catalog keeps a long name in LongPaths alone.
+			agent.Execute("UPDATE Catalog SET Filename = NULL WHERE ID = ?", deepBase);
+			Directory.Delete(agent.PatchCache, true);
+
+			Assert.Empty(RestoreRun.InDialog(deltaId).Errors);
+
+			Assert.Equal(File.ReadAllText(deep), File.ReadAllText(Path.Combine(folder, Path.GetFullPath(deep).Substring(1))));
+		}
+
+		[Fact]
+		public void ADeltaListedAfterOneWhosePatchIsKeptLocallyIsStillFetched()
+		{
+			long first = agent.BackupDelta("Full", file, new DateTime(2024, 4, 2, 9, 30, 0));
+			File.WriteAllText(Path.Combine(agent.PatchCache, "report.txt.patch"), "the first delta's patch, kept");
+			agent.Execute("UPDATE Catalog SET PatchName = 'report.txt.patch' WHERE ID = ?", first);
+			File.AppendAllText(file, "and a third version\n");
+			long second = agent.BackupDelta("Full", file, new DateTime(2024, 4, 9, 9, 30, 0));
+
+			Assert.Empty(RestoreRun.InDialog(second).Errors);
+
+			Assert.Equal(File.ReadAllText(file), File.ReadAllText(Restored));
+		}
+
+		[Fact]
+		public void TheBaseTimeIsReadFromTheStoreName()
+		{
+			Assert.Equal("2011 15:30", Restore.UIControls.Manager.timeStampfromFilename("x201103041530.zip").ToString("yyyy HH:mm"));
+		}
+
 		[Fact]
 		public void ABaseVersionIsCopiedFromThePatchCache()
 		{

@@ -110,6 +110,7 @@ namespace Tests
 			Assert.Equal(request.Replace("{machine}", Environment.MachineName) + RefPath + "\\" + plugin + "\\" + folder + "|2", Requests(request.Split('|')[0]).Single());
 			Assert.Equal(new[] { "ntds.dit", "registry.dat" }, Directory.GetFiles(Path.Combine(hosts, store)).Select(Path.GetFileName).OrderBy(name => name));
 			Assert.Equal("hive", File.ReadAllText(Path.Combine(hosts, store, "registry.dat")));
+			Assert.False(Directory.Exists(Path.Combine(RefPath, plugin, folder)));
 		}
 
 		[Theory]

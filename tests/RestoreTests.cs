@@ -206,6 +206,22 @@ namespace Tests
 		}
 
 		[Fact]
+		public void AnEmptyFileIsRestoredOverTheFileInItsPlace()
+		{
+			long a = Backup("docs/empty.txt", "", 0);
+			// The client keeps an empty file as an empty store file.
+			File.WriteAllBytes(Directory.GetFiles(agent.Vault, "empty.txt.*", SearchOption.AllDirectories).Single(), new byte[0]);
+			string folder = Path.Combine(agent.ClientDB, "restored");
+			SetRestoreFolder(folder);
+			Directory.CreateDirectory(Path.GetDirectoryName(Restored(folder, a)));
+			File.WriteAllText(Restored(folder, a), "an older text");
+
+			Assert.Equal("Restore Complete.", RestoreRun.InDialog().Status);
+
+			Assert.Equal("", File.ReadAllText(Restored(folder, a)));
+		}
+
+		[Fact]
 		public void StartRestoreWithNothingSelectedDoesNothing()
 		{
 			Backup("docs/a.txt", "a", 0);
@@ -283,6 +299,47 @@ namespace Tests
 			Assert.Equal(2, Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Length);
 			Assert.Equal(new object[] { 0L, 0L }, new[] { a, b }.Select(id => TestCatalog.Mark(agent, id)));
 			Assert.Contains(Directory.GetFiles(logFolder, "RestoreLog.log_*"), log => File.ReadAllText(log).Contains("Restore Complete."));
+		}
+
+		/// <summary>
+		/// The first marked file's archive is gone from the local copy.
+		/// </summary>
+		[Fact]
+		public void ASilentRestoreEndsWithErrorsWhenAFileCannotBeFetched()
+		{
+			long gone = Backup("docs/gone.txt", "its archive is gone", 0);
+			long kept = Backup("docs/kept.txt", "kept", 0);
+			File.Delete(Directory.GetFiles(agent.Vault, "gone.txt.*", SearchOption.AllDirectories).Single());
+			agent.Execute("ALTER TABLE [Catalog] ADD COLUMN [Delete] BIT");
+			agent.Execute("UPDATE Catalog SET [Delete] = -1");
+			string folder = Path.Combine(agent.ClientDB, "silent");
+
+			Ui.Run(() => new rbDeleteControl(true, folder).Start_Restore(), 60);
+
+			Assert.Equal("kept", File.ReadAllText(Restored(folder, kept)));
+			Assert.False(File.Exists(Restored(folder, gone)));
+			Assert.Contains(Directory.GetFiles(Path.Combine(agent.ClientDB, "log"), "RestoreLog.log_*"), log => File.ReadAllText(log).Contains("Restore Completed With Errors."));
+		}
+
+		[Fact]
+		public void ACancelledSilentRestoreStops()
+		{
+			long a = Backup("docs/a.txt", "a", 0);
+			agent.Execute("ALTER TABLE [Catalog] ADD COLUMN [Delete] BIT");
+			agent.Execute("UPDATE Catalog SET [Delete] = -1");
+			string folder = Path.Combine(agent.ClientDB, "silent");
+			Manager.ProcessCancelled = true;
+			try
+			{
+				Ui.Run(() => new rbDeleteControl(true, folder).Start_Restore(), 20);
+			}
+			finally
+			{
+				Manager.ProcessCancelled = false;
+			}
+
+			Assert.False(File.Exists(Restored(folder, a)));
+			Assert.Equal(-1L, TestCatalog.Mark(agent, a));
 		}
 	}
 }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Windows.Forms;
 using BackupServer;
 using Microsoft.Win32;
 using Xunit;
@@ -20,6 +21,7 @@ namespace Tests
 		private BackupAgent.Agent agent;
 		private Dictionary<long, string> files = new Dictionary<long, string>();
 		private string restored;
+		private int port;
 
 		/// <summary>
 		/// A server for alice (with account "sales" when one is given) and a catalog that reaches it
@@ -29,7 +31,7 @@ namespace Tests
 		{
 			string folder = TestCatalog.NewFolder();
 			server = new FtpServer(Path.Combine(folder, "vault"), "alice", "s3cret", account, marker);
-			int port = server.Start(0);
+			port = server.Start(0);
 			agent = BackupAgent.Agent.Init(folder, serverUrl.Replace("{port}", port.ToString()), port.ToString(), "alice", clientPassword, account ?? "");
 			restored = Path.Combine(folder, "restored");
 			Settings().SetValue("RestoreFolder", restored);
@@ -115,6 +117,75 @@ namespace Tests
 			long a = Backup("docs/a.txt", "from the second server", 0);
 
 			Assert.Equal("Restore Complete.", RestoreRun.InDialog(0, "Yes").Status);
+
+			Assert.Equal(File.ReadAllText(files[a]), File.ReadAllText(Restored(a)));
+		}
+
+		/// <summary>
+		/// A prompt handler that answers each "Connection Failed" box with the button the function
+		/// gives for the box's text.
+		/// </summary>
+		private static Func<Prompt[]> AnswerConnectionFailed(Func<string, string> button)
+		{
+			return () => new[] { new Prompt("Connection Failed", form =>
+			{
+				string answer = button(Ui.MessageText(form));
+				form.Controls.OfType<Button>().Single(b => b.Text == answer).PerformClick();
+				return true;
+			}) };
+		}
+
+		/// <summary>
+		/// No at the first offer of the next server tries the first one again, and No at the
+		/// prompt to try again ends that login; the next login takes the offer.
+		/// </summary>
+		[Fact]
+		public void NoAtTheFailoverPromptTriesTheSameServerAgain()
+		{
+			TcpListener unused = new TcpListener(IPAddress.Loopback, 0);
+			unused.Start();
+			int down = ((IPEndPoint)unused.LocalEndpoint).Port;
+			unused.Stop();
+			Setup("sales", Marker.Double, serverUrl: "127.0.0.1:" + down + ";127.0.0.1:{port}");
+			long a = Backup("docs/a.txt", "from the second server, at the second offer", 0);
+			List<bool> offers = new List<bool>();
+
+			Assert.Equal("Restore Complete.", RestoreRun.InDialog(0, "none", AnswerConnectionFailed(text =>
+			{
+				offers.Add(text.Contains("next configured server"));
+				return offers.Count(offer => offer) > 1 ? "Yes" : "No";
+			})).Status);
+
+			Assert.Equal(new[] { true, false, true }, offers);
+			Assert.Equal(File.ReadAllText(files[a]), File.ReadAllText(Restored(a)));
+		}
+
+		[Fact]
+		public void ADownloadThatFoundTheServerDownStartsOnceItIsBack()
+		{
+			Setup("sales", Marker.Double);
+			long a = Backup("docs/a.txt", "after the server came back", 0);
+			server.Stop();
+			int asked = 0;
+
+			Assert.Equal("Restore Complete.", RestoreRun.InDialog(0, "none", AnswerConnectionFailed(text =>
+			{
+				if (++asked == 2)
+					server.Start(port);
+				return "No";
+			})).Status);
+
+			Assert.Equal(File.ReadAllText(files[a]), File.ReadAllText(Restored(a)));
+		}
+
+		[Fact]
+		public void AnArchiveSmallerThanTheCatalogSaysIsRestored()
+		{
+			Setup("sales", Marker.Double);
+			long a = Backup("docs/a.txt", "the catalog's size is off", 0);
+			agent.Execute("UPDATE Catalog SET PrepSize = PrepSize + 100 WHERE ID = ?", a);
+
+			Assert.Equal("Restore Complete.", RestoreRun.InDialog().Status);
 
 			Assert.Equal(File.ReadAllText(files[a]), File.ReadAllText(Restored(a)));
 		}

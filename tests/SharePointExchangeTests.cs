@@ -128,6 +128,27 @@ namespace Tests
 			Assert.Equal("stsadm|-o|restore|-directory|" + RefPath + "\\SharePoint-Temp|-item|WSS_Content|-restoremethod|new|-suppressprompt|-username|sqladmin|-password|sql-password|-newdatabaseserver|SPSQL2", Requests("stsadm").Single());
 		}
 
+		[Fact]
+		public void ClosingTheNewServerDialogUnticksTheSharePointItem()
+		{
+			BackupSharePointItem();
+			Ui.Run(() =>
+			{
+				using (Prompt overwrite = Ui.Answer("SharePoint Restore - Overwrite or New", "No"))
+				using (Prompt close = new Prompt("SharePoint Restore", form => { form.Close(); return true; }))
+				using (RBDeleteControl.rbDeleteControl dialog = new RBDeleteControl.rbDeleteControl())
+				{
+					dialog.Show();
+					Ui.Find<Button>(dialog, "btnSearch").PerformClick();
+					TreeNode item = Ui.Find<TreeView>(dialog, "tvwSelection").Nodes[0].Nodes[0];
+					item.Checked = true;
+
+					Assert.Equal(1, close.Answered);
+					Assert.False(item.Checked);
+				}
+			});
+		}
+
 		private static string Last(string item)
 		{
 			return item.Substring(item.LastIndexOf('\\') + 1);
@@ -170,6 +191,34 @@ namespace Tests
 		}
 
 		[Fact]
+		public void ASecondExchange2010RestoreInTheSameWindowReachesTheServerToo()
+		{
+			BackupExchangeItems("mail-password", "false", "2010");
+			Ui.Run(() =>
+			{
+				using (Prompt pst = Ui.Answer("Restore to PST file?", "No"))
+				using (Prompt plugin = Ui.Answer("Plugin Restore", "Yes"))
+				using (Prompt noServer = Ui.Answer("Connection Failed", "No"))
+				using (RBDeleteControl.rbDeleteControl dialog = new RBDeleteControl.rbDeleteControl())
+				{
+					int finished = 0;
+					dialog.Controls.OfType<RestoreUIControl>().Single().RestoreFinished += (s, e) => finished++;
+					dialog.Show();
+					for (int run = 1; run <= 2; run++)
+					{
+						Ui.Find<Button>(dialog, "btnSearch").PerformClick();
+						Ui.Find<TreeView>(dialog, "tvwSelection").Nodes[0].Checked = true;
+						Ui.Find<Button>(dialog, "btnRestore").PerformClick();
+						Assert.True(Ui.WaitFor(() => finished == run));
+						Assert.Equal("Restore Complete.", Ui.Find<StatusStrip>(dialog, "statusStrip1").Items["lblStatus"].Text);
+					}
+				}
+			});
+
+			Assert.Equal(6, Requests("ExchangeRestore").Length);
+		}
+
+		[Fact]
 		public void Exchange2010ItemsAreCopiedAsPstFilesToTheRestoreFolder()
 		{
 			string[] items = BackupExchangeItems("mail-password", "false", "2010");
@@ -182,12 +231,14 @@ namespace Tests
 				Assert.Equal("messages of " + item, File.ReadAllText(Path.Combine(restored, item.Replace('\\', '/'), Last(item) + ".pst")));
 		}
 
-		[Fact]
-		public void AWrongExchangePasswordFailsEveryItemWithTheLoginMessage()
+		[Theory]
+		[InlineData("")]
+		[InlineData("2010")]
+		public void AWrongExchangePasswordFailsEveryItemWithTheLoginMessage(string exch2010)
 		{
-			string[] items = BackupExchangeItems("not-the-password", "false", "");
+			string[] items = BackupExchangeItems("not-the-password", "false", exch2010);
 
-			RestoreRun result = RestoreRun.InDialog();
+			RestoreRun result = RestoreRun.InDialog(0, "No", () => new[] { Ui.Answer("Restore to PST file?", "No") });
 
 			Assert.Equal(items.Length, result.Errors.Length);
 			Assert.All(result.Errors, row => Assert.Equal("Exchange Server Login Failed", row[4]));

@@ -165,10 +165,10 @@ namespace BackupAgent
 
 		/// <summary>
 		/// Backs up a newer version of a file as a bsdiff patch of its latest base version (in any
-		/// set), under the base's key and encrypt method; the archive's comment is the base's
-		/// store path. Returns the catalog ID.
+		/// set), under the base's key (or a key of its own, when one is given) and encrypt method;
+		/// the archive's comment is the base's store path. Returns the catalog ID.
 		/// </summary>
-		public long BackupDelta(string strSet, string strFile, DateTime dtWhen)
+		public long BackupDelta(string strSet, string strFile, DateTime dtWhen, string strOwnKey = null)
 		{
 			string strBase, strKey, strBaseStore;
 			int iEncryptMethod;
@@ -195,7 +195,7 @@ namespace BackupAgent
 				if (bsdiff.ExitCode != 0)
 					throw new InvalidOperationException("bsdiff failed for " + strFile);
 			}
-			long lngID = Store(AddSet(strSet, dtWhen), strFile, strPatch, dtWhen, iEncryptMethod, strKey, 2, strBaseStore);
+			long lngID = Store(AddSet(strSet, dtWhen), strFile, strPatch, dtWhen, iEncryptMethod, strOwnKey ?? strKey, 2, strBaseStore);
 			File.Delete(strPatch);
 			return lngID;
 		}
@@ -252,7 +252,8 @@ namespace BackupAgent
 		}
 
 		/// <summary>
-		/// Writes the archive of strContent under strFile's name, and strFile's catalog row.
+		/// Writes the archive of strContent under strFile's name, and strFile's catalog row. A long
+		/// name is kept once in LongPaths, so every version of the file has the same path ID.
 		/// </summary>
 		private long Store(long lngSet, string strFile, string strContent, DateTime dtWhen, int iEncryptMethod, string strKey, int iPatch, string strComment)
 		{
@@ -263,11 +264,10 @@ namespace BackupAgent
 			Directory.CreateDirectory(Path.GetDirectoryName(strArchive));
 			WriteArchive(strFile, strContent, strArchive, strKey, iEncryptMethod, strComment);
 
-			object lngLongPath = DBNull.Value;
 			if (strName.Length > 255)
-				lngLongPath = Execute("INSERT INTO LongPaths (LongPath) VALUES (?)", strName);
-			return Execute("INSERT INTO Catalog (DateStamp, SetNameID, Filename, Extension, File, LongPathID, Attributes, StoreMethod, StoreName, SubFolder, EncryptMethod, OrigSize, PrepSize, Status, Patch, ModifiedDate, BackupLocation) VALUES (?, ?, ?, ?, ?, ?, ?, 1, ?, ?, ?, ?, ?, 2, ?, ?, ?)",
-				dtWhen.ToString(DateFormat), lngSet, Filename(strFile), Path.GetExtension(strFile).TrimStart('.'), Path.GetFileName(strFile), lngLongPath, Encrypt(strKey),
+				Execute("INSERT INTO LongPaths (LongPath) SELECT ? WHERE NOT EXISTS (SELECT 1 FROM LongPaths WHERE LongPath = ?)", strName, strName);
+			return Execute("INSERT INTO Catalog (DateStamp, SetNameID, Filename, Extension, File, LongPathID, Attributes, StoreMethod, StoreName, SubFolder, EncryptMethod, OrigSize, PrepSize, Status, Patch, ModifiedDate, BackupLocation) VALUES (?, ?, ?, ?, ?, (SELECT PathID FROM LongPaths WHERE LongPath = ?), ?, 1, ?, ?, ?, ?, ?, 2, ?, ?, ?)",
+				dtWhen.ToString(DateFormat), lngSet, Filename(strFile), Path.GetExtension(strFile).TrimStart('.'), Path.GetFileName(strFile), strName, Encrypt(strKey),
 				strStoreName, strSubFolder, iEncryptMethod, (double)new FileInfo(strFile).Length, (double)new FileInfo(strArchive).Length, iPatch,
 				File.GetLastWriteTime(strFile).ToString(DateFormat), BackupLocation);
 		}

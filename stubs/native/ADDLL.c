@@ -1,5 +1,5 @@
 /* Stand-in for ADDLL.dll, the Active Directory restore of the operating system: no directory
-   service is online here; ADRestore takes the files of the folder it gets (into the hosts folder's
+   service is online here; ADRestore copies the files of the folder it gets (into the hosts folder's
    ActiveDirectory) and records the request. */
 #include "hosts.h"
 

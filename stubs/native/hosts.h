@@ -35,13 +35,15 @@ static void record(const char *line)
 	}
 }
 
-/* Moves the entries of the folder (backslashes allowed) into the hosts folder's store, as the
-   operating system's restore takes them; returns how many, -1 when it is no folder. */
+/* Copies the files of the folder (backslashes allowed) into the hosts folder's store, as the
+   operating system's restore reads them; returns how many, -1 when it is no folder. */
 static inline int take_entries(const char *folder, const char *store)
 {
-	char *p = strdup(folder), from[4096], to[4096];
+	char *p = strdup(folder), from[4096], to[4096], buf[65536];
 	DIR *d;
 	struct dirent *e;
+	FILE *in, *out;
+	size_t got;
 	int n = 0;
 	unix_path(p);
 	hosts_folder(to, sizeof to);
@@ -55,7 +57,13 @@ static inline int take_entries(const char *folder, const char *store)
 				continue;
 			snprintf(from, sizeof from, "%s/%s", p, e->d_name);
 			snprintf(to + strlen(to), sizeof to - strlen(to), "/%s", e->d_name);
-			rename(from, to);
+			if ((in = fopen(from, "rb")) && (out = fopen(to, "wb"))) {
+				while ((got = fread(buf, 1, sizeof buf, in)) > 0)
+					fwrite(buf, 1, got, out);
+				fclose(out);
+			}
+			if (in)
+				fclose(in);
 			*strrchr(to, '/') = 0;
 			n++;
 		}

@@ -1,4 +1,4 @@
-/* Stand-in for rdll.dll, the System State restore of the operating system: takes the files of the
+/* Stand-in for rdll.dll, the System State restore of the operating system: copies the files of the
    folder it gets (into the hosts folder's SystemState) and records the request. */
 #include "hosts.h"
 
