@@ -30,6 +30,7 @@ namespace Tests
 		public void Dispose()
 		{
 			Environment.SetEnvironmentVariable("RESTORE_HOSTS", null);
+			Registry.LocalMachine.DeleteSubKeyTree(@"Software\Microsoft\Exchange\Servers\MAIL01\Folders", false);
 			Manager.SPNewRestore = false;
 			Manager.SPSQLInstance = Manager.SPSQLUsername = Manager.SPSQLPassword = null;
 		}
@@ -216,6 +217,23 @@ namespace Tests
 			});
 
 			Assert.Equal(6, Requests("ExchangeRestore").Length);
+		}
+
+		[Theory]
+		[InlineData("false")]
+		[InlineData("true")]
+		public void APublicFolderTheServerLacksFailsWhileTheMailboxItemsRestore(string x64)
+		{
+			BackupExchangeItems("mail-password", x64, "");
+			RegistryKey folders = Registry.LocalMachine.CreateSubKey(@"Software\Microsoft\Exchange\Servers\MAIL01\Folders");
+			folders.SetValue(@"MailBoxes\Bob", "");
+			folders.SetValue(@"MailBoxes\Ann", "");
+
+			RestoreRun result = RestoreRun.InDialog();
+
+			Assert.Equal("Restore Completed With Errors.", result.Status);
+			Assert.StartsWith(@"Exchange Server Folder Restore Failed, Path(Exchange Server\Public Folders\Projects)", result.Errors.Single()[4]);
+			Assert.Equal(2, Requests("ExchangeRestore").Length);
 		}
 
 		[Fact]

@@ -181,9 +181,9 @@ namespace PluginHosts
 {
 	/// <summary>
 	/// The Exchange servers of the stand-in: a server is registered under
-	/// Software\Microsoft\Exchange\Servers\NAME, whose Logins hold its accounts (user = password);
-	/// a restored item goes into the server's mailbox store, exchange\NAME\ITEM in the hosts
-	/// folder.
+	/// Software\Microsoft\Exchange\Servers\NAME, whose Logins hold its accounts (user = password)
+	/// and, when it has them, Folders its mailboxes and public folders (one value each); a restored
+	/// item goes into the server's mailbox store, exchange\NAME\ITEM in the hosts folder.
 	/// </summary>
 	internal static class Exchange
 	{
@@ -203,6 +203,9 @@ namespace PluginHosts
 			if (!Directory.Exists(strFolder) || Directory.GetFiles(strFolder).Length == 0)
 				return "Nothing to restore in " + strPath;
 			string strItem = strPath.Substring(strPath.LastIndexOf("Exchange Server") + "Exchange Server".Length).Trim('\\', '/');
+			RegistryKey folders = Registry.LocalMachine.OpenSubKey(@"Software\Microsoft\Exchange\Servers\" + strServer + @"\Folders");
+			if (folders != null && !Array.Exists(folders.GetValueNames(), strFolderName => strItem.StartsWith(strFolderName)))
+				return "The folder " + strItem + " was not found on " + strServer + ".";
 			string strStore = Path.Combine(Hosts.Folder, "exchange", strServer, strItem.Replace('\\', '/'));
 			if (Directory.Exists(strPath))
 				Hosts.CopyFolder(strPath, strStore);
