@@ -106,14 +106,22 @@ namespace Tests
 			Assert.Contains(Directory.GetFiles(Path.Combine(agent.ClientDB, "log")), log => File.ReadAllText(log).Contains("Please Check the Username, Password and Account Group. Response: 530"));
 		}
 
-		[Fact]
-		public void WithTheFirstServerDownTheNextOneIsUsed()
+		/// <summary>
+		/// A server list whose first entry is a port nobody listens on.
+		/// </summary>
+		private void SetupWithTheFirstServerDown()
 		{
 			TcpListener unused = new TcpListener(IPAddress.Loopback, 0);
 			unused.Start();
 			int down = ((IPEndPoint)unused.LocalEndpoint).Port;
 			unused.Stop();
 			Setup("sales", Marker.Double, serverUrl: "127.0.0.1:" + down + ";127.0.0.1:{port}");
+		}
+
+		[Fact]
+		public void WithTheFirstServerDownTheNextOneIsUsed()
+		{
+			SetupWithTheFirstServerDown();
 			long a = Backup("docs/a.txt", "from the second server", 0);
 
 			Assert.Equal("Restore Complete.", RestoreRun.InDialog(0, "Yes").Status);
@@ -142,11 +150,7 @@ namespace Tests
 		[Fact]
 		public void NoAtTheFailoverPromptTriesTheSameServerAgain()
 		{
-			TcpListener unused = new TcpListener(IPAddress.Loopback, 0);
-			unused.Start();
-			int down = ((IPEndPoint)unused.LocalEndpoint).Port;
-			unused.Stop();
-			Setup("sales", Marker.Double, serverUrl: "127.0.0.1:" + down + ";127.0.0.1:{port}");
+			SetupWithTheFirstServerDown();
 			long a = Backup("docs/a.txt", "from the second server, at the second offer", 0);
 			List<bool> offers = new List<bool>();
 
