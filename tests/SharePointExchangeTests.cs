@@ -219,20 +219,24 @@ namespace Tests
 			Assert.Equal(6, Requests("ExchangeRestore").Length);
 		}
 
+		/// <summary>
+		/// The server has the folders named in folders (';' between them) and lacks the item's.
+		/// </summary>
 		[Theory]
-		[InlineData("false")]
-		[InlineData("true")]
-		public void APublicFolderTheServerLacksFailsWhileTheMailboxItemsRestore(string x64)
+		[InlineData("false", "", "MailBoxes", @"Public Folders\Projects")]
+		[InlineData("true", "", "MailBoxes", @"Public Folders\Projects")]
+		[InlineData("false", "2010", @"MailBoxes\Ann;Public Folders", @"MailBoxes\Bob\Inbox")]
+		public void AnItemInAFolderTheServerLacksFailsWhileTheOthersRestore(string x64, string exch2010, string folders, string item)
 		{
-			BackupExchangeItems("mail-password", x64, "");
-			RegistryKey folders = Registry.LocalMachine.CreateSubKey(@"Software\Microsoft\Exchange\Servers\MAIL01\Folders");
-			folders.SetValue(@"MailBoxes\Bob", "");
-			folders.SetValue(@"MailBoxes\Ann", "");
+			BackupExchangeItems("mail-password", x64, exch2010);
+			RegistryKey key = Registry.LocalMachine.CreateSubKey(@"Software\Microsoft\Exchange\Servers\MAIL01\Folders");
+			foreach (string folder in folders.Split(';'))
+				key.SetValue(folder, "");
 
-			RestoreRun result = RestoreRun.InDialog();
+			RestoreRun result = RestoreRun.InDialog(0, "No", () => new[] { Ui.Answer("Restore to PST file?", "No") });
 
 			Assert.Equal("Restore Completed With Errors.", result.Status);
-			Assert.StartsWith(@"Exchange Server Folder Restore Failed, Path(Exchange Server\Public Folders\Projects)", result.Errors.Single()[4]);
+			Assert.StartsWith(@"Exchange Server Folder Restore Failed, Path(Exchange Server\" + item + ")", result.Errors.Single()[4]);
 			Assert.Equal(2, Requests("ExchangeRestore").Length);
 		}
 
